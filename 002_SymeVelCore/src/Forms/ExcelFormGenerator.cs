@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
+using ClosedXML.Excel.Drawings;
 using SymeVel.Core.Model;
 using SymeVel.Core.Writing;
 using PdfSharp.Drawing;

@@ -1,6 +1,4 @@
-using SymeVel.Core.Formats;
 using SymeVel.Core.Model;
-using SymeVel.Core.Pdf;
 
 namespace SymeVel.Core.Forms;
 

@@ -2,7 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace SymeVel.Core.Model;
 
-public enum FormFieldKind { Text, CheckBox, RadioButton, ComboBox, ListBox, Signature, PushButton }
 
 /// <summary>
 /// A named AcroForm field. Owns its widgets (the visual occurrences).

@@ -17,7 +17,7 @@ public sealed class SourceDocument : IDisposable
         Name = name;
         // The renderer is opened here with form support. It is released only by Dispose, which the
         // owner must call.
-        Renderer = PdfiumDocument.Load(bytes, password, loadForms: true);
+        Renderer = PdfiumDocument.Load(bytes, password, hideEditableWidgets: true);
     }
 
     public byte[] Bytes { get; }

@@ -584,7 +584,7 @@ internal sealed class FieldWriter
         // /Kids pointing back through /Parent.
         bool merged = widgets.Count > 1 || radio;          // radios always ship as parent + kids
 
-        var fieldDict = PdfLowLevel.NewDict(_doc, addToXrefNow: true);
+        var fieldDict = PdfLowLevel.NewDict(_doc, indirect: true);
         string ft = f.Kind switch
         {
             FormFieldKind.PushButton or FormFieldKind.CheckBox or FormFieldKind.RadioButton => "/Btn",
@@ -646,7 +646,7 @@ internal sealed class FieldWriter
         foreach (FormWidget w in widgets)
         {
             PdfPage page = _pageOf(w.Page)!;
-            var dict = merged ? PdfLowLevel.NewDict(_doc, addToXrefNow: true) : fieldDict;
+            var dict = merged ? PdfLowLevel.NewDict(_doc, indirect: true) : fieldDict;
             dict.Elements["/Type"] = new PdfName("/Annot");
             dict.Elements["/Subtype"] = new PdfName("/Widget");
             dict.Elements["/Rect"] = PdfLowLevel.RectArray(_doc, w.Page.Geometry.ToUserSpace(w.Bounds));

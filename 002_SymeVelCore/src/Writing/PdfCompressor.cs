@@ -7,7 +7,6 @@ using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 using SymeVel.Core.Model;
-using SymeVel.Core.Operations;
 using SymeVel.Core.Pdfium;
 using SymeVel.Core.Session;
 

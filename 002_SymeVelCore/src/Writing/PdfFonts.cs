@@ -25,7 +25,7 @@ public static class PdfFonts
         if (underline) style |= XFontStyleEx.Underline;
         // Sizes below 1, including zero or negative, are raised to 1 so the XFont can always be
         // built.
-        return new XFont(resolved, Math.Max(1, size), style, new XPdfFontOptions(PdfFontEncoding.Automation));
+        return new XFont(resolved, Math.Max(1, size), style, new XPdfFontOptions(PdfFontEncoding.Automatic));
     }
 
     /// <summary>Word-wrap text (embedded newlines are hard breaks).</summary>
