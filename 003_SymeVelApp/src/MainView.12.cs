@@ -14,7 +14,6 @@ using Material.Icons;
 using Peldevio.Ui;
 using SymeVel.App.Services;
 using SymeVel.Core.Model;
-using SymeVel.Core.Services;
 using SymeVel.Core.Writing;
 
 namespace SymeVel.App;

@@ -10,9 +10,7 @@ using Material.Icons;
 using Peldevio.Ui;
 using SymeVel.App.Services;
 using SymeVel.App.Viewer;
-using SymeVel.Core.History;
 using SymeVel.Core.Model;
-using SymeVel.Core.Pdf;
 using SymeVel.Core.Session;
 
 namespace SymeVel.App;

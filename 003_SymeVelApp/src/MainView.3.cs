@@ -17,7 +17,6 @@ using Peldevio.Ui;
 using SymeVel.App.Controls;
 using SymeVel.App.Services;
 using SymeVel.App.Viewer;
-using SymeVel.Core.Ai;
 using SymeVel.Core.Model;
 using SymeVel.Core.Session;
 

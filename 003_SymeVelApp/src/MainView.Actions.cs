@@ -12,11 +12,7 @@ using Peldevio.Ui;
 using SymeVel.App.Services;
 using SymeVel.App.Sidebar;
 using SymeVel.App.Viewer;
-using SymeVel.Core.Color;
-using SymeVel.Core.Decrypt;
 using SymeVel.Core.Model;
-using SymeVel.Core.Native;
-using SymeVel.Core.Pdf;
 using SymeVel.Core.Session;
 using SymeVel.Core.Updates;
 

@@ -5,10 +5,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using SymeVel.Core.Annotations;
 using SymeVel.Core.Forms;
 using SymeVel.Core.Model;
-using SymeVel.Core.Pdf;
 
 namespace SymeVel.App.Viewer
 {
