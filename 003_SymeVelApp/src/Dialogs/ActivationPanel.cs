@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Input.TextInput;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -37,7 +38,7 @@ public sealed class ActivationPanel : Border {
     public event EventHandler<LicenseInfo>? Activated;
 
     public ActivationPanel(string appName, string previousError) {
-        Bind(BackgroundProperty, GetResourceObservable("AppBackground"));
+        Bind(BackgroundProperty, this.GetResourceObservable("AppBackground"));
         Console.WriteLine($"PeldevioOffice: Geräte-Kennung {License.MyDevice}");
         var card = new Border { MaxWidth = 460, Padding = new Thickness(24, 26), Margin = new Thickness(16), VerticalAlignment = VerticalAlignment.Center, Classes = { "card" } };
         var body = new StackPanel { Spacing = 12 };
@@ -151,7 +152,7 @@ public sealed class ActivationPanel : Border {
     async Task PasteAsync() {
         try {
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            string? text = clipboard is null ? null : await clipboard.GetTextAsync();
+            string? text = clipboard is null ? null : await clipboard.TryGetTextAsync();
             if (string.IsNullOrWhiteSpace(text)) { ShowError("Die Zwischenablage enthält keinen Text."); return; }
             string normalized = License.NormalizeKey(text);
             // When normalization yields nothing, the trimmed clipboard text is still shown, so
