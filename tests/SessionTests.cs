@@ -53,3 +53,48 @@ public class SessionTests
         Assert.Equal([0, 90, 0], saved.Pages.Select(p => p.Rotation));
     }
 }
+
+public class ObjectSaveTests
+{
+    private static PdfSession WithStamp()
+    {
+        var s = PdfSession.FromBytes(BlankPdf.Create(1, 595, 842), "t.pdf");
+        s.AddObject(s.Pages[0], new TextObject { Text = "GEPRUEFT", FontSize = 20, Bounds = new RectD(100, 100, 200, 40) });
+        return s;
+    }
+
+    private static int AnnotationCount(byte[] pdf)
+    {
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        return doc.Pages[0].Annotations.Count;
+    }
+
+    [Fact]
+    public void EmbeddedObjectsBecomePageContentOtherwiseAnnotations()
+    {
+        using var s = WithStamp();
+        var embedded = s.WriteToBytes(new SaveOptions { EmbedObjects = true });
+        Assert.Equal(0, AnnotationCount(embedded));
+        using (var reopened = PdfSession.FromBytes(embedded, "t.pdf"))
+            Assert.Contains("GEPRUEFT", reopened.GetPageText(reopened.Pages[0]).Text);
+
+        var annotated = s.WriteToBytes(new SaveOptions { EmbedObjects = false });
+        Assert.Equal(1, AnnotationCount(annotated));
+        // "Fixiert speichern" draws the annotation into the page.
+        var flat = s.WriteToBytes(new SaveOptions { EmbedObjects = false, Flatten = true });
+        Assert.Equal(0, AnnotationCount(flat));
+        using var flatSession = PdfSession.FromBytes(flat, "t.pdf");
+        Assert.Contains("GEPRUEFT", flatSession.GetPageText(flatSession.Pages[0]).Text);
+    }
+
+    [Fact]
+    public void UndoRemovesAndRedoRestoresAnObject()
+    {
+        using var s = WithStamp();
+        Assert.True(s.IsDirty);
+        s.History.Undo();
+        Assert.Empty(s.Pages[0].Objects);
+        s.History.Redo();
+        Assert.Single(s.Pages[0].Objects);
+    }
+}
