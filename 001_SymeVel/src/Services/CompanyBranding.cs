@@ -2,10 +2,16 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
+#if WPF
 using System.Windows;
+#endif
 using SymeVel.Core.Branding;
 
+#if WPF
 namespace SymeVel.Services;
+#else
+namespace SymeVel.App.Services;
+#endif
 
 /// <summary>
 /// Firmen-Theme von einem festen Server. Aktiv, wenn die Firmen-Edition eine Adresse mitliefert.
@@ -22,6 +28,9 @@ public static class CompanyBranding
     /// <summary>Das wirksame Firmen-Theme – die neuere der beiden Quellen.</summary>
     public static CompanyThemeData? Theme { get; private set; }
 
+    /// <summary>Name der Firma aus dem Firmen-Theme; leer ohne Theme.</summary>
+    public static string CompanyName => Theme?.CompanyName ?? "";
+
     public static string? UpdateUrl => IsCompanyBuild ? Feed + "download/latest.json" : null;
 
     public static void Initialize()
@@ -33,6 +42,7 @@ public static class CompanyBranding
         Theme = new[] { ReadCache(), ReadEmbedded() }.OfType<CompanyThemeData>().MaxBy(t => t.Version);
     }
 
+#if WPF
     /// <summary>
     /// Lädt ein Theme und gleicht seine Farben, Brushes und Schatten an das Firmen-Theme an.
     /// </summary>
@@ -118,6 +128,24 @@ public static class CompanyBranding
                     break;
             }
     }
+#else
+    /// <summary>
+    /// Die Neon-Palette in den Farben des Firmen-Themes; <c>null</c> ohne Firmen-Theme oder ohne Farben.
+    /// </summary>
+    public static Peldevio.Ui.Palette? CompanyPalette()
+    {
+        if (Theme is null || Theme.Colors.Count == 0) return null;
+        var neon = Peldevio.Ui.Palette.Neon.Colors;
+        // The theme names a role by its token ("Accent") or by its colour key as the WPF themes had it ("AccentColor").
+        var keyed = new Dictionary<string, uint>();
+        foreach (var (key, c) in neon) { keyed[key] = ToArgb(c); keyed[key + "Color"] = ToArgb(c); }
+        var map = CompanyTheme.BuildMap(keyed, Theme.Colors);
+        var colors = neon.ToDictionary(p => p.Key, p => Map(p.Value, map));
+        // A light company background gets the light variant of the controls.
+        var bg = colors["Bg1"];
+        return new(colors, (bg.R * 299 + bg.G * 587 + bg.B * 114) / 1000 > 128 ? Avalonia.Styling.ThemeVariant.Light : Avalonia.Styling.ThemeVariant.Dark);
+    }
+#endif
 
     // ---- Aktualisierung ----
 
@@ -253,6 +281,7 @@ public static class CompanyBranding
         return client;
     }
 
+#if WPF
     private static uint ToArgb(System.Windows.Media.Color c) =>
         (uint)c.A << 24 | (uint)c.R << 16 | (uint)c.G << 8 | c.B;
 
@@ -308,4 +337,10 @@ public static class CompanyBranding
         copy.Freeze();
         return copy;
     }
+#else
+    private static uint ToArgb(Avalonia.Media.Color c) => c.ToUInt32();
+
+    private static Avalonia.Media.Color Map(Avalonia.Media.Color c, IReadOnlyList<(uint A, uint B)> map) =>
+        Avalonia.Media.Color.FromUInt32(CompanyTheme.MapColor(ToArgb(c), map, 48));
+#endif
 }

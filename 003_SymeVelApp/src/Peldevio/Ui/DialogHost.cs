@@ -36,7 +36,7 @@ public sealed class DialogHost : Panel
 
     private readonly List<OpenDialog> _open = new();
     private Border? _toast;
-    private DispatcherTimer? _toastTimer;
+    private IDisposable? _toastTimer;
 
     public DialogHost()
     {
@@ -203,7 +203,7 @@ public sealed class DialogHost : Panel
         }
         ((TextBlock)_toast.Child!).Text = text;
         _toast.IsVisible = true;
-        _toastTimer?.Stop();
+        _toastTimer?.Dispose();
         _toastTimer = DispatcherTimer.RunOnce(() => _toast.IsVisible = false, TimeSpan.FromSeconds(seconds));
     }
 

@@ -141,7 +141,7 @@ public sealed class Palette
         Add(x => Presenter(x.Is<Button>().Class("row").Class(":pointerover")), (ContentPresenter.BackgroundProperty, Brush("Bg3")), (ContentPresenter.ForegroundProperty, Brush("Text")));
 
         // Ribbon tabs: caption with an accent underline when checked.
-        Add(x => x.OfType<RadioButton>().Class("tab"), (TemplatedControl.TemplateProperty, new FuncControlTemplate<RadioButton>((_, _) => new ContentPresenter
+        Add(x => x.OfType<RadioButton>().Class("tab"), (TemplatedControl.TemplateProperty, (object)new FuncControlTemplate<RadioButton>((_, _) => new ContentPresenter
             {
                 Name = "PART_ContentPresenter",
                 [!ContentPresenter.ContentProperty] = new TemplateBinding(ContentControl.ContentProperty),
@@ -154,7 +154,7 @@ public sealed class Palette
             (TemplatedControl.BackgroundProperty, Avalonia.Media.Brushes.Transparent), (TemplatedControl.ForegroundProperty, Brush("TextDim")),
             (TemplatedControl.BorderBrushProperty, Avalonia.Media.Brushes.Transparent), (TemplatedControl.BorderThicknessProperty, new Thickness(0, 0, 0, 2)),
             (TemplatedControl.PaddingProperty, new Thickness(14, 8, 14, 6)), (TemplatedControl.FontSizeProperty, 12.0),
-            (TemplatedControl.FontWeightProperty, FontWeight.SemiBold), (InputElement.CursorProperty, new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand)));
+            (TemplatedControl.FontWeightProperty, FontWeight.SemiBold), (Avalonia.Input.InputElement.CursorProperty, new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand)));
         Add(x => x.OfType<RadioButton>().Class("tab").Class(":pointerover"), (TemplatedControl.ForegroundProperty, Brush("Text")), (TemplatedControl.BackgroundProperty, Brush("Bg2")));
         Add(x => x.OfType<RadioButton>().Class("tab").Class(":checked"), (TemplatedControl.ForegroundProperty, Brush("Accent")), (TemplatedControl.BorderBrushProperty, Brush("Accent")));
 
