@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 
+#if WPF
 namespace SymeVel.Services;
+#else
+namespace SymeVel.App.Services;
+#endif
 
 /// <summary>Where the app keeps its data. Portable mode (writable folder next to the exe) is preferred
 /// so a copied folder feels self-contained; otherwise we fall back to %AppData%\SymeVel.</summary>
@@ -29,6 +33,8 @@ public static class AppPaths
 
     private static string DetermineRoot()
     {
+#if WPF
+        // Portable mode belongs to the Windows build; the app keeps its data in the user's folder.
         string exeDir = AppContext.BaseDirectory;
 
         // First launch after the rename: carry the data over so signatures and settings survive.
@@ -41,6 +47,7 @@ public static class AppPaths
         // Writability is proven with a real file write and delete, not assumed from the folder
         // existing.
         if (CanWrite(portable)) { IsPortable = true; return portable; }
+#endif
 
         string roaming = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SymeVel");

@@ -1,13 +1,25 @@
 using System.IO;
+#if WPF
 using System.Windows.Media.Imaging;
+#else
+using SkiaSharp;
+#endif
 
+#if WPF
 namespace SymeVel.Services;
+#else
+namespace SymeVel.App.Services;
+#endif
 
 /// <summary>Liest ein Bild und stellt es in ein PDF-kompatibles Format (JPEG oder PNG).</summary>
 public static class ImageLoader
 {
+    /// <summary>Lower-case extensions of the image files that are opened and inserted as images.</summary>
+    public static readonly string[] Extensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif"];
+
     public static byte[] LoadAsPdfCompatible(string path) => ToPdfCompatible(File.ReadAllBytes(path));
 
+#if WPF
     public static byte[] ToPdfCompatible(byte[] bytes)
     {
         // JPEG and PNG input is returned as the same array, not re-encoded.
@@ -41,6 +53,23 @@ public static class ImageLoader
         var decoder = BitmapDecoder.Create(new MemoryStream(bytes), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
         return (decoder.Frames[0].PixelWidth, decoder.Frames[0].PixelHeight);
     }
+#else
+    public static byte[] ToPdfCompatible(byte[] bytes)
+    {
+        if (IsJpeg(bytes) || IsPng(bytes)) return bytes;
+        // Other formats (BMP, GIF, ...) are decoded by Skia, first frame only, and stored as PNG.
+        using var bitmap = SKBitmap.Decode(bytes) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        return png.ToArray();
+    }
+
+    public static (int Width, int Height) GetPixelSize(byte[] bytes)
+    {
+        // The codec reads the header only, without decoding the pixels.
+        using var codec = SKCodec.Create(new MemoryStream(bytes)) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
+        return (codec.Info.Width, codec.Info.Height);
+    }
+#endif
 
     private static bool IsJpeg(byte[] b) => b.Length > 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF;
     private static bool IsPng(byte[] b) => b.Length > 8 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47;

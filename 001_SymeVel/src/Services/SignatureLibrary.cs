@@ -1,7 +1,11 @@
 using System.IO;
 using System.Text.Json;
 
+#if WPF
 namespace SymeVel.Services;
+#else
+namespace SymeVel.App.Services;
+#endif
 
 /// <summary>Persönliche Signaturvorlage aus dem Nutzerprofil.</summary>
 public sealed class SavedSignature
@@ -20,6 +24,7 @@ public sealed class SavedSignature
 
     public byte[] LoadBytes() => File.ReadAllBytes(ImagePath);
 
+#if WPF
     public System.Windows.Media.Imaging.BitmapSource? LoadBitmap()
     {
         try
@@ -36,6 +41,9 @@ public sealed class SavedSignature
         }
         catch { return null; }
     }
+#else
+    public Avalonia.Media.Imaging.Bitmap? LoadBitmap() { try { return new(ImagePath); } catch { return null; } }
+#endif
 }
 
 /// <summary>Verwaltet gespeicherte Unterschriften und Paraphen pro Windows-Nutzer.</summary>
