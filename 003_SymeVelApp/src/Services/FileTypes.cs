@@ -9,24 +9,23 @@ public static class FileTypes
 {
     public static readonly FilePickerFileType PdfType = new("PDF-Dokumente")
     {
-        Patterns = ["*.pdf"], MimeTypes = ["application/pdf"], AppleUniformTypeIdentifiers = ["com.adobe.pdf"]
+        Patterns = ["*.pdf"], MimeTypes = ["application/pdf"]
     };
 
     public static readonly FilePickerFileType ImageType = new("Bilder")
     {
         Patterns = ImageLoader.Extensions.Select(e => "*" + e).ToArray(),
-        MimeTypes = ["image/png", "image/jpeg", "image/bmp", "image/gif"], AppleUniformTypeIdentifiers = ["public.image"]
+        MimeTypes = ["image/png", "image/jpeg", "image/bmp", "image/gif"]
     };
 
     public static readonly FilePickerFileType ExcelType = new("Excel-Arbeitsmappen")
     {
         Patterns = ["*.xlsx", "*.xlsm"],
-        MimeTypes = ["application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "application/vnd.ms-excel.sheet.macroEnabled.12"],
-        AppleUniformTypeIdentifiers = ["org.openxmlformats.spreadsheetml.sheet"]
+        MimeTypes = ["application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "application/vnd.ms-excel.sheet.macroEnabled.12"]
     };
 
     public static readonly FilePickerFileType CsvType = new("CSV (Semikolon)")
     {
-        Patterns = ["*.csv", "*.txt"], MimeTypes = ["text/csv", "text/plain"], AppleUniformTypeIdentifiers = ["public.comma-separated-values-text"]
+        Patterns = ["*.csv", "*.txt"], MimeTypes = ["text/csv", "text/plain"]
     };
 }
