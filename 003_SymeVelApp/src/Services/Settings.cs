@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SymeVel.App.Model;
 
 namespace SymeVel.App.Services;
 
