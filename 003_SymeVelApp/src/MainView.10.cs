@@ -190,7 +190,7 @@ public sealed partial class MainView
         }
         else
         {
-            await StartDigitalSignAsync(widget);
+            await SignDigitallyAsync(widget);
         }
     }
 
@@ -225,11 +225,11 @@ public sealed partial class MainView
     {
         var panel = new StackPanel { Spacing = 6 };
         panel.Children.Add(new TextBlock { Text = "Erstellt ein persönliches Zertifikat zum digitalen Signieren. Es wird kennwortgeschützt im Datenordner von SymeVel gespeichert.", Classes = { "dim" }, TextWrapping = TextWrapping.Wrap });
-        var name = Field("Name", _settings.AuthorName, false);
-        var email = Field("E-Mail (optional)", "", false);
-        var org = Field("Organisation (optional)", "", false);
-        var pw1 = Field("Kennwort", "", true);
-        var pw2 = Field("Kennwort wiederholen", "", true);
+        var name = PropertyField(panel, "Name", _settings.AuthorName);
+        var email = PropertyField(panel, "E-Mail (optional)", "");
+        var org = PropertyField(panel, "Organisation (optional)", "");
+        var pw1 = PasswordField(panel, "Kennwort", "");
+        var pw2 = PasswordField(panel, "Kennwort wiederholen", "");
         panel.Children.Add(new TextBlock { Text = "Gültigkeit", Classes = { "dim" }, Margin = new Thickness(0, 6, 0, 0) });
         var years = new ComboBox { ItemsSource = new[] { "1 Jahr", "3 Jahre", "5 Jahre", "10 Jahre" }, SelectedIndex = 2 };
         panel.Children.Add(years);

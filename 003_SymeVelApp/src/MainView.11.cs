@@ -37,7 +37,7 @@ public sealed partial class MainView : UserControl
         Add("Links drehen", () => RotateTargets(-90), MaterialIconKind.RotateLeft);
         Add("Rechts drehen", () => RotateTargets(90), MaterialIconKind.RotateRight);
         menu.Items.Add(new MenuItem { Header = "-" });
-        Add("Weiteres PDF dazunehmen …", () => InsertPdfAsync(), MaterialIconKind.FileAdd);
+        Add("Weiteres PDF dazunehmen …", () => InsertPdfAsync(), MaterialIconKind.FilePlus);
         Add("Herausnehmen …", () => ExtractPagesAsync(), MaterialIconKind.FileExport);
         Add("Löschen", () => DeletePagesAsync(), MaterialIconKind.Delete);
         _thumbContextMenu = menu;
@@ -66,14 +66,14 @@ public sealed partial class MainView : UserControl
         menu.Items.Add(new MenuItem { Header = "-" });
         Item("Hervorheben", () => Viewer.MarkupSelection(MarkupKind.Highlight), MaterialIconKind.Marker);
         Item("Unterstreichen", () => Viewer.MarkupSelection(MarkupKind.Underline), MaterialIconKind.FormatUnderline);
-        Item("Durchstreichen", () => Viewer.MarkupSelection(MarkupKind.Strikeout), MaterialIconKind.FormatStrikethroughVariant);
+        Item("Durchstreichen", () => Viewer.MarkupSelection(MarkupKind.StrikeOut), MaterialIconKind.FormatStrikethroughVariant);
         menu.Items.Add(new MenuItem { Header = "-" });
         Item("Wortlaut ändern …", () => ShowPropertiesSheetAsync(), MaterialIconKind.FormatText);
         if (hit is { } obj)
         {
             // Selection is read while the menu is built, so Delete's enabled state reflects the
             // moment of opening.
-            bool selected = Viewer.Selections.Any(s => s.Object == obj);
+            bool selected = Viewer.SelectedObjects.Any(s => s.Object == obj);
             menu.Items.Add(new MenuItem { Header = "-" });
             if (obj is TextObject t)
                 Item("Bearbeiten …", () => Viewer.BeginTextEdit(view, t, false), MaterialIconKind.Pencil);
@@ -91,12 +91,12 @@ public sealed partial class MainView : UserControl
         Item("Kopieren", () => Viewer.CopySelectionAsync(false), MaterialIconKind.ContentCopy, KeyGestures.GestureText(KeyGestures.Copy));
         Item("Ausschneiden", () => Viewer.CopySelectionAsync(true), MaterialIconKind.ContentCut, KeyGestures.GestureText(KeyGestures.Cut));
         Item("Einfügen", () => Viewer.PasteAsync(), MaterialIconKind.ContentPaste, KeyGestures.GestureText(KeyGestures.Paste));
-        Item("Text auswählen", () => { Viewer.Tool = ToolMode.TextSelect; SyncToolButtons(); }, MaterialIconKind.FormatTextSelection);
+        Item("Text auswählen", () => { Viewer.Tool = ToolMode.TextSelect; SyncToolButtons(); }, MaterialIconKind.CursorText);
         menu.Items.Add(new MenuItem { Header = "-" });
         Item("Drehen +90°", () => session.RotatePages(new[] { view.Page }, 90), MaterialIconKind.RotateRight);
         Item("Drehen −90°", () => session.RotatePages(new[] { view.Page }, -90), MaterialIconKind.RotateLeft);
         // Index + 1 places the blank page right after this one, with the same width and height.
-        Item("Leere Seite dahinter einfügen", () => session.InsertBlankPage(session.IndexOf(view.Page) + 1, view.Page.Geometry.Width, view.Page.Geometry.Height), MaterialIconKind.FileAdd);
+        Item("Leere Seite dahinter einfügen", () => session.InsertBlankPage(session.IndexOf(view.Page) + 1, view.Page.Geometry.Width, view.Page.Geometry.Height), MaterialIconKind.FilePlus);
         // A refused deletion reports its message in the status bar instead of escaping the click
         // handler.
         Item("Seite löschen", () => { try { session.DeletePages(new[] { view.Page }); } catch (InvalidOperationException ex) { SetStatus(ex.Message); } }, MaterialIconKind.Delete);

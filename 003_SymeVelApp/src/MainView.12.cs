@@ -48,25 +48,25 @@ public sealed partial class MainView : UserControl
     }
 
     var box = new StackPanel { Spacing = 6 };
-    box.Children.Add(Header("Digitale ID"));
+    box.Children.Add(DimLabel("Digitale ID"));
     ComboBox idBox = new() { ItemsSource = ids.Select(Path.GetFileNameWithoutExtension).ToList(), HorizontalAlignment = HorizontalAlignment.Stretch };
     var lastId = _settings.LastCertificateFile is { } last ? ids.FindIndex(p => Path.GetFileName(p) == last) : -1;
     idBox.SelectedIndex = lastId >= 0 ? lastId : 0;
     box.Children.Add(idBox);
 
-    box.Children.Add(Header("Kennwort der digitalen ID"));
+    box.Children.Add(DimLabel("Kennwort der digitalen ID"));
     var password = new TextBox { PasswordChar = '•' };
     box.Children.Add(password);
 
-    box.Children.Add(Header("Grund (optional)"));
+    box.Children.Add(DimLabel("Grund (optional)"));
     AutoCompleteBox reasonBox = new() { Text = _settings.LastSignReason, ItemsSource = new[] { "Ich bin der Verfasser dieses Dokuments", "Ich habe das Dokument geprüft", "Ich stimme zu", "Genehmigt" }, FilterMode = AutoCompleteFilterMode.Contains, MinimumPrefixLength = 0 };
     box.Children.Add(reasonBox);
 
-    box.Children.Add(Header("Ort (optional)"));
+    box.Children.Add(DimLabel("Ort (optional)"));
     var locationBox = new TextBox { Text = _settings.LastSignLocation };
     box.Children.Add(locationBox);
 
-    box.Children.Add(Header("Darstellung"));
+    box.Children.Add(DimLabel("Darstellung"));
     var corners = new List<(string Label, string Key, FormWidget? Target)>
     {
       ("Sichtbar unten rechts (aktuelle Seite)", "br", null),
@@ -81,7 +81,7 @@ public sealed partial class MainView : UserControl
 
     // Saved signature images, for a handwritten picture next to the name.
     var savedImages = SignatureLibrary.Load();
-    box.Children.Add(Header(""));
+    box.Children.Add(DimLabel(""));
     ComboBox imageBox = new()
     {
       ItemsSource = new[] { "(kein Bild – nur Text)" }.Concat(savedImages.Select(s => s.Name)).ToList(),

@@ -79,7 +79,7 @@ public sealed partial class MainView : UserControl
         else if (Viewer.HasTextSelection && Viewer.SelectedObjects.Count == 0)
         {
             t.Children.Add(UiKit.Tool(MaterialIconKind.ContentCopy, "Text kopieren", () => Viewer.CopySelectionAsync(false), "Kopieren"));
-            t.Children.Add(UiKit.Tool(MaterialIconKind.MarkerHighlighter, "Hervorheben", () => Viewer.MarkupSelection(MarkupKind.Highlight)));
+            t.Children.Add(UiKit.Tool(MaterialIconKind.Marker, "Hervorheben", () => Viewer.MarkupSelection(MarkupKind.Highlight)));
             t.Children.Add(UiKit.Tool(MaterialIconKind.FormatUnderline, "Unterstreichen", () => Viewer.MarkupSelection(MarkupKind.Underline)));
             t.Children.Add(UiKit.Tool(MaterialIconKind.FormatStrikethrough, "Durchstreichen", () => Viewer.MarkupSelection(MarkupKind.StrikeOut)));
         }

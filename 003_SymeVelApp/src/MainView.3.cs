@@ -229,7 +229,7 @@ public sealed partial class MainView : UserControl
             if (w is not null)
             {
                 Viewer.SelectWidget(w);
-                Item("Eigenschaften …", () => ButtonProperties_Click(null, new RoutedEventArgs()), MaterialIconKind.Tune);
+                Item("Eigenschaften …", () => _ = ShowPropertiesSheetAsync(), MaterialIconKind.Tune);
                 Item("Duplizieren", Viewer.DuplicateSelection, MaterialIconKind.ContentDuplicate, "Ctrl+D");
                 // The label tells whether only this widget goes or the whole field.
                 Item(w.Field.Widgets.Count > 1 ? "Option entfernen" : "Feld löschen", Viewer.DeleteSelection, MaterialIconKind.Delete, "Delete");
@@ -238,10 +238,10 @@ public sealed partial class MainView : UserControl
         }
         else if (Viewer.HasTextSelection)
         {
-            Item("Text kopieren", () => Copy(), MaterialIconKind.ContentCopy, "Ctrl+C");
-            Item("Hervorheben", () => CommitMarkup(MarkupKind.Highlight), MaterialIconKind.Marker);
-            Item("Unterstreichen", () => CommitMarkup(MarkupKind.Underline), MaterialIconKind.FormatUnderline);
-            Item("Durchstreichen", () => CommitMarkup(MarkupKind.Strikeout), MaterialIconKind.FormatStrikethrough);
+            Item("Text kopieren", () => _ = Viewer.CopySelectionAsync(false), MaterialIconKind.ContentCopy, "Ctrl+C");
+            Item("Hervorheben", () => Viewer.MarkupSelection(MarkupKind.Highlight), MaterialIconKind.Marker);
+            Item("Unterstreichen", () => Viewer.MarkupSelection(MarkupKind.Underline), MaterialIconKind.FormatUnderline);
+            Item("Durchstreichen", () => Viewer.MarkupSelection(MarkupKind.StrikeOut), MaterialIconKind.FormatStrikethrough);
             menu.Items.Add(new Separator());
         }
         else
@@ -252,34 +252,34 @@ public sealed partial class MainView : UserControl
                 // Right-clicking an object that is already selected keeps the whole selection, so
                 // the menu acts on every selected object.
                 if (!Viewer.SelectedObjects.Any(s => s.Object.Id == obj.Id)) Viewer.SelectObject(view.Page, obj);
-                if (obj is TextObject t) Item("Text bearbeiten", () => Viewer.EditTextObject(t), MaterialIconKind.Pencil, "Enter");
-                if (obj is NoteObject n) Item("Kommentar bearbeiten", () => Viewer.EditNote(n), MaterialIconKind.Comment);
-                Item("Eigenschaften …", () => ButtonProperties_Click(null, new RoutedEventArgs()), MaterialIconKind.Tune);
-                Item("Kopieren", () => CopyInternal(false), MaterialIconKind.ContentCopy, "Ctrl+C");
-                Item("Ausschneiden", () => CopyInternal(true), MaterialIconKind.ContentCut, "Ctrl+X");
+                if (obj is TextObject t) Item("Text bearbeiten", () => Viewer.BeginTextEdit(view, t, false), MaterialIconKind.Pencil, "Enter");
+                if (obj is NoteObject n) Item("Kommentar bearbeiten", () => _ = Viewer.EditNoteAsync(view.Page, n), MaterialIconKind.Comment);
+                Item("Eigenschaften …", () => _ = ShowPropertiesSheetAsync(), MaterialIconKind.Tune);
+                Item("Kopieren", () => _ = Viewer.CopySelectionAsync(false), MaterialIconKind.ContentCopy, "Ctrl+C");
+                Item("Ausschneiden", () => _ = Viewer.CopySelectionAsync(true), MaterialIconKind.ContentCut, "Ctrl+X");
                 Item("Duplizieren", Viewer.DuplicateSelection, MaterialIconKind.ContentDuplicate, "Ctrl+D");
                 menu.Items.Add(new Separator());
                 Item("In den Vordergrund", () => Reorder(true), MaterialIconKind.ArrangeBringToFront);
                 Item("In den Hintergrund", () => Reorder(false), MaterialIconKind.ArrangeSendToBack);
-                Item(obj.Locked ? "Entsperren" : "Sperren", () => LockToggle_Click(null, new RoutedEventArgs()), obj.Locked ? MaterialIconKind.Lock : MaterialIconKind.LockOpen);
+                Item(obj.Locked ? "Entsperren" : "Sperren", () => SetLocked(session, Selected(), !obj.Locked), obj.Locked ? MaterialIconKind.Lock : MaterialIconKind.LockOpen);
                 menu.Items.Add(new Separator());
                 Item("Löschen", Viewer.DeleteSelection, MaterialIconKind.Delete, "Delete");
                 menu.Items.Add(new Separator());
             }
         }
         // Pastes at the right-click point, not at the current cursor.
-        Item("Einfügen", () => _ = PasteAtAsync(p), MaterialIconKind.ContentPaste, "Ctrl+V");
+        Item("Einfügen", () => _ = Viewer.PasteAsync(), MaterialIconKind.ContentPaste, "Ctrl+V");
         // Szybki wybór tekstu wyłącznie na mobile - na desktopie mysz to zaznacza bezpośrednio,
         // więc haptyczny tryb wyboru (Viewer.TapSelects) by na komputerze ukradł zwykłe klikanie.
         if (_mobile && !Viewer.HasTextSelection)
-            Item("Text markieren", () => Viewer.TapSelects = true, MaterialIconKind.FormatTextVariant);
+            Item("Text markieren", () => { Viewer.Tool = ToolMode.TextSelect; SyncToolButtons(); }, MaterialIconKind.FormatTextVariant);
         menu.Items.Add(new Separator());
-        Item("Seite nach rechts drehen", () => RotatePage(view.Page, 90), MaterialIconKind.RotateRight);
+        Item("Seite nach rechts drehen", () => session.RotatePages([view.Page], 90), MaterialIconKind.RotateRight);
         // A left turn is passed as 270 degrees.
-        Item("Seite nach links drehen", () => RotatePage(view.Page, 270), MaterialIconKind.RotateLeft);
-        Item("Leere Seite danach einfügen", () => InsertBlankPageAfter(view.Page), MaterialIconKind.FileOutline);
+        Item("Seite nach links drehen", () => session.RotatePages([view.Page], 270), MaterialIconKind.RotateLeft);
+        Item("Leere Seite danach einfügen", () => session.InsertBlankPage(session.IndexOf(view.Page) + 1, view.Page.Geometry.Width, view.Page.Geometry.Height), MaterialIconKind.FileOutline);
         // Disabled on the only page, so the menu cannot delete the last page.
-        Item("Seite löschen", () => DeletePage(view.Page), MaterialIconKind.Delete, null, session.Pages.Count > 1);
+        Item("Seite löschen", () => session.DeletePages([view.Page]), MaterialIconKind.Delete, null, session.Pages.Count > 1);
         menu.Placement = PlacementMode.Pointer;
         menu.ShowAt(Viewer, showAtPointer: true);
 

@@ -305,7 +305,7 @@ public sealed partial class MainView : UserControl
             inner.Children.Add(new TextBlock { Text = title, FontWeight = global::Avalonia.Media.FontWeight.SemiBold });
             inner.Children.Add(new TextBlock { Text = detail, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, FontSize = 12, Opacity = 0.75 });
             // Medium is preselected, and the shared group name keeps exactly one choice checked.
-            var rb = new RadioButton { Content = inner, GroupName = "compress", IsChecked = level == CompressionLevel.Medium };
+            var rb = new RadioButton { Content = inner, GroupName = "compress", IsChecked = level == CompressionLevel.Balanced };
             choices.Add((rb, level));
             panel.Children.Add(rb);
         }

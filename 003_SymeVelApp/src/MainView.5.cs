@@ -29,10 +29,10 @@ public sealed partial class MainView : UserControl
         var p = session.Properties;
 
         var panel = new StackPanel { Spacing = 6 };
-        var title = Field("Titel", p.Title);
-        var author = Field("Autor", p.Author);
-        var subject = Field("Thema", p.Subject);
-        var keywords = Field("Stichwörter", p.Keywords);
+        var title = PropertyField(panel, "Titel", p.Title);
+        var author = PropertyField(panel, "Autor", p.Author);
+        var subject = PropertyField(panel, "Thema", p.Subject);
+        var keywords = PropertyField(panel, "Stichwörter", p.Keywords);
 
         var doc = session.Primary.Renderer;
         panel.Children.Add(new TextBlock
@@ -55,14 +55,14 @@ public sealed partial class MainView : UserControl
         panel.Children.Add(protect);
 
         var secPanel = new StackPanel { Spacing = 6, IsVisible = encrypt };
-        var user = Pw("Kennwort zum Öffnen", currentSecurity?.UserPassword ?? "");
-        var owner = Pw("Kennwort für Berechtigungen (optional)", currentSecurity?.OwnerPassword ?? "");
+        var user = PasswordField(secPanel, "Kennwort zum Öffnen", currentSecurity?.UserPassword ?? "");
+        var owner = PasswordField(secPanel, "Kennwort für Berechtigungen (optional)", currentSecurity?.OwnerPassword ?? "");
         var perms = new WrapPanel();
         // With no existing protection, every permission starts out allowed.
-        var print = Perm("Drucken", currentSecurity?.AllowPrint ?? true);
-        var copy = Perm("Kopieren", currentSecurity?.AllowCopy ?? true);
-        var modify = Perm("Ändern", currentSecurity?.AllowModify ?? true);
-        var forms = Perm("Formulare ausfüllen", currentSecurity?.AllowForms ?? true);
+        var print = PermissionBox(perms, "Drucken", currentSecurity?.AllowPrint ?? true);
+        var copy = PermissionBox(perms, "Kopieren", currentSecurity?.AllowCopy ?? true);
+        var modify = PermissionBox(perms, "Ändern", currentSecurity?.AllowModify ?? true);
+        var forms = PermissionBox(perms, "Formulare ausfüllen", currentSecurity?.AllowForms ?? true);
         secPanel.Children.Add(new TextBlock { Text = "Erlaubt:", Classes = { "dim" } });
         secPanel.Children.Add(perms);
         panel.Children.Add(secPanel);
@@ -180,29 +180,29 @@ public sealed partial class MainView : UserControl
         // is open.
         void Cmd(MaterialIconKind icon, string title, string? detail, Action run, bool enabled = true)
         {
-            commands.Children.Add(BackstageCommand(icon, title, detail, run, enabled));
+            AddBackstageCommand(commands, icon, title, detail, run, enabled);
         }
 
-        Cmd(MaterialIconKind.FileDocumentOutline, "Neu", "Leeres A4-Dokument", () => _ = NewDocumentAsync());
+        Cmd(MaterialIconKind.FileDocumentOutline, "Neu", "Leeres A4-Dokument", () => _ = NewAsync());
         Cmd(MaterialIconKind.FolderOpenOutline, "Öffnen …", "PDF, Bilder oder Excel-Tabelle (als Formular)",
-            () => _ = OpenDocumentAsync());
+            () => _ = OpenAsync());
         Cmd(MaterialIconKind.ContentSave, "Speichern", hasDoc ? DocName : null,
-            () => _ = SaveAsync(false), hasDoc);
+            () => _ = SaveDocumentAsync(false), hasDoc);
         Cmd(MaterialIconKind.ContentSaveMoveOutline, "Speichern unter …", null,
-            () => _ = SaveAsync(true), hasDoc);
+            () => _ = SaveDocumentAsync(true), hasDoc);
         Cmd(MaterialIconKind.Printer, "Fixiert speichern …", "Felder und Anmerkungen fest einbetten",
-            () => _ = FlattenAsync(), hasDoc);
+            () => _ = SaveFlattenedAsync(), hasDoc);
         Cmd(MaterialIconKind.PackageVariantClosed, "Komprimieren …", "Datei verkleinern, z. B. für E-Mails",
-            () => _ = CompressPdfAsync(), hasDoc);
+            () => _ = CompressAsync(), hasDoc);
         Cmd(MaterialIconKind.Camera, "PDF aus Bildern …", _mobile ? "Fotos zu einem PDF zusammenfassen" : null,
-            () => _ = OpenImagesAsync());
+            () => _ = NewFromImagesAsync());
         Cmd(MaterialIconKind.FileTableOutline, "Formular aus Excel …", null,
-            () => _ = OpenExcelAsync());
+            () => _ = FormFromExcelAsync(null));
         Cmd(MaterialIconKind.Info, "Eigenschaften & Kennwort …", null,
             () => _ = ShowDocumentPropertiesAsync(), hasDoc);
         commands.Children.Add(Spacer());
         Cmd(MaterialIconKind.Update, "Nach Updates suchen",
-            "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckForUpdatesAsync());
+            "Aktuelle Version: " + UpdateService.DisplayVersion, () => _ = CheckUpdatesAsync(true));
         // Shortcuts need a keyboard, which a phone lacks.
         if (!_mobile)
         {

@@ -29,56 +29,56 @@ namespace SymeVel.App
         {
             var sel = Viewer.SelectedObjects; var first = sel[0]; var o = first.Object;
             AddTitle(sel.Count == 1 ? "EIGENSCHAFTEN · " + o.DisplayName.ToUpperInvariant() : $"{sel.Count} OBJEKTE AUSGEWÄHLT");
-            var items = Selected(); var session = _session;
+            var items = Selected(); var session = _session!;
             var card = AddCard();
             switch (o)
             {
                 case TextObject t:
-                    card.Children.Add(FormRow("Schrift", Choice(new[] { "Arial", "Times New Roman", "Courier New" }, t.FontFamily, v => items.SetFontFamily(v), 150)));
-                    card.Children.Add(FormRow("Größe (pt)", NumberBox(t.FontSize, v => items.SetFontSize(v), "0.#", 72)));
+                    card.Children.Add(FormRow("Schrift", Choice(new[] { "Arial", "Times New Roman", "Courier New" }, t.FontFamily, v => SetFontFamily(session, items, v), 150)));
+                    card.Children.Add(FormRow("Größe (pt)", NumberBox(t.FontSize, v => SetFontSize(session, items, v), "0.#", 72)));
                     var style = new StackPanel { Orientation = Orientation.Horizontal };
                     // Each tuple holds an icon, a getter, a setter and a label. The checked state
                     // is read from the first object only, when the panel is built.
                     foreach (var ab in new[] { (MaterialIconKind.FormatBold, (Func<TextObject, bool>)(x => x.Bold), (Action<TextObject, bool>)((x, v2) => x.Bold = v2), "Fett"), (MaterialIconKind.FormatItalic, (Func<TextObject, bool>)(x => x.Italic), (Action<TextObject, bool>)((x, v2) => x.Italic = v2), "Kursiv"), (MaterialIconKind.FormatUnderline, (Func<TextObject, bool>)(x => x.Underline), (Action<TextObject, bool>)((x, v2) => x.Underline = v2), "Unterstrichen") })
-                    { var now = ab.Item2(t); var bTog = UiKit.Toggle(ab.Item1, ab.Item4, () => items.SetTextStyle(ab.Item3, now, ab.Item4)); bTog.IsChecked = now; style.Children.Add(bTog); }
+                    { var now = ab.Item2(t); var bTog = UiKit.Toggle(ab.Item1, ab.Item4, () => ToggleTextStyle(session, items, ab.Item4, now, ab.Item3)); bTog.IsChecked = now; style.Children.Add(bTog); }
                     card.Children.Add(FormRow("Stil", style));
-                    card.Children.Add(FormRow("Ausrichtung", AlignButtons(t.Align, v => items.SetAlign(v))));
+                    card.Children.Add(FormRow("Ausrichtung", AlignButtons(t.Align, v => SetTextAlign(session, items, v))));
                     // Swatches built with a null empty-label are unwrapped with v!.Value, so they
                     // are relied on never to report null.
-                    card.Children.Add(FormRow("Textfarbe", ColorSwatch(t.Color, null, v => items.SetTextColor(v!.Value))));
-                    card.Children.Add(FormRow("Hintergrund", ColorSwatch(t.Background, "Kein Hintergrund", v => items.SetBackground(v))));
-                    card.Children.Add(FormRow("Rahmen", ColorSwatch(t.BorderColor, "Kein Rahmen", v => items.SetBorderColor(v))));
+                    card.Children.Add(FormRow("Textfarbe", ColorSwatch(t.Color, null, v => SetTextColor(session, items, v!.Value))));
+                    card.Children.Add(FormRow("Hintergrund", ColorSwatch(t.Background, "Kein Hintergrund", v => SetTextBackground(session, items, v))));
+                    card.Children.Add(FormRow("Rahmen", ColorSwatch(t.BorderColor, "Kein Rahmen", v => SetTextBorder(session, items, v))));
                     // The width row appears only when the first object already has a border
                     // colour.
-                    if (t.BorderColor is not null) card.Children.Add(FormRow("Rahmenstärke", NumberBox(t.BorderWidth, v => items.SetBorderWidth(v), "0.#", 72)));
-                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Pencil, "Text bearbeiten", () => items.EditText()));
+                    if (t.BorderColor is not null) card.Children.Add(FormRow("Rahmenstärke", NumberBox(t.BorderWidth, v => SetTextBorderWidth(session, items, v), "0.#", 72)));
+                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Pencil, "Text bearbeiten", () => EditSelectedFromSheet()));
                     break;
                 case ImageObject im:
                     card.Children.Add(FormRow("Pixel", new TextBlock { Text = $"{im.PixelWidth} × {im.PixelHeight}" }));
-                    card.Children.Add(Switch("Seitenverhältnis sperren", im.KeepAspectRatio, v => items.SetKeepAspectRatio(v)));
-                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Signature, "Als Unterschrift speichern", () => SaveAsSignature(im)));
+                    card.Children.Add(Switch("Seitenverhältnis sperren", im.KeepAspectRatio, v => SetKeepAspect(session, items, v)));
+                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Signature, "Als Unterschrift speichern", () => _ = GipSaveSelectionAsync(im)));
                     break;
                 case InkObject k:
-                    card.Children.Add(FormRow("Farbe", ColorSwatch(k.Color, null, v => items.SetInkColor(v!.Value))));
-                    card.Children.Add(FormRow("Stärke (pt)", NumberBox(k.StrokeWidth, v => items.SetInkWidth(v), "0.#", 72)));
+                    card.Children.Add(FormRow("Farbe", ColorSwatch(k.Color, null, v => SetInkColor(session, items, v!.Value))));
+                    card.Children.Add(FormRow("Stärke (pt)", NumberBox(k.StrokeWidth, v => SetInkWidth(session, items, v), "0.#", 72)));
                     break;
                 case ShapeObject sh:
                     // Whiteout shapes get no stroke controls. Only rectangles and ellipses are
                     // offered a "no line" choice.
-                    if (!sh.IsWhiteout) { card.Children.Add(FormRow("Linienfarbe", ColorSwatch(sh.StrokeColor, sh.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse ? "Keine Linie" : null, v => items.SetStrokeColor(v)))); card.Children.Add(FormRow("Stärke (pt)", NumberBox(sh.StrokeWidth, v => items.SetStrokeWidth(v), "0.#", 72))); }
-                    if (sh.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse) card.Children.Add(FormRow("Füllung", ColorSwatch(sh.FillColor, "Keine Füllung", v => items.SetFillColor(v))));
+                    if (!sh.IsWhiteout) { card.Children.Add(FormRow("Linienfarbe", ColorSwatch(sh.StrokeColor, sh.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse ? "Keine Linie" : null, v => SetShapeStroke(session, items, v)))); card.Children.Add(FormRow("Stärke (pt)", NumberBox(sh.StrokeWidth, v => SetShapeWidth(session, items, v), "0.#", 72))); }
+                    if (sh.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse) card.Children.Add(FormRow("Füllung", ColorSwatch(sh.FillColor, "Keine Füllung", v => SetShapeFill(session, items, v))));
                     if (sh.IsWhiteout) card.Children.Add(Para("Abdeckung: Der Bereich wird weiß überdeckt. Hinweis: Der Text darunter bleibt im PDF technisch erhalten – für vertrauliche Inhalte die Datei „fixiert speichern“.", "dim"));
                     break;
                 case MarkupObject mk:
-                    card.Children.Add(FormRow("Farbe", ColorSwatch(mk.Color, null, v => items.SetMarkupColor(v!.Value))));
+                    card.Children.Add(FormRow("Farbe", ColorSwatch(mk.Color, null, v => SetMarkupColor(session, items, v!.Value))));
                     // Long marked text is cut to its first 160 characters plus "…". For example,
                     // 200 characters show as 160 followed by the ellipsis.
                     if (mk.MarkedText.Length > 0) card.Children.Add(Para("„" + (mk.MarkedText.Length > 160 ? mk.MarkedText[..160] + "…" : mk.MarkedText) + "“", "dim"));
                     break;
                 case NoteObject nt:
-                    card.Children.Add(FormRow("Farbe", ColorSwatch(nt.Color, null, v => items.SetNoteColor(v!.Value))));
+                    card.Children.Add(FormRow("Farbe", ColorSwatch(nt.Color, null, v => SetNoteColor(session, items, v!.Value))));
                     card.Children.Add(Para("Kommentar:", "mute"));
-                    card.Children.Add(Box(nt.Text, v => items.SetNoteText(v), 240, false, true));
+                    card.Children.Add(Box(nt.Text, v => SetNoteText(session, items, v), 240, false, true));
                     break;
             }
             var layoutCard = AddCard();
@@ -88,16 +88,16 @@ namespace SymeVel.App
             {
                 var r = o.Bounds;
                 var xy = new StackPanel { Orientation = Orientation.Horizontal };
-                xy.Children.Add(NumberBox(Av.Mm(r.X), v => MoveTo(first, Av.FromMm(v), null), "0.#", 62));
+                xy.Children.Add(NumberBox(Av.Mm(r.X), v => MoveTo(first, Av.Pt(v), null), "0.#", 62));
                 xy.Children.Add(new TextBlock { Text = " / ", VerticalAlignment = VerticalAlignment.Center, Classes = { "mute" } });
-                xy.Children.Add(NumberBox(Av.Mm(r.Y), v => MoveTo(first, null, Av.FromMm(v)), "0.#", 62));
+                xy.Children.Add(NumberBox(Av.Mm(r.Y), v => MoveTo(first, null, Av.Pt(v)), "0.#", 62));
                 layoutCard.Children.Add(FormRow("X / Y (mm)", xy));
                 if (o is not NoteObject)
                 {
                     var wh = new StackPanel { Orientation = Orientation.Horizontal };
-                    wh.Children.Add(NumberBox(Av.Mm(r.Width), v => ResizeTo(first, Av.FromMm(v), null), "0.#", 62));
+                    wh.Children.Add(NumberBox(Av.Mm(r.Width), v => ResizeTo(first, Av.Pt(v), null), "0.#", 62));
                     wh.Children.Add(new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center, Classes = { "mute" } });
-                    wh.Children.Add(NumberBox(Av.Mm(r.Height), v => ResizeTo(first, null, Av.FromMm(v)), "0.#", 62));
+                    wh.Children.Add(NumberBox(Av.Mm(r.Height), v => ResizeTo(first, null, Av.Pt(v)), "0.#", 62));
                     layoutCard.Children.Add(FormRow("B × H (mm)", wh));
                 }
             }
@@ -107,12 +107,12 @@ namespace SymeVel.App
             // The value is committed only on pointer release or key up, so a drag records one
             // change instead of one per step. handledEventsToo is needed because the slider marks
             // pointer release as handled itself.
-            opacity.AddHandler(Slider.PointerReleasedEvent, (_, _) => items.CommitOpacity(opacity.Value), RoutingStrategies.Tunnel, true); opacity.KeyUp += (_, _) => items.CommitOpacity(opacity.Value);
+            opacity.AddHandler(Slider.PointerReleasedEvent, (_, _) => CommitOpacity(session, items, opacity), RoutingStrategies.Tunnel, true); opacity.KeyUp += (_, _) => CommitOpacity(session, items, opacity);
             layoutCard.Children.Add(FormRow("Deckkraft", opacity));
-            layoutCard.Children.Add(Switch("Gesperrt", o.Locked, v => items.SetLocked(v)));
+            layoutCard.Children.Add(Switch("Gesperrt", o.Locked, v => SetLocked(session, items, v)));
             var actions = new WrapPanel();
             actions.Children.Add(ActionButton(MaterialIconKind.ContentCopy, "Duplizieren", () => Viewer.DuplicateSelection(), "Strg+D"));
-            actions.Children.Add(ActionButton(MaterialIconKind.Delete, "Löschen", () => items.Delete(), "Entf"));
+            actions.Children.Add(ActionButton(MaterialIconKind.Delete, "Löschen", () => DeleteSelectedFromSheet(), "Entf"));
             layoutCard.Children.Add(actions);
         }
         /// <summary>

@@ -26,22 +26,22 @@ public sealed partial class MainView : UserControl
         var session = _session!;
         AddTitle($"FELD-EIGENSCHAFTEN · {f.KindLabel.ToUpperInvariant()}");
         var identity = AddCard(
-            FormRow("Name", Box(f.Name, v => { f.Name = v; RefreshCurrentField(); }, 160, singleLine: true)),
-            FormRow("QuickInfo", Box(f.Tooltip, v => f.Tooltip = v, 160)),
-            Switch("Pflichtfeld", f.IsRequired, v => f.IsRequired = v),
-            Switch("Schreibgeschützt", f.IsReadOnly, v => f.IsReadOnly = v));
+            FormRow("Name", Box(f.Name, v => FormRename(session, f, v), 160)),
+            FormRow("QuickInfo", Box(f.Tooltip, v => FormTooltip(session, f, v), 160)),
+            Switch("Pflichtfeld", f.IsRequired, v => FormFlag(session, f, FormFlags.Required, v)),
+            Switch("Schreibgeschützt", f.IsReadOnly, v => FormFlag(session, f, FormFlags.ReadOnly, v)));
 
-        if (f.Kind == FormFieldKind.TextBox)
+        if (f.Kind == FormFieldKind.Text)
         {
             var text = AddCard();
-            text.Children.Add(Switch("Mehrzeilig", f.IsMultiline, v => f.IsMultiline = v));
-            text.Children.Add(Switch("Kennwort (verdeckt)", f.IsPassword, v => f.IsPassword = v));
-            text.Children.Add(Switch("Kammfeld (Zeichen in Kästchen)", f.IsComb, v => f.IsComb = v));
-            text.Children.Add(FormRow("Max. Zeichen", NumberBox(f.MaxLength, v => f.MaxLength = (int)v, "0", 72)));
+            text.Children.Add(Switch("Mehrzeilig", f.IsMultiline, v => FormFlag(session, f, FormFlags.Multiline, v)));
+            text.Children.Add(Switch("Kennwort (verdeckt)", f.IsPassword, v => FormFlag(session, f, FormFlags.Password, v)));
+            text.Children.Add(Switch("Kammfeld (Zeichen in Kästchen)", f.IsComb, v => FormComb(session, f, v)));
+            text.Children.Add(FormRow("Max. Zeichen", NumberBox(f.MaxLength, v => FormMaxLength(session, f, v), "0", 72)));
             // The empty first entry means no date format.
             text.Children.Add(FormRow("Datumsformat",
-                Choice(["", "dd.MM.yyyy", "dd.MM.yy", "yyyy-MM-dd", "MM/dd/yyyy"], f.DateFormat, v => f.DateFormat = v, 140)));
-            text.Children.Add(FormRow("Wert", Box(f.Value, v => f.Value = v, 160)));
+                Choice(["", "dd.MM.yyyy", "dd.MM.yy", "yyyy-MM-dd", "MM/dd/yyyy"], f.DateFormat, v => FormDateFormat(session, f, v), 140)));
+            text.Children.Add(FormRow("Wert", Box(f.Value, v => FormValue(session, f, v), 160)));
         }
 
         if (f.Kind is FormFieldKind.ListBox or FormFieldKind.ComboBox)
@@ -52,12 +52,11 @@ public sealed partial class MainView : UserControl
             {
                 // Splitting on '\n' and trimming '\r' accepts both LF and CRLF input. Empty text
                 // gives one empty entry, and a trailing newline adds an empty last entry.
-                f.Options = v.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-                RefreshCurrentField();
-            }, 240, acceptsReturn: true));
+                FormOptions(session, f, v);
+            }, 240, multiline: true));
             if (f.Kind == FormFieldKind.ComboBox)
-                options.Children.Add(Switch("Eigene Eingabe erlauben", f.IsEditableCombo, v => f.IsEditableCombo = v));
-            else options.Children.Add(Switch("Mehrfachauswahl", f.IsMultiSelect, v => f.IsMultiSelect = v));
+                options.Children.Add(Switch("Eigene Eingabe erlauben", f.IsEditableCombo, v => FormFlag(session, f, FormFlags.Edit, v)));
+            else options.Children.Add(Switch("Mehrfachauswahl", f.IsMultiSelect, v => FormFlag(session, f, FormFlags.MultiSelect, v)));
         }
 
         // The export value of a checkbox / radio option (several widgets share one
@@ -66,27 +65,27 @@ public sealed partial class MainView : UserControl
         {
             var option = AddCard();
             option.Children.Add(FormRow(f.Kind == FormFieldKind.RadioButton ? "Wert dieser Option" : "Exportwert",
-                Box(widget.ExportValue, v => widget.ExportValue = v, 140)));
+                Box(widget.ExportValue, v => FormExportValue(session, f, widget, v), 140)));
             if (f.Kind == FormFieldKind.RadioButton)
                 option.Children.Add(Para($"Gruppe mit {f.Widgets.Count} Option(en). Weitere Optionen: Werkzeug „Optionsfeld“ wählen, solange diese Gruppe ausgewählt ist.", "mute"));
         }
 
-        if (f.Kind is FormFieldKind.TextBox or FormFieldKind.ListBox or FormFieldKind.ComboBox)
+        if (f.Kind is FormFieldKind.Text or FormFieldKind.ListBox or FormFieldKind.ComboBox)
         {
             var look = AddCard();
             var sizes = new[] { "Automatisch", "6", "7", "8", "9", "10", "11", "12", "14", "16", "18", "20", "24" };
             look.Children.Add(FormRow("Schriftgröße",
                 Choice(sizes, f.FontSize > 0 ? f.FontSize.ToString(System.Globalization.CultureInfo.CurrentCulture) : "Automatisch",
-                    v => f.FontSize = double.TryParse(v, System.Globalization.CultureInfo.CurrentCulture, out var sv) ? sv : 0, 140)));
+                    v => FormFontSize(session, f, v), 140)));
             // A null pick is ignored, so the text colour cannot be cleared. Border and background
             // below store null, meaning none.
-            look.Children.Add(FormRow("Textfarbe", ColorSwatch(f.TextColor, label: null, v => { if (v is { } color) f.TextColor = color; })));
-            look.Children.Add(FormRow("Ausrichtung", AlignButtons(f.Align, v => f.Align = v)));
+            look.Children.Add(FormRow("Textfarbe", ColorSwatch(f.TextColor, noneLabel: null, v => { if (v is { } color) FormProperty(session, f, () => f.TextColor = color); })));
+            look.Children.Add(FormRow("Ausrichtung", AlignButtons(f.Align, v => FormProperty(session, f, () => f.Align = v))));
         }
 
         var appearance = (Panel)AddCard();
-        appearance.Children.Add(FormRow("Rahmen", ColorSwatch(f.BorderColor, "Kein Rahmen", v => f.BorderColor = v)));
-        appearance.Children.Add(FormRow("Hintergrund", ColorSwatch(f.BackgroundColor, "Kein Hintergrund", v => f.BackgroundColor = v)));
+        appearance.Children.Add(FormRow("Rahmen", ColorSwatch(f.BorderColor, "Kein Rahmen", v => FormProperty(session, f, () => f.BorderColor = v))));
+        appearance.Children.Add(FormRow("Hintergrund", ColorSwatch(f.BackgroundColor, "Kein Hintergrund", v => FormProperty(session, f, () => f.BackgroundColor = v))));
 
         var geometry = (Panel)AddCard();
         // This snapshot only seeds the displayed values.
@@ -95,18 +94,18 @@ public sealed partial class MainView : UserControl
         // Bounds are stored in points but edited in millimetres. Each box reads widget.Bounds at
         // edit time, not the snapshot above, so it replaces one coordinate and keeps edits made in
         // the other boxes.
-        x.Children.Add(NumberBox(Av.Mm(bounds.X), v => widget.Bounds = widget.Bounds with { X = Av.PtFromMm(v) }, "0.#", 62));
+        x.Children.Add(NumberBox(Av.Mm(bounds.X), v => FormProperty(session, f, () => widget.Bounds = widget.Bounds with { X = Av.Pt(v) }, geometry: true), "0.#", 62));
         var slash = new TextBlock { Text = " / ", VerticalAlignment = VerticalAlignment.Center };
         slash.Classes.Add("mute");
         x.Children.Add(slash);
-        x.Children.Add(NumberBox(Av.Mm(bounds.Y), v => widget.Bounds = widget.Bounds with { Y = Av.PtFromMm(v) }, "0.#", 62));
+        x.Children.Add(NumberBox(Av.Mm(bounds.Y), v => FormProperty(session, f, () => widget.Bounds = widget.Bounds with { Y = Av.Pt(v) }, geometry: true), "0.#", 62));
         geometry.Children.Add(FormRow("X / Y (mm)", x));
         var size = new StackPanel { Orientation = Orientation.Horizontal };
-        size.Children.Add(NumberBox(Av.Mm(bounds.Width), v => widget.Bounds = widget.Bounds with { Width = Av.PtFromMm(v) }, "0.#", 62));
+        size.Children.Add(NumberBox(Av.Mm(bounds.Width), v => FormProperty(session, f, () => widget.Bounds = widget.Bounds with { Width = Av.Pt(v) }, geometry: true), "0.#", 62));
         var times = new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center };
         times.Classes.Add("mute");
         size.Children.Add(times);
-        size.Children.Add(NumberBox(Av.Mm(bounds.Height), v => widget.Bounds = widget.Bounds with { Height = Av.PtFromMm(v) }, "0.#", 62));
+        size.Children.Add(NumberBox(Av.Mm(bounds.Height), v => FormProperty(session, f, () => widget.Bounds = widget.Bounds with { Height = Av.Pt(v) }, geometry: true), "0.#", 62));
         geometry.Children.Add(FormRow("B × H (mm)", size));
 
         var actions = new WrapPanel();
@@ -138,7 +137,7 @@ public sealed partial class MainView : UserControl
         {
             case ToolMode.AddText:
                 card.Children.Add(FormRow("Schrift", new TextBlock { Text = $"{defaults.FontFamily}, {defaults.FontSize:0.#} pt" }));
-                card.Children.Add(FormRow("Farbe", ColorSwatch(defaults.TextColor, label: null, c =>
+                card.Children.Add(FormRow("Farbe", ColorSwatch(defaults.TextColor, noneLabel: null, c =>
                 {
                     // A null pick is ignored; the tool default needs a concrete colour.
                     if (c is not { } value) return;
@@ -152,7 +151,7 @@ public sealed partial class MainView : UserControl
             case ToolMode.Ellipse:
             case ToolMode.Line:
             case ToolMode.Arrow:
-                card.Children.Add(FormRow("Farbe", ColorSwatch(Viewer.Tool == ToolMode.Ink ? defaults.InkColor : defaults.ShapeColor, label: null, c =>
+                card.Children.Add(FormRow("Farbe", ColorSwatch(Viewer.Tool == ToolMode.Ink ? defaults.InkColor : defaults.ShapeColor, noneLabel: null, c =>
                 {
                     if (c is not { } value) return;
                     // Ink and shape colours are always set together, whichever of these tools is
@@ -167,7 +166,7 @@ public sealed partial class MainView : UserControl
             case ToolMode.Highlight:
             case ToolMode.Underline:
             case ToolMode.StrikeOut:
-                card.Children.Add(FormRow("Farbe", ColorSwatch(defaults.HighlightColor, label: null, c =>
+                card.Children.Add(FormRow("Farbe", ColorSwatch(defaults.HighlightColor, noneLabel: null, c =>
                 {
                     if (c is not { } value) return;
                     defaults.HighlightColor = value; _settings.HighlightColor = value; _settings.Save();

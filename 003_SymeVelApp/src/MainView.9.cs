@@ -81,7 +81,7 @@ public sealed partial class MainView : UserControl
             UiKit.Tool(MaterialIconKind.ChevronDown, "Nächste Seite",
                 () => Viewer.GoToPage(Math.Min((_session?.Pages.Count ?? 1) - 1, Viewer.CurrentPageIndex + 1))),
             UiKit.Tool(MaterialIconKind.Magnify, "Suchen (Strg+F)", ShowSearch, L("Suchen")),
-            UiKit.Tool(MaterialIconKind.LayoutSidebarLeft, "Seitenleiste (Seiten, Lesezeichen, Felder)", ToggleSidebar, L("Seitenleiste")));
+            UiKit.Tool(MaterialIconKind.DockLeft, "Seitenleiste (Seiten, Lesezeichen, Felder)", ToggleSidebar, L("Seitenleiste")));
 
         var rotate = Strip(
             UiKit.Tool(MaterialIconKind.RotateLeftVariant, "Seite nach links drehen", () => RotateTargets(-90)),
@@ -98,11 +98,11 @@ public sealed partial class MainView : UserControl
         var insert = Strip(
             ToolButton(ToolMode.AddText, MaterialIconKind.FormatText, "Text einfügen (T)", L("Text")),
             ToolButton(ToolMode.ReplaceText, MaterialIconKind.TextBoxEditOutline, "Vorhandenen Text überschreiben", L("Überschreiben")),
-            Menu(MaterialIconKind.StampOutline, "Stempel", L("Stempel"), StampItems()));
+            Menu(MaterialIconKind.Stamper, "Stempel", L("Stempel"), StampItems()));
 
         var shapes = Strip(
             UiKit.Tool(MaterialIconKind.ImagePlus, "Bild einfügen", () => InsertImageAsync(), L("Bild")),
-            ToolButton(ToolMode.Ink, MaterialIconKind.DrawPenOutline, "Freihand zeichnen", L("Freihand")),
+            ToolButton(ToolMode.Ink, MaterialIconKind.DrawPen, "Freihand zeichnen", L("Freihand")),
             ToolButton(ToolMode.Note, MaterialIconKind.CommentTextOutline, "Kommentar (Notiz)", L("Kommentar")),
             ToolButton(ToolMode.Rectangle, MaterialIconKind.RectangleOutline, "Rechteck"),
             ToolButton(ToolMode.Ellipse, MaterialIconKind.EllipseOutline, "Ellipse"),
@@ -151,13 +151,13 @@ public sealed partial class MainView : UserControl
     {
         var marks = Strip(
             UiKit.Tool(MaterialIconKind.Signature, "Gespeicherte Unterschrift einfügen", () => ChooseSignatureAsync(), L("Unterschrift einfügen")),
-            UiKit.Tool(MaterialIconKind.DrawPenOutline, "Neue Unterschrift erstellen", () => CreateSignatureAsync(), L("Neu erstellen")));
+            UiKit.Tool(MaterialIconKind.DrawPen, "Neue Unterschrift erstellen", () => CreateSignatureAsync(), L("Neu erstellen")));
         var fields = Strip(
             UiKit.Tool(MaterialIconKind.CalendarTodayOutline, "Heutiges Datum einfügen", InsertDate, L("Datum")),
             UiKit.Tool(MaterialIconKind.AccountEditOutline, "Name / Text einfügen", () => InsertNameAsync(), L("Name")),
             UiKit.Tool(MaterialIconKind.CheckboxMarkedOutline, "Häkchen einfügen", InsertCheck, L("Häkchen")));
         var ids = Strip(
-            UiKit.Tool(MaterialIconKind.Certificate, "Digital signieren (Zertifikat)", () => StartDigitalSignAsync(), L("Digital signieren")),
+            UiKit.Tool(MaterialIconKind.Certificate, "Digital signieren (Zertifikat)", () => SignDigitallyAsync(null), L("Digital signieren")),
             Menu(MaterialIconKind.CardAccountDetails, "Digitale IDs verwalten", L("Digitale ID"),
                 ("Neue digitale ID erstellen …", () => CreateIdAsync()), ("PFX-/P12-Datei importieren …", () => ImportIdAsync())),
             UiKit.Tool(MaterialIconKind.ShieldCheck, "Signaturen prüfen", ShowSignatures, L("Prüfen")));
@@ -188,7 +188,7 @@ public sealed partial class MainView : UserControl
             ToolButton(ToolMode.FieldSignature, MaterialIconKind.Signature, "Signaturfeld"));
 
         var dataExcel = Strip(
-            UiKit.Tool(MaterialIconKind.FileExcelBoxOutline, "Formular aus Excel erstellen", () => FormFromExcelAsync(), L("Aus Excel")),
+            UiKit.Tool(MaterialIconKind.FileExcelBoxOutline, "Formular aus Excel erstellen", () => FormFromExcelAsync(null), L("Aus Excel")),
             Menu(MaterialIconKind.DatabaseImportOutline, "Formulardaten importieren/exportieren", L("Daten"),
                 ("Daten aus Excel/CSV übernehmen …", () => ImportDataAsync()),
                 ("Daten als Excel exportieren …", () => ExportDataAsync(false)),
@@ -242,7 +242,7 @@ public sealed partial class MainView : UserControl
     // ======================================================================
     private Control BuildViewTab()
     {
-        SidebarToggle = UiKit.Toggle(MaterialIconKind.LayoutSidebarLeft, "Seitenleiste", ToggleSidebar, L("Seitenleiste"));
+        SidebarToggle = UiKit.Toggle(MaterialIconKind.DockLeft, "Seitenleiste", ToggleSidebar, L("Seitenleiste"));
         PropertiesToggle = UiKit.Toggle(MaterialIconKind.Tune, "Eigenschaften", ToggleProperties, L("Eigenschaften"));
         var panels = Strip(SidebarToggle, PropertiesToggle);
 

@@ -129,8 +129,8 @@ public sealed partial class MainView
             mi.Click += (_, _) => action();
             menu.Items.Add(mi);
         }
-        Add("Nach links drehen", () => RotateTargets(-1), MaterialIconKind.RotateLeft);
-        Add("Nach rechts drehen", () => RotateTargets(1), MaterialIconKind.RotateRight);
+        Add("Nach links drehen", () => RotateTargets(-90), MaterialIconKind.RotateLeft);
+        Add("Nach rechts drehen", () => RotateTargets(90), MaterialIconKind.RotateRight);
         menu.Items.Add(new Separator());
         Add("Duplizieren", DuplicatePages, MaterialIconKind.ContentCopy);
         Add("Leere Seite danach einfügen", InsertBlankPage, MaterialIconKind.FilePlusOutline);
@@ -199,7 +199,7 @@ public sealed partial class MainView
         // Moving up targets the slot before the preceding page. Moving down targets last + 2, one
         // past the page after the block. For example, a block at indices 1–2 in 5 pages gives 4.
         int dest = dir < 0 ? first - 1 : last + 2;
-        _session.MovePages(pages, dest);
+        _session.MoveWholePages(pages, dest);
         Viewer.GoToPage(_session.IndexOf(pages[0]));
     }
 

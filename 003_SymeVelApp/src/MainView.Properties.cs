@@ -40,7 +40,7 @@ public sealed partial class MainView
         // results for a different document are thrown away instead of being shown.
         if (_session?.Primary != src) return;
         // A valid signature whose certificate chain is unknown still counts as unchanged.
-        int ok = checks.Count(c => c.Status is SignatureStatus.Valid or SignatureStatus.ValidUnknownChain);
+        int ok = checks.Count(c => c.Status is SignatureStatus.Valid or SignatureStatus.ValidUntrusted);
         SignaturesSummaryText.Text = $"{checks.Count} Signatur(en), {ok} unverändert.";
         foreach (var s in checks)
         {
@@ -50,13 +50,13 @@ public sealed partial class MainView
             var icon = UiKit.Icon(s.Status switch
             {
                 SignatureStatus.Valid => MaterialIconKind.CheckCircle,
-                SignatureStatus.Modified => MaterialIconKind.CloseCircle,
+                SignatureStatus.ModifiedAfterSigning => MaterialIconKind.CloseCircle,
                 _ => MaterialIconKind.AlertCircle,
             }, 18);
             icon.Bind(Material.Icons.Avalonia.MaterialIcon.ForegroundProperty, icon.GetResourceObservable(s.Status switch
             {
                 SignatureStatus.Valid => "Success",
-                SignatureStatus.Modified => "Danger",
+                SignatureStatus.ModifiedAfterSigning => "Danger",
                 _ => "Warning",
             }));
             head.Children.Add(icon);

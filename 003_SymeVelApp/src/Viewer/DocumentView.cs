@@ -1255,7 +1255,7 @@ public sealed class DocumentView : Panel
                 var f = w.Field;
                 // Only text-like fields that are visible and editable get the bar.
                 if (!f.IsRequired || w.IsHidden || f.IsReadOnly || f.Kind is FormFieldKind.CheckBox or
-                    FormFieldKind.RadioGroup or FormFieldKind.ComboBox) continue;
+                    FormFieldKind.RadioButton or FormFieldKind.ComboBox) continue;
                 if (!string.IsNullOrEmpty(f.Value)) continue;
                 var b = w.Bounds;
                 // The bar is 2.5 units wide, inside the widget's right edge.
@@ -1841,7 +1841,7 @@ public sealed class DocumentView : Panel
             case DragKind.ResizeWidget when SelectedWidget != null:
             {
                 // Check boxes and radio buttons keep their aspect ratio while resizing.
-                bool keep = SelectedWidget.Field.Kind is FormFieldKind.CheckBox or FormFieldKind.RadioGroup;
+                bool keep = SelectedWidget.Field.Kind is FormFieldKind.CheckBox or FormFieldKind.RadioButton;
                 SelectedWidget.Bounds = ResizeRect(_widgetStartBounds, _handle, p, keep);
                 SelectedWidget.GeometryChanged = true;
                 view.InvalidateAdorner();
@@ -2367,14 +2367,14 @@ public sealed class DocumentView : Panel
         {
             ToolMode.FieldMultiline => (FormFieldKind.Text, "Mehrzeilig", 220d, 60d),
             ToolMode.FieldCheckBox => (FormFieldKind.CheckBox, "Kontrollkästchen", 12d, 12d),
-            ToolMode.FieldRadio => (FormFieldKind.RadioGroup, "Optionsgruppe", 12d, 12d),
+            ToolMode.FieldRadio => (FormFieldKind.RadioButton, "Optionsgruppe", 12d, 12d),
             ToolMode.FieldCombo => (FormFieldKind.ComboBox, "Auswahl", 150d, 18d),
             ToolMode.FieldList => (FormFieldKind.ListBox, "Liste", 150d, 60d),
             ToolMode.FieldDate => (FormFieldKind.Text, "Datum", 100d, 18d),
             ToolMode.FieldSignature => (FormFieldKind.Signature, "Unterschrift", 180d, 45d),
             _ => (FormFieldKind.Text, "Textfeld", 160d, 18d)
         };
-        bool checkish = kind is FormFieldKind.CheckBox or FormFieldKind.RadioGroup;
+        bool checkish = kind is FormFieldKind.CheckBox or FormFieldKind.RadioButton;
         // A click puts the box's left edge at the click, centred vertically. Dragged check and
         // radio boxes become square, at least 6.
         var bounds = click
@@ -2384,7 +2384,7 @@ public sealed class DocumentView : Panel
         var selected = SelectedWidget?.Field;
         // With a radio group selected, the radio tool adds an option to it instead of creating a
         // field.
-        if (kind == FormFieldKind.RadioGroup && selected?.Kind == FormFieldKind.RadioGroup)
+        if (kind == FormFieldKind.RadioButton && selected?.Kind == FormFieldKind.RadioButton)
         {
             var before = selected.CaptureState();
             int n = selected.Widgets.Count + 1;
@@ -2404,11 +2404,11 @@ public sealed class DocumentView : Panel
         if (_tool == ToolMode.FieldMultiline) field.SetFlag(MultilineFlag, true);
         if (_tool == ToolMode.FieldDate) field.DateFormat = "dd.MM.yyyy";
         if (kind is FormFieldKind.ComboBox or FormFieldKind.ListBox) field.Options = new() { "Option 1", "Option 2", "Option 3" };
-        var widget = new FormWidget(field, page) { Bounds = bounds, Rotation = page.Rotation, ExportValue = kind == FormFieldKind.RadioGroup ? "Option 1" : kind == FormFieldKind.CheckBox ? "Ja" : "" };
+        var widget = new FormWidget(field, page) { Bounds = bounds, Rotation = page.Rotation, ExportValue = kind == FormFieldKind.RadioButton ? "Option 1" : kind == FormFieldKind.CheckBox ? "Ja" : "" };
         field.Widgets.Add(widget);
         _session.AddField(field);
         SelectWidget(widget);
-        StatusMessage?.Invoke(this, kind == FormFieldKind.RadioGroup
+        StatusMessage?.Invoke(this, kind == FormFieldKind.RadioButton
             ? "Optionsgruppe angelegt · Mit dem Optionsfeld-Werkzeug weitere Optionen zur ausgewählten Gruppe hinzufügen"
             : $"„{field.Name}“ angelegt · Eigenschaften bearbeiten");
     }

@@ -39,10 +39,10 @@ public static class FieldEditorFactory
         {
             FormFieldKind.Text when !string.IsNullOrEmpty(f.DateFormat) => new DateFieldEditor(view, w),
             FormFieldKind.Text => new TextFieldEditor(view, w),
-            FormFieldKind.Check => new CheckFieldEditor(view, w, radio: false),
-            FormFieldKind.Radio => new CheckFieldEditor(view, w, radio: true),
-            FormFieldKind.Choice => new ChoiceFieldEditor(view, w),
-            FormFieldKind.List => new ListFieldEditor(view, w),
+            FormFieldKind.CheckBox => new CheckFieldEditor(view, w, radio: false),
+            FormFieldKind.RadioButton => new CheckFieldEditor(view, w, radio: true),
+            FormFieldKind.ComboBox => new ChoiceFieldEditor(view, w),
+            FormFieldKind.ListBox => new ListFieldEditor(view, w),
             FormFieldKind.Signature => new SignatureFieldEditor(view, w),
             _ => null
         };

@@ -47,7 +47,7 @@ public static class ObjectDrawing
                     dc.DrawLine(new Pen(Av.Brush(m.Color, 255)!, thick), new Point(rect.Left, y), new Point(rect.Right, y));
                     break;
                 }
-                case MarkupKind.Strikeout:
+                case MarkupKind.StrikeOut:
                 {
                     double thick = Math.Max(0.6, r.Height / 14);
                     double y = rect.Top + r.Height * 0.52;

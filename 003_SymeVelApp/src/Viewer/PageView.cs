@@ -352,7 +352,7 @@ public static class FieldDesignDrawing
         // Every size here is multiplied by px; unselected widgets get a dashed outline.
         var pen = new ImmutablePen(new ImmutableSolidColorBrush(color), 1.4 * px, selected ? null : new ImmutableDashStyle(new[] { 4d, 2.5 }, 0));
         var fill = new ImmutableSolidColorBrush(Color.FromArgb((byte)(selected ? 48 : 24), color.R, color.G, color.B));
-        if (widget.Field.Kind == FormFieldKind.Radio)
+        if (widget.Field.Kind == FormFieldKind.RadioButton)
         {
             dc.DrawEllipse(fill, pen, new Point(r.X + w / 2, r.Y + h / 2), w / 2, h / 2);
         }
@@ -364,7 +364,7 @@ public static class FieldDesignDrawing
         var kind = widget.Field.Kind switch
         {
             FormFieldKind.CheckBox => " ☑",
-            FormFieldKind.Radio => " ◉ " + widget.ExportValue,
+            FormFieldKind.RadioButton => " ◉ " + widget.ExportValue,
             FormFieldKind.ComboBox => " ▾",
             FormFieldKind.Signature => " ✍",
             _ => string.IsNullOrEmpty(widget.Field.DateFormat) ? "" : " (Datum)"
