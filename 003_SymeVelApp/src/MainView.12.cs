@@ -31,7 +31,7 @@ public sealed partial class MainView : UserControl
     var targetFields = session.ActiveFields
         .Where(f => f.Kind == FormFieldKind.Signature)
         .SelectMany(f => f.Widgets)
-        .Where(w => w.IsMergeTarget)
+        .Where(w => w.Page != null)
         .ToList();
 
     // The signing identity: choose a stored one, or create / import one.
@@ -140,11 +140,11 @@ public sealed partial class MainView : UserControl
         SignatureImage = signatureImage,
         TimestampServer = timestamp.IsChecked == true ? new Uri("http://freetsa.org/tsr") : null
       };
-      var bytes = await Task.Run(() => session.WriteDocument(opts));
+      var bytes = await Task.Run(() => session.WriteToBytes(opts));
       var location = new StorageLocation(file);
       await WriteAsync(location, bytes);
       session.MarkSaved(session.FilePath ?? file.Name);
-      await OpenBytesAsync(bytes, location, forceCopy: true);
+      await OpenBytesAsync(bytes, location);
       ShowSide("Signaturen");
       SetStatus("Digital signiert und gespeichert: " + file.Name);
     }

@@ -74,7 +74,7 @@ public sealed partial class MainView : UserControl
         var t = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         if (Viewer.IsEditingText)
         {
-            t.Children.Add(UiKit.Tool(MaterialIconKind.Check, "Fertig", () => { Viewer.EndTextEdit(); Viewer.Focus(); }, "Fertig"));
+            t.Children.Add(UiKit.Tool(MaterialIconKind.Check, "Fertig", () => { Viewer.EndTextEdit(true); Viewer.Focus(); }, "Fertig"));
         }
         else if (Viewer.HasTextSelection && Viewer.SelectedObjects.Count == 0)
         {
@@ -250,7 +250,7 @@ public sealed partial class MainView : UserControl
         if (Dialogs.CancelTop()) return;
         if (_backstageLayer.IsVisible) { HideBackstage(); return; }
         if (_drawer != null) { CloseDrawer(); return; }
-        if (Viewer.IsEditingText) { Viewer.EndTextEdit(); return; }
+        if (Viewer.IsEditingText) { Viewer.EndTextEdit(true); return; }
         if (Viewer.HasSelection || Viewer.HasTextSelection) { Viewer.ClearSelection(); Viewer.ClearTextSelection(); return; }
         if (Viewer.Tool != ToolMode.Select) { Viewer.Tool = ToolMode.Select; return; }
         if (Viewer.DesignMode) { SetDesignMode(false); return; }
@@ -270,7 +270,7 @@ public sealed partial class MainView : UserControl
 
     private void CommitPendingEdits()
     {
-        Viewer.EndTextEdit();
+        Viewer.EndTextEdit(true);
         var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Visual;
         // Focus moves back to the viewer only if it was already inside it.
         if (focused != null && VisualHelpers.FindAncestorOfTypeSafe(focused, Viewer))

@@ -439,7 +439,7 @@ public sealed partial class MainView : UserControl
 
     private void OnDrop(object? sender, DragEventArgs e)
     {
-        var files = e.Data.GetFiles()?.OfType<IStorageFile>().ToList();
+        var files = e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>().ToList();
         if (files == null || files.Count == 0) return;
         // Posted to the UI thread so the drop handler returns at once while dialogs and loading
         // run asynchronously.

@@ -173,7 +173,7 @@ public sealed partial class MainView : UserControl
         // The session is captured in a local so the background merge works on the same document
         // even if _session changes while the dialogs are open.
         PdfSession session = _session;
-        if (!session.ActiveFields.Any(f => f.Kind.IsEditableKind()))
+        if (!session.ActiveFields.Any(f => FormFieldInfo.IsEditableKind(f.Kind)))
         {
             await ShowError("Dieses Dokument hat keine ausfüllbaren Formularfelder.\n\nLegen Sie zuerst Felder an (FORMULAR → Felder bearbeiten) oder erstellen Sie ein Formular aus Excel.");
             return;
@@ -193,7 +193,7 @@ public sealed partial class MainView : UserControl
         }
         // Only editable fields take part in the mapping. Its keys are field names, which the
         // summary below lists.
-        var fieldNames = session.ActiveFields.Where(f => f.Kind.IsEditableKind()).Select(f => f.Name).ToList();
+        var fieldNames = session.ActiveFields.Where(f => FormFieldInfo.IsEditableKind(f.Kind)).Select(f => f.Name).ToList();
         var mapping = MailMerge.AutoMap(fieldNames, data.Headers);
 
         // Zielordner

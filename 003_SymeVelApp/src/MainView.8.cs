@@ -113,7 +113,7 @@ public sealed partial class MainView : UserControl
         // With several widgets, only this one is removed, so the label says an option is removed,
         // not the whole field.
         actions.Children.Add(ActionButton(MaterialIconKind.TrashCanOutline, f.Widgets.Count > 1 ? "Option entfernen" : "Löschen",
-            () => Viewer.RemoveAnnotations(new[] { widget }, "Feld löschen"), "Entf"));
+            () => Viewer.DeleteSelection(), "Entf"));
         geometry.Children.Add(actions);
     }
 

@@ -566,7 +566,7 @@ public sealed partial class MainView
         // edge.
         FieldsList.ItemsSource = all
             .OrderBy(f => f.Widgets.Select(w => session.IndexOf(w.Page)).Where(i => i >= 0).DefaultIfEmpty(int.MaxValue).Min())
-            .ThenBy(f => f.Widgets[0].Bounds.Top)
+            .ThenBy(f => f.Widgets[0].Bounds.Y)
             .ToList();
     }
 

@@ -147,7 +147,7 @@ public sealed partial class MainView
         _host.Children.Add(border);
         return stack;
     }
-    private static TextBlock Para(string text, string cls = "dim") => new()
+    private static TextBlock Para(string text, string cls = "dim") => new TextBlock
     {
         Text = text, TextWrapping = TextWrapping.Wrap, Margin = new(0, 2), LineHeight = 18, FontSize = 12.5,
     }.D(t => t.Classes.Add(cls));

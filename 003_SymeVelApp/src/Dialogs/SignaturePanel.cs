@@ -248,7 +248,7 @@ public sealed class SignaturePanel : UserControl
             var writable = new WriteableBitmap(src.PixelSize, new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Unpremul);
             using (var fb = writable.Lock())
             {
-                src.CopyPixels(fb, AlphaFormat.Unpremul);
+                src.CopyPixels(fb);
                 if (removeWhite)
                 {
                     var px = new byte[fb.RowBytes * h];

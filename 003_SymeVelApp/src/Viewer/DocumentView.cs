@@ -243,7 +243,7 @@ public sealed class DocumentView : Panel
         var current = _session.Pages[Math.Clamp(_currentPage, 0, _session.Pages.Count - 1)];
         // Fit-width uses the widest page so every page fits. Example: viewport 1000 minus 2 × 28
         // margin gives 944; a 612 pt page is 816 DIP, so the zoom is 1.157.
-        double maxW = _session.Pages.Max(p => p.DisplaySize.Width);
+        double maxW = _session.Pages.Max(p => p.DisplaySize.W);
         if (_zoomMode == ZoomMode.FitWidth)
             return Math.Clamp(availW / (maxW * DipPerPt), MinZoom, MaxZoom);
         var (pw, ph) = current.DisplaySize;
@@ -299,7 +299,7 @@ public sealed class DocumentView : Panel
         if (_session == null) { _extent = new Size(0, 0); return; }
         double s = ScaleFactor;
         // An empty document has width 0 here.
-        double maxW = _session.Pages.Count == 0 ? 0 : _session.Pages.Max(p => p.DisplaySize.Width) * s;
+        double maxW = _session.Pages.Count == 0 ? 0 : _session.Pages.Max(p => p.DisplaySize.W) * s;
         double extentW = Math.Max(_viewport.Width, maxW + 2 * EdgeMargin);
         double y = EdgeMargin;
         double gap = TouchMode ? 12 : Gap;

@@ -102,7 +102,7 @@ public static class ObjectDrawing
     /// <summary>
     /// Builds an open, unfilled figure. An empty sequence gives an empty geometry.
     /// </summary>
-    public static StreamGeometry Polyline(IEnumerable<Point> points)
+    public static StreamGeometry Polyline(params IEnumerable<Point> points)
     {
         var g = new StreamGeometry();
         using var c = g.Open();

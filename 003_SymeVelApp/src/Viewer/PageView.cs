@@ -53,6 +53,33 @@ public sealed class PageView : Control
     /// <summary>Objekt, das beim Zeichnen der Objektebene ausgelassen wird.</summary>
     public EditObject? HiddenObject { get; set; }
 
+    /// <summary>Bitmaps below, then the overlay in page coordinates: objects, highlights, field editors, adorner, inline editor.</summary>
+    public PageView(DocumentView owner, PageEntry page)
+    {
+        _owner = owner;
+        Page = page;
+        _baseImage = new Image { Stretch = Stretch.Fill };
+        _detailImage = new Image { Stretch = Stretch.Fill };
+        _objects = new LayerControl(DrawObjects);
+        _highlights = new LayerControl(DrawHighlightLayer);
+        _adorner = new LayerControl(DrawAdornerLayer);
+        _fieldCanvas = new Canvas();
+        _editorCanvas = new Canvas();
+        // The transparent background makes the whole page take pointer input; the transform maps page points to the view.
+        _overlay = new Canvas { Background = Brushes.Transparent, RenderTransformOrigin = RelativePoint.TopLeft };
+        _overlay.Children.AddRange(new Control[] { _objects, _highlights, _fieldCanvas, _adorner, _editorCanvas });
+        _overlay.PointerPressed += OnLayerPointerPressed;
+        _overlay.PointerMoved += OnLayerPointerMoved;
+        _overlay.PointerReleased += OnLayerPointerReleased;
+        _overlay.PointerCaptureLost += OnLayerCaptureLost;
+        SizeOverlay();
+        VisualChildren.Add(_baseImage);
+        VisualChildren.Add(_detailImage);
+        VisualChildren.Add(_overlay);
+        LogicalChildren.Add(_overlay);
+        RebuildFields();
+    }
+
     private void SizeOverlay()
     {
         var w = Page.Geometry.Width;

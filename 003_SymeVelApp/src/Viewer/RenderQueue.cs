@@ -183,7 +183,7 @@ public sealed class RenderQueue : IDisposable
         else
         {
             img = r.Page.Source.Renderer.Render(r.Page.SourceIndex, r.FullWidth, r.FullHeight,
-                r.Page.ExtraRotation, r.Region, annotations: true, lcd: false);
+                r.Page.ExtraRotation, r.Region, drawForms: false);
         }
         // PDFium produces BGRA; Avalonia expects RGBA → swap R and B (no alpha needed).
         var p = img.Pixels;
@@ -200,7 +200,7 @@ public sealed class RenderQueue : IDisposable
         try
         {
             return new Bitmap(PixelFormat.Rgba8888, AlphaFormat.Premul,
-                handle.AddrOfPinnedObject(), new PixelSize(img.Width, img.Height), new Avalonia.Vector(96, 96), img.Stride);
+                handle.AddrOfPinnedObject(), new Avalonia.PixelSize(img.Width, img.Height), new Avalonia.Vector(96, 96), img.Stride);
         }
         finally
         {

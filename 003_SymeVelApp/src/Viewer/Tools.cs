@@ -107,12 +107,12 @@ public static class Av
 
     public static IImmutableSolidColorBrush Brush(uint rgb, byte alpha = 255) => new ImmutableSolidColorBrush(ToColor(rgb, alpha));
 
-    public static Matrix ToMatrix(Matrix2D m) => new(m.A, m.B, m.C, m.D, m.E, m.F);
+    public static Matrix ToMatrix(this Matrix2D m) => new(m.A, m.B, m.C, m.D, m.E, m.F);
     /// <summary>
     /// Negative sizes clamp to 0 and the origin is kept, so an inverted rectangle becomes empty at
     /// X, Y.
     /// </summary>
-    public static Rect ToRect(RectD r) => new(r.X, r.Y, Math.Max(0, r.Width), Math.Max(0, r.Height));
+    public static Rect ToRect(this RectD r) => new(r.X, r.Y, Math.Max(0, r.Width), Math.Max(0, r.Height));
     public static RectD ToRectD(Rect r) => new(r.X, r.Y, r.Width, r.Height);
     public static Point P(PointD p) => new(p.X, p.Y);
 
