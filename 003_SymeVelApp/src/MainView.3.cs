@@ -53,7 +53,7 @@ public sealed partial class MainView : UserControl
                         _session.ModifyObjects(sel, o =>
                         {
                             if (o is InkObject ink) ink.Color = k;
-                            else if (o is ShapeObject sh) sh.Color = k;
+                            else if (o is ShapeObject sh) sh.StrokeColor = k;
                             else if (o is MarkupObject mk) mk.Color = k;
                         }, "Farbe ändern");
                     break;
@@ -61,7 +61,7 @@ public sealed partial class MainView : UserControl
                     d.ShapeFill = v;
                     // Only rectangles and ellipses that are not whiteouts take a fill; other
                     // shapes and whiteouts keep theirs.
-                    if (_session is not null && Selected().Where(i => i.Object is ShapeObject { IsWhiteout: false, Kind: ShapeKind.Rect or ShapeKind.Ellipse }).ToList() is { Count: > 0 } rows)
+                    if (_session is not null && Selected().Where(i => i.Object is ShapeObject { IsWhiteout: false, Kind: ShapeKind.Rectangle or ShapeKind.Ellipse }).ToList() is { Count: > 0 } rows)
                         _session.ModifyObjects(rows, o => ((ShapeObject)o).FillColor = v, "Füllung ändern");
                     break;
             }

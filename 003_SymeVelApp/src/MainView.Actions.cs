@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using Material.Icons;
 using Peldevio.Ui;
 using SymeVel.App.Services;
-using SymeVel.App.Sidebar;
 using SymeVel.App.Viewer;
 using SymeVel.Core.Model;
 using SymeVel.Core.Session;
