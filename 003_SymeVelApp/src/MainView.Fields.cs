@@ -174,7 +174,9 @@ public sealed partial class MainView : UserControl
         {
             if (TopLevel.GetTopLevel(this) is { } top) top.BackRequested += OnBackRequested;
             _startedTcs.TrySetResult();
-            if (!string.IsNullOrEmpty(startupFile)) await OpenLocalPathAsync(startupFile);
+            // Loaded comes again after a reattach; the startup file is opened only the first time.
+            var file = startupFile; startupFile = null;
+            if (!string.IsNullOrEmpty(file)) await OpenLocalPathAsync(file);
         };
     }
 
