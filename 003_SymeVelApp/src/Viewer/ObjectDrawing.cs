@@ -47,7 +47,7 @@ public static class ObjectDrawing
                     dc.DrawLine(new Pen(Av.Brush(m.Color, 255)!, thick), new Point(rect.Left, y), new Point(rect.Right, y));
                     break;
                 }
-                case MarkupKind.Strikeout:
+                case MarkupKind.StrikeOut:
                 {
                     double thick = Math.Max(0.6, r.Height / 14);
                     double y = rect.Top + r.Height * 0.52;
@@ -102,7 +102,7 @@ public static class ObjectDrawing
     /// <summary>
     /// Builds an open, unfilled figure. An empty sequence gives an empty geometry.
     /// </summary>
-    public static StreamGeometry Polyline(IEnumerable<Point> points)
+    public static StreamGeometry Polyline(params IEnumerable<Point> points)
     {
         var g = new StreamGeometry();
         using var c = g.Open();

@@ -53,6 +53,33 @@ public sealed class PageView : Control
     /// <summary>Objekt, das beim Zeichnen der Objektebene ausgelassen wird.</summary>
     public EditObject? HiddenObject { get; set; }
 
+    /// <summary>Bitmaps below, then the overlay in page coordinates: objects, highlights, field editors, adorner, inline editor.</summary>
+    public PageView(DocumentView owner, PageEntry page)
+    {
+        _owner = owner;
+        Page = page;
+        _baseImage = new Image { Stretch = Stretch.Fill };
+        _detailImage = new Image { Stretch = Stretch.Fill };
+        _objects = new LayerControl(DrawObjects);
+        _highlights = new LayerControl(DrawHighlightLayer);
+        _adorner = new LayerControl(DrawAdornerLayer);
+        _fieldCanvas = new Canvas();
+        _editorCanvas = new Canvas();
+        // The transparent background makes the whole page take pointer input; the transform maps page points to the view.
+        _overlay = new Canvas { Background = Brushes.Transparent, RenderTransformOrigin = RelativePoint.TopLeft };
+        _overlay.Children.AddRange(new Control[] { _objects, _highlights, _fieldCanvas, _adorner, _editorCanvas });
+        _overlay.PointerPressed += OnLayerPointerPressed;
+        _overlay.PointerMoved += OnLayerPointerMoved;
+        _overlay.PointerReleased += OnLayerPointerReleased;
+        _overlay.PointerCaptureLost += OnLayerCaptureLost;
+        SizeOverlay();
+        VisualChildren.Add(_baseImage);
+        VisualChildren.Add(_detailImage);
+        VisualChildren.Add(_overlay);
+        LogicalChildren.Add(_overlay);
+        RebuildFields();
+    }
+
     private void SizeOverlay()
     {
         var w = Page.Geometry.Width;
@@ -352,7 +379,7 @@ public static class FieldDesignDrawing
         // Every size here is multiplied by px; unselected widgets get a dashed outline.
         var pen = new ImmutablePen(new ImmutableSolidColorBrush(color), 1.4 * px, selected ? null : new ImmutableDashStyle(new[] { 4d, 2.5 }, 0));
         var fill = new ImmutableSolidColorBrush(Color.FromArgb((byte)(selected ? 48 : 24), color.R, color.G, color.B));
-        if (widget.Field.Kind == FormFieldKind.Radio)
+        if (widget.Field.Kind == FormFieldKind.RadioButton)
         {
             dc.DrawEllipse(fill, pen, new Point(r.X + w / 2, r.Y + h / 2), w / 2, h / 2);
         }
@@ -364,7 +391,7 @@ public static class FieldDesignDrawing
         var kind = widget.Field.Kind switch
         {
             FormFieldKind.CheckBox => " ☑",
-            FormFieldKind.Radio => " ◉ " + widget.ExportValue,
+            FormFieldKind.RadioButton => " ◉ " + widget.ExportValue,
             FormFieldKind.ComboBox => " ▾",
             FormFieldKind.Signature => " ✍",
             _ => string.IsNullOrEmpty(widget.Field.DateFormat) ? "" : " (Datum)"
