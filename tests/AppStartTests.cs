@@ -1,0 +1,32 @@
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Xunit;
+using SymeVel.App.Viewer;
+using SymeVel.Core.Session;
+using static SymeVel.Tests.AppHarness;
+
+namespace SymeVel.Tests;
+
+public class AppStartTests
+{
+    [AvaloniaFact]
+    public void StartupFileIsOpenedAndItsFirstPageRendered()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel").FullName, "beispiel.pdf");
+        File.WriteAllBytes(file, TestPdf.WithText("Seite eins", "Seite zwei"));
+        var (window, view) = Start(file);
+        var viewer = Get<DocumentView>(view, "Viewer");
+        Assert.True(Pump(() => viewer.Session is { } s && viewer.ViewFor(s.Pages[0]) is { } pv
+            && Get<object?>(pv, "_baseBitmap") is not null), "Die erste Seite wurde nicht gerendert.");
+        Assert.Equal(2, Get<PdfSession>(view, "_session").Pages.Count);
+
+        // The rendered frame shows the page's black text on the white page.
+        using var frame = window.CaptureRenderedFrame()!;
+        using var buffer = frame.Lock();
+        var pixels = new int[buffer.Size.Width * buffer.Size.Height];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address, pixels, 0, pixels.Length);
+        Assert.Contains(pixels, p => (p & 0xFFFFFF) == 0xFFFFFF);
+        Assert.Contains(pixels, p => (p & 0xFFFFFF) < 0x202020);
+        window.Close();
+    }
+}
