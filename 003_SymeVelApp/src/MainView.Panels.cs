@@ -131,6 +131,12 @@ public sealed partial class MainView
                     _ = RunSearchAsync();
                 e.Handled = true;
             }
+            else if (e.Key == Key.F3)
+            {
+                // F3 steps through the hits here too, where Ctrl+F leaves the keyboard.
+                SearchStep((e.KeyModifiers & KeyModifiers.Shift) != 0 ? -1 : 1);
+                e.Handled = true;
+            }
             else if (e.Key == Key.Escape)
             {
                 // Escape clears the search and gives the keyboard back to the page view.
@@ -168,6 +174,9 @@ public sealed partial class MainView
         searchPanel.Children.Add(boxRow);
         searchPanel.Children.Add(MatchCaseBox);
         searchPanel.Children.Add(WholeWordBox);
+        // A changed option searches again, so the listed hits follow the ticked boxes.
+        MatchCaseBox.IsCheckedChanged += (_, _) => { if (_lastQuery.Length > 0) _ = RunSearchAsync(); };
+        WholeWordBox.IsCheckedChanged += (_, _) => { if (_lastQuery.Length > 0) _ = RunSearchAsync(); };
         var navRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         navRow.Children.Add(UiKit.Tool(MaterialIconKind.ChevronUp, "Vorheriger Treffer (Umschalt+F3)", () => SearchStep(-1)));
         navRow.Children.Add(UiKit.Tool(MaterialIconKind.ChevronDown, "Nächster Treffer (F3)", () => SearchStep(+1)));
