@@ -173,10 +173,12 @@ public sealed partial class MainView : UserControl
         Loaded += async (_, _) =>
         {
             if (TopLevel.GetTopLevel(this) is { } top) top.BackRequested += OnBackRequested;
-            _startedTcs.TrySetResult();
+            var first = _startedTcs.TrySetResult();
             // Loaded comes again after a reattach; the startup file is opened only the first time.
             var file = startupFile; startupFile = null;
             if (!string.IsNullOrEmpty(file)) await OpenLocalPathAsync(file);
+            // The update check at start, as the setting asks; silent when offline or current.
+            if (first && _settings.CheckUpdatesOnStartup) await CheckUpdatesAsync(manual: false);
         };
     }
 

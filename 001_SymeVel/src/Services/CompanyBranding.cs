@@ -210,7 +210,7 @@ public static class CompanyBranding
     {
         // Portable installs try the app root first, then local application data.
         if (AppPaths.IsPortable) yield return AppPaths.Root;
-        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalvoVel", "SymeVel");
+        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GalvoVel", "SymeVel");
     }
 
     /// <summary>Höchste Version unter allen lesbaren Caches ist, was verbucht wird.</summary>
