@@ -34,7 +34,7 @@ if (folder is null || version is null || !Directory.Exists(folder))
 }
 
 var baseUrl = $"https://127.0.0.1:{port}/";
-using var cert = CreateCertificate();
+using var cert = CreateCertificate(port);
 File.WriteAllText(certPath, cert.ExportCertificatePem() + "\n");
 
 var builder = WebApplication.CreateSlimBuilder();
@@ -119,10 +119,11 @@ static IResult ServeFile(string dir, string name)
     return File.Exists(path) ? Results.File(path, "application/octet-stream", Path.GetFileName(path)) : Results.NotFound();
 }
 
-static X509Certificate2 CreateCertificate()
+static X509Certificate2 CreateCertificate(int port)
 {
     using var rsa = RSA.Create(2048);
-    var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    // The port in the name keeps the certificates of two stand-ins apart in one SSL_CERT_FILE.
+    var request = new CertificateRequest($"CN=127.0.0.1 SymeVel-Stand-in {port}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var san = new SubjectAlternativeNameBuilder();
     san.AddIpAddress(IPAddress.Loopback);
     san.AddDnsName("localhost");

@@ -58,7 +58,8 @@ public static class ImageLoader
     {
         if (IsJpeg(bytes) || IsPng(bytes)) return bytes;
         // Other formats (BMP, GIF, ...) are decoded by Skia, first frame only, and stored as PNG.
-        using var bitmap = SKBitmap.Decode(bytes) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
+        using var codec = SKCodec.Create(new MemoryStream(bytes)) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
+        using var bitmap = SKBitmap.Decode(codec);
         using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();
     }
