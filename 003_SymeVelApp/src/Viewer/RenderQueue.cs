@@ -183,7 +183,7 @@ public sealed class RenderQueue : IDisposable
         else
         {
             img = r.Page.Source.Renderer.Render(r.Page.SourceIndex, r.FullWidth, r.FullHeight,
-                r.Page.ExtraRotation, r.Region, drawForms: false);
+                r.Page.ExtraRotation, r.Region);
         }
         // PDFium produces BGRA; Avalonia expects RGBA → swap R and B (no alpha needed).
         var p = img.Pixels;
