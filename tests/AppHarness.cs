@@ -23,6 +23,8 @@ public static class AppHarness
     internal static void UseTemporaryDataFolder()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("symevel-config").FullName);
+        // The update check at start asks this machine (a closed port) instead of the public address.
+        Environment.SetEnvironmentVariable(UpdateService.UrlVariable, "https://127.0.0.1:9/download/latest.json");
         // The program's own platform class, as the launcher sets it.
         Platform.Current = (Platform)Activator.CreateInstance(
             Type.GetType("SymeVel.Linux.LinuxPlatform, SymeVel", throwOnError: true)!, nonPublic: true)!;

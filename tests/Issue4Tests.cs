@@ -18,9 +18,10 @@ public class Issue4Tests
     /// <summary>Points UpdateService at a stand-in for the duration of <paramref name="body"/>.</summary>
     internal static void WithUpdateUrl(string url, Action body)
     {
+        var before = Environment.GetEnvironmentVariable(UpdateService.UrlVariable);
         Environment.SetEnvironmentVariable(UpdateService.UrlVariable, url);
         try { body(); }
-        finally { Environment.SetEnvironmentVariable(UpdateService.UrlVariable, null); }
+        finally { Environment.SetEnvironmentVariable(UpdateService.UrlVariable, before); }
     }
 
     [AvaloniaFact]
