@@ -1,4 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
+using SymeVel.App;
+using SymeVel.App.Services;
 using Avalonia.Headless.XUnit;
 using Xunit;
 using SymeVel.App.Viewer;
@@ -9,6 +13,25 @@ namespace SymeVel.Tests;
 
 public class AppStartTests
 {
+    /// <summary>
+    /// As AppHarness.Pump, but it waits inside the dispatcher's own loop, so dispatcher timers (the viewer's render
+    /// timer) tick: under AppHarness.Pump's Thread.Sleep they tick only in the first test of a run that starts one,
+    /// and a later test's pages stay unrendered.
+    /// </summary>
+    internal static bool Pump(Func<bool>? done = null, int timeoutMs = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        do
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            if (done?.Invoke() == true) return true;
+            using var wait = new CancellationTokenSource(20);
+            Avalonia.Threading.Dispatcher.UIThread.MainLoop(wait.Token);
+        } while (done is not null && DateTime.UtcNow < until);
+        return done is null;
+    }
+
     [AvaloniaFact]
     public void StartupFileIsOpenedAndItsFirstPageRendered()
     {
@@ -27,6 +50,25 @@ public class AppStartTests
         System.Runtime.InteropServices.Marshal.Copy(buffer.Address, pixels, 0, pixels.Length);
         Assert.Contains(pixels, p => (p & 0xFFFFFF) == 0xFFFFFF);
         Assert.Contains(pixels, p => (p & 0xFFFFFF) < 0x202020);
+        window.Close();
+    }
+
+    // ---- Job 1: start without a file shows the start screen with the recent files; a recent entry opens.
+
+    [AvaloniaFact]
+    public void StartScreenListsRecentFilesAndOpensOne()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel").FullName, "zuletzt.pdf");
+        File.WriteAllBytes(file, TestPdf.WithText("Zuletzt"));
+        SymeVelApp.Settings.AddRecent(new RecentFile { Name = "zuletzt.pdf", Path = file });
+        var (window, view) = Start();
+        Assert.True(Get<Panel>(view, "_emptyState").IsVisible);
+        var row = Get<StackPanel>(view, "_emptyRecent").Children.OfType<Button>()
+            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "zuletzt.pdf"));
+        row.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(Pump(() => Get<PdfSession?>(view, "_session") is not null), "Der Eintrag der zuletzt verwendeten Dateien öffnete nichts.");
+        Assert.False(Get<Panel>(view, "_emptyState").IsVisible);
+        Assert.Equal("zuletzt.pdf", Get<PdfSession?>(view, "_session")!.DisplayName);
         window.Close();
     }
 }

@@ -20,7 +20,7 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Jobs 1–4: start, open and view, search, select text and copy it; as a user reaches them in the main view.</summary>
+/// <summary>Jobs 2–4 (job 1 in AppStartTests): open and view, search, select text and copy it; as a user reaches them in the main view.</summary>
 public class Issue5Tests
 {
     private static string Write(string name, byte[] bytes)
@@ -30,6 +30,8 @@ public class Issue5Tests
         return file;
     }
 
+    private static bool Pump(Func<bool>? done = null, int timeoutMs = 10000) => AppStartTests.Pump(done, timeoutMs);
+
     private static PdfSession? Session(MainView view) => Get<PdfSession?>(view, "_session");
 
     private static void Key(Window window, Key key, PhysicalKey physical, RawInputModifiers mods = RawInputModifiers.None)
@@ -37,27 +39,6 @@ public class Issue5Tests
         window.KeyPress(key, mods, physical, null);
         window.KeyRelease(key, mods, physical, null);
         Pump();
-    }
-
-    private static void Click(Button button) =>
-        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-
-    // ---- Job 1: start without a file shows the start screen with the recent files; a recent entry opens.
-
-    [AvaloniaFact]
-    public void StartScreenListsRecentFilesAndOpensOne()
-    {
-        var file = Write("zuletzt.pdf", TestPdf.WithText("Zuletzt"));
-        SymeVelApp.Settings.AddRecent(new RecentFile { Name = "zuletzt.pdf", Path = file });
-        var (window, view) = Start();
-        Assert.True(Get<Panel>(view, "_emptyState").IsVisible);
-        var row = Get<StackPanel>(view, "_emptyRecent").Children.OfType<Button>()
-            .First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "zuletzt.pdf"));
-        Click(row);
-        Assert.True(Pump(() => Session(view) is not null), "Der Eintrag der zuletzt verwendeten Dateien öffnete nichts.");
-        Assert.False(Get<Panel>(view, "_emptyState").IsVisible);
-        Assert.Equal("zuletzt.pdf", Session(view)!.DisplayName);
-        window.Close();
     }
 
     // ---- Job 2: open by drag and drop, then view: zoom, thumbnails, bookmarks, hand tool.
