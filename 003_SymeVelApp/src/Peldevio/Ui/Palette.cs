@@ -160,7 +160,8 @@ public sealed class Palette
 
         // Text boxes that edit on the PDF page keep the size and box the page gives them.
         Add(x => x.Is<TextBox>().Class("pdffield"), (Layoutable.MinHeightProperty, 0.0), (Layoutable.MinWidthProperty, 0.0),
-            (TemplatedControl.CornerRadiusProperty, new CornerRadius(0)), (TemplatedControl.BorderThicknessProperty, new Thickness(0)));
+            (TemplatedControl.CornerRadiusProperty, new CornerRadius(0)), (TemplatedControl.BorderThicknessProperty, new Thickness(0)),
+            (TemplatedControl.PaddingProperty, new Thickness(2, 0)));
         return styles;
     }
 }
