@@ -425,6 +425,11 @@ public sealed class PdfSession : IDisposable
             case FormFieldKind.ComboBox:
             case FormFieldKind.ListBox:
             {
+                // A multi-select list comes back from the data export as "A; B": each part is
+                // matched to its option and the selection stored newline-joined.
+                if (f.Kind == FormFieldKind.ListBox && f.IsMultiSelect)
+                    return string.Join("\n", raw.Split(';', '\n').Select(p => f.Options.FirstOrDefault(o =>
+                        string.Equals(o, p.Trim(), StringComparison.OrdinalIgnoreCase))).OfType<string>());
                 // A match returns the option's own spelling. For example, " apfel " gives "Apfel".
                 var match = f.Options.FirstOrDefault(o => string.Equals(o, raw.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (match is null)
