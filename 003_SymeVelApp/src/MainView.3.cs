@@ -341,9 +341,10 @@ public sealed partial class MainView : UserControl
         if (Viewer.Parent is Panel p)
         {
             // The light canvas uses a fixed colour. The dark one binds to the Bg0 resource, so it
-            // follows later theme changes.
+            // follows later theme changes. The fixed colour is bound too, so it takes the place of
+            // the Bg0 binding instead of being overwritten by its next value (at start, theme switch).
             if (light)
-                p.Background = new SolidColorBrush(Color.Parse("#C9CED6"));
+                p.Bind(Panel.BackgroundProperty, new Avalonia.Data.Binding { Source = new SolidColorBrush(Color.Parse("#C9CED6")) });
             else
                 p.Bind(Panel.BackgroundProperty, p.GetResourceObservable("Bg0"));
         }

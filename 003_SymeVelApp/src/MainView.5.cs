@@ -209,9 +209,7 @@ public sealed partial class MainView : UserControl
             Cmd(MaterialIconKind.KeyboardOutline, "Tastenkürzel",
                 null, () => _ = Dialogs.ShowMarkdownFileAsync("Tastenkürzel", "Shortcuts.md"));
         }
-        Cmd(MaterialIconKind.InformationOutline, "Über SymeVel", null,
-            () => _ = Dialogs.NoticeAsync("Über SymeVel",
-                $"SymeVel {UpdateService.DisplayVersion}\nEin zeitgemäßer PDF-Ersatz, von CyreRio."));
+        Cmd(MaterialIconKind.InformationOutline, "Über SymeVel", null, () => _ = ShowAboutAsync());
         // There is nothing to quit on a phone.
         if (!_mobile)
         {

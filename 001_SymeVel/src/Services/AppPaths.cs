@@ -50,9 +50,9 @@ public static class AppPaths
 #endif
 
         string roaming = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SymeVel");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SymeVel");
         AdoptLegacy(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeldevioPDF"), roaming);
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PeldevioPDF"), roaming);
         // The roaming folder is not probed, so a failed write there surfaces later, for example in
         // AppSettings.Save, which swallows it.
         Ensure(roaming);

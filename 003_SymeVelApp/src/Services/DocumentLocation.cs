@@ -29,7 +29,7 @@ public sealed class LocalLocation(string path) : DocumentLocation
         return Task.CompletedTask;
     }
 
-    public override Task<RecentFile?> ToRecentAsync() => Task.FromResult<RecentFile?>(new RecentFile { Name = FileName, Path = path });
+    public override Task<RecentFile?> ToRecentAsync() => Task.FromResult<RecentFile?>(new RecentFile { Name = FileName, Path = System.IO.Path.GetFullPath(path) });
 }
 
 public sealed class StorageLocation(IStorageFile file) : DocumentLocation
