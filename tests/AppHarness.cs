@@ -9,6 +9,8 @@ using SymeVel.App.Services;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(SymeVel.Tests.AppHarness))]
+// The app's statics (settings, platform, palette) and the headless session are shared: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SymeVel.Tests;
 
@@ -45,12 +47,18 @@ public static class AppHarness
         return (window, view);
     }
 
+    private static readonly MethodInfo OnOsTimer =
+        typeof(Dispatcher).GetMethod("OnOSTimer", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
     /// <summary>Runs the UI thread's jobs and render ticks until <paramref name="done"/> holds or the time is up.</summary>
     public static bool Pump(Func<bool>? done = null, int timeoutMs = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         do
         {
+            // The headless dispatcher fires due DispatcherTimers (the viewer's render timer among them) only
+            // from its own loop, which tests don't run: let it promote them here.
+            OnOsTimer.Invoke(Dispatcher.UIThread, null);
             Dispatcher.UIThread.RunJobs();
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             if (done?.Invoke() == true) return true;
