@@ -2543,12 +2543,13 @@ public sealed class DocumentView : Panel
 
         view.RebuildObjects();
         view.EditorCanvas.Children.Add(tb);
-        // Focus is posted after the box joins the visual tree; the caret goes to the end of the
-        // text.
-        tb.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
+        // Focus is posted once the box is loaded (it joins the visual tree already inside
+        // Children.Add above); the caret goes to the end of the text.
+        tb.Loaded += (_, _) => Dispatcher.UIThread.Post(() =>
         {
             tb.Focus();
-            tb.CaretIndex = (tb.Text ?? "").Length;
+            // A selection made right after opening (text overwrite selects all) is kept.
+            if (tb.SelectionStart == tb.SelectionEnd) tb.CaretIndex = (tb.Text ?? "").Length;
         });
         // Losing focus ends the editing – but only once focus has really left the editor.
         tb.LostFocus += (_, _) => Dispatcher.UIThread.Post(() =>
