@@ -101,7 +101,8 @@ public sealed partial class MainView
             row.Children.Add(del);
             var pick = new Button { Content = row, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
             pick.Classes.Add("row");
-            pick.Click += (_, _) => { chosen = sig; Dialogs.AcceptTop(); };
+            // The delete button's click bubbles up to this row button; only a click on the row itself picks.
+            pick.Click += (_, e) => { if (e.Source != pick) return; chosen = sig; Dialogs.AcceptTop(); };
             panel.Children.Add(pick);
         }
         var newBtn = UiKit.Row(MaterialIconKind.Draw, "Neue Unterschrift erstellen …", null, () => { create = true; Dialogs.AcceptTop(); });
@@ -262,8 +263,10 @@ public sealed partial class MainView
             // Maps the list index to years. The default arm covers index 2 and no selection (-1),
             // so both give 5 years.
             int y = years.SelectedIndex switch { 0 => 1, 1 => 3, 3 => 10, _ => 5 };
-            // Creating the certificate runs off the UI thread so the dialog stays responsive.
-            await Task.Run(() => SelfSignedCertificate.Create(path, pw1.Text!, name.Text!.Trim(), email.Text, org.Text, y));
+            // Creating the certificate runs off the UI thread so the dialog stays responsive; the
+            // text boxes are read here, on the UI thread.
+            string password = pw1.Text ?? "", owner = name.Text!.Trim(), mail = email.Text ?? "", company = org.Text ?? "";
+            await Task.Run(() => SelfSignedCertificate.Create(path, password, owner, mail, company, y));
             // Only the file name is stored; it is resolved against the certificate store
             // directory.
             _settings.LastCertificateFile = Path.GetFileName(path);

@@ -39,6 +39,8 @@ public sealed partial class MainView
         // The session can be closed or replaced while verification runs in the background, so
         // results for a different document are thrown away instead of being shown.
         if (_session?.Primary != src) return;
+        // Opening a document and showing the panel both start a check; the later one replaces the list.
+        SignaturesList.Children.Clear();
         // A valid signature whose certificate chain is unknown still counts as unchanged.
         int ok = checks.Count(c => c.Status is SignatureStatus.Valid or SignatureStatus.ValidUntrusted);
         SignaturesSummaryText.Text = $"{checks.Count} Signatur(en), {ok} unverändert.";
