@@ -197,8 +197,17 @@ public sealed partial class MainView : UserControl
         // A freshly opened document counts as saved, so closing it without edits does not prompt.
         session.MarkSaved(location.LocalPath ?? location.FileName);
         // Bereits kennwortgeschützte Dokumente werden beim Speichern wieder verschlüsselt.
+        // The permissions are kept as the file has them. Opened with the user password, the owner
+        // password stays unknown, so the save derives a new one and the restrictions keep applying.
         if (!string.IsNullOrEmpty(password))
-            session.Security = new SecurityOptions { UserPassword = password, OwnerPassword = password };
+        {
+            uint p = session.Primary.Renderer.Permissions;
+            session.Security = new SecurityOptions
+            {
+                UserPassword = password, OwnerPassword = p == uint.MaxValue ? password : "",
+                AllowPrint = (p & 4) != 0, AllowModify = (p & 8) != 0, AllowCopy = (p & 16) != 0, AllowForms = (p & 256) != 0,
+            };
+        }
         LoadSession(session, location);
         // ToRecentAsync may return null, and then nothing is added.
         if (addRecent && (recent = await location.ToRecentAsync()) != null) _settings.AddRecent(recent);

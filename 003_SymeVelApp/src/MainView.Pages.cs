@@ -7,10 +7,12 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using SymeVel.App.Services;
@@ -116,6 +118,54 @@ public sealed partial class MainView
         if (selected.Count > 1) return selected;
         int idx = Math.Clamp(Viewer.CurrentPageIndex, 0, _session.Pages.Count - 1);
         return new List<PageEntry> { _session.Pages[idx] };
+    }
+
+    // ---- Seiten per Ziehen in der Seitenleiste verschieben ----
+
+    private Point _thumbDragStart;
+    private List<PageEntry>? _thumbDragPages;
+    private bool _thumbDragging;
+
+    private void OnThumbPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        _thumbDragStart = e.GetPosition(ThumbList);
+        _thumbDragging = false;
+        // A press on a selected thumbnail drags the whole selection, any other press just that page.
+        var item = ThumbAt(_thumbDragStart)?.DataContext as ThumbnailItem;
+        _thumbDragPages = item is null || !e.GetCurrentPoint(ThumbList).Properties.IsLeftButtonPressed ? null
+            : ThumbList.SelectedItems?.Contains(item) == true ? SelectedThumbPages() : new List<PageEntry> { item.Page };
+    }
+
+    private void OnThumbPointerMoved(object? sender, PointerEventArgs e)
+    {
+        // The pointer must move at least 8 px before a press becomes a drag.
+        if (_thumbDragPages is not null && Point.Distance(e.GetPosition(ThumbList), _thumbDragStart) >= 8)
+            _thumbDragging = true;
+    }
+
+    private void OnThumbPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        var pages = _thumbDragging ? _thumbDragPages : null;
+        _thumbDragPages = null;
+        _thumbDragging = false;
+        if (_session is null || pages is null || pages.Count == 0) return;
+        _session.MoveWholePages(pages, DropIndex(e.GetPosition(ThumbList)));
+        Viewer.GoToPage(_session.IndexOf(pages[0]));
+        e.Handled = true;
+    }
+
+    private ListBoxItem? ThumbAt(Point pos) =>
+        (ThumbList.InputHitTest(pos) as Visual)?.FindAncestorOfType<ListBoxItem>(includeSelf: true);
+
+    /// Zielindex (0..Pages.Count) für das Loslassen über der Seitenleiste.
+    private int DropIndex(Point pos)
+    {
+        // Outside any thumbnail the pages go to the end. On the lower half of a thumbnail they go
+        // after that page.
+        if (ThumbAt(pos) is not { DataContext: ThumbnailItem item } container) return _session!.Pages.Count;
+        int index = _session!.IndexOf(item.Page);
+        if (ThumbList.TranslatePoint(pos, container) is { } p && p.Y > container.Bounds.Height / 2) index++;
+        return index;
     }
 
     // ---- Menü und Seitenoperationen ----

@@ -80,6 +80,11 @@ public sealed partial class MainView
         {
             if (e.Key == Key.Delete) { _ = DeletePagesAsync(); e.Handled = true; }
         };
+        // Seiten durch Ziehen in der Leiste verschieben. Tunnel handlers see the press before the
+        // list changes the selection.
+        ThumbList.AddHandler(PointerPressedEvent, OnThumbPointerPressed, RoutingStrategies.Tunnel, true);
+        ThumbList.AddHandler(PointerMovedEvent, OnThumbPointerMoved, RoutingStrategies.Tunnel, true);
+        ThumbList.AddHandler(PointerReleasedEvent, OnThumbPointerReleased, RoutingStrategies.Tunnel, true);
         ThumbList.ContextFlyout = BuildThumbMenu();
         var thumbTools = new WrapPanel { Margin = new Thickness(4, 0) };
         thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.RotateLeft, "Nach links drehen", () => RotateTargets(-90)));

@@ -46,6 +46,8 @@ public sealed class PdfiumDocument : IDisposable
     public int PageCount { get; private set; }
     public int FileVersion { get; private set; }
     public bool IsEncrypted { get; private set; }
+    /// <summary>The /P permission bits; all set when the file is unprotected or opened with its owner password.</summary>
+    public uint Permissions { get; private set; }
     public bool HasXfaForm { get; private set; }
     public bool HasAcroForm { get; private set; }
 
@@ -91,6 +93,7 @@ public sealed class PdfiumDocument : IDisposable
 
             // PDFium reports -1 when there is no security handler.
             doc.IsEncrypted = PdfiumNative.FPDF_GetSecurityHandlerRevision(doc._doc) >= 0;
+            doc.Permissions = (uint)PdfiumNative.FPDF_GetDocPermissions(doc._doc).Value;
 
             var form = PdfiumNative.FPDF_GetFormType(doc._doc);
             doc.HasAcroForm = form == FormType.AcroForm;

@@ -45,7 +45,7 @@ public static class SessionWriter
             catch { }
         }
         using var normalized = PdfiumDocument.Load(src.Bytes, src.Password);
-        return PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(normalized.SaveCopy()), mode);
+        return PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(normalized.SaveCopy(removeSecurity: true)), mode);
     }
 
     /// <summary>PDFsharp only writes RC4-128 (V2) or AES-256 (V5). AES-128 (V4/R4) is promoted to V5-R6:
