@@ -197,14 +197,15 @@ public sealed partial class MainView : UserControl
         // A freshly opened document counts as saved, so closing it without edits does not prompt.
         session.MarkSaved(location.LocalPath ?? location.FileName);
         // Bereits kennwortgeschützte Dokumente werden beim Speichern wieder verschlüsselt.
-        // The permissions are kept as the file has them. Opened with the user password, the owner
-        // password stays unknown, so the save derives a new one and the restrictions keep applying.
+        // The permissions are kept as the file has them (print 4, modify 8, copy 16, forms 256). With
+        // any of them denied the owner password is not the one entered, so the save derives a new one
+        // and the restrictions keep applying.
         if (!string.IsNullOrEmpty(password))
         {
             uint p = session.Primary.Renderer.Permissions;
             session.Security = new SecurityOptions
             {
-                UserPassword = password, OwnerPassword = p == uint.MaxValue ? password : "",
+                UserPassword = password, OwnerPassword = (p & 0x11C) == 0x11C ? password : "",
                 AllowPrint = (p & 4) != 0, AllowModify = (p & 8) != 0, AllowCopy = (p & 16) != 0, AllowForms = (p & 256) != 0,
             };
         }

@@ -46,7 +46,7 @@ public sealed class PdfiumDocument : IDisposable
     public int PageCount { get; private set; }
     public int FileVersion { get; private set; }
     public bool IsEncrypted { get; private set; }
-    /// <summary>The /P permission bits; all set when the file is unprotected or opened with its owner password.</summary>
+    /// <summary>The /P permission bits; all permissions set when the file is unprotected or opened with its owner password.</summary>
     public uint Permissions { get; private set; }
     public bool HasXfaForm { get; private set; }
     public bool HasAcroForm { get; private set; }
