@@ -108,7 +108,7 @@ public class Issue9Tests
         window.Close();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ExtractedPagesKeepChosenOrderAndTurnAndMovesKeepBlocks()
     {
         using var s = PdfSession.FromBytes(TestPdf.WithText("A", "B", "C", "D", "E"), "t.pdf");

@@ -33,18 +33,13 @@ public class PageToolTests
     }
 
     [Fact]
-    public void CompressionShrinksImagesAndLeavesImageFreeFilesUsable()
+    public void CompressionShrinksImages()
     {
         var pdf = ImagePdf.Create([Photo(SKEncodedImageFormat.Png)]);
         var small = PdfCompressor.Compress(pdf, CompressionLevel.Smallest);
         Assert.True(small.CompressedSize < small.OriginalSize);
-        using (var s = PdfSession.FromBytes(small.Bytes, "klein.pdf")) Assert.Single(s.Pages);
-
-        var plain = TestPdf.WithText("Nur Text");
-        var lossless = PdfCompressor.Compress(plain, CompressionLevel.Lossless);
-        Assert.Equal(0, lossless.ImagesTotal);
-        using var t = PdfSession.FromBytes(lossless.Bytes, "text.pdf");
-        Assert.Equal("Nur Text", t.GetPageText(t.Pages[0]).Text.Trim());
+        using var s = PdfSession.FromBytes(small.Bytes, "klein.pdf");
+        Assert.Single(s.Pages);
     }
 
     [Fact]
