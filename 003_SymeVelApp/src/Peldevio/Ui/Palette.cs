@@ -158,6 +158,9 @@ public sealed class Palette
         Add(x => x.OfType<RadioButton>().Class("tab").Class(":pointerover"), (TemplatedControl.ForegroundProperty, Brush("Text")), (TemplatedControl.BackgroundProperty, Brush("Bg2")));
         Add(x => x.OfType<RadioButton>().Class("tab").Class(":checked"), (TemplatedControl.ForegroundProperty, Brush("Accent")), (TemplatedControl.BorderBrushProperty, Brush("Accent")));
 
+        // Lists (thumbnails, search hits, fields) lie on their panel's background.
+        Add(x => x.Is<ListBox>(), (TemplatedControl.BackgroundProperty, Avalonia.Media.Brushes.Transparent));
+
         // Text boxes that edit on the PDF page keep the size and box the page gives them.
         Add(x => x.Is<TextBox>().Class("pdffield"), (Layoutable.MinHeightProperty, 0.0), (Layoutable.MinWidthProperty, 0.0),
             (TemplatedControl.CornerRadiusProperty, new CornerRadius(0)), (TemplatedControl.BorderThicknessProperty, new Thickness(0)),
