@@ -13,25 +13,6 @@ namespace SymeVel.Tests;
 
 public class AppStartTests
 {
-    /// <summary>
-    /// As AppHarness.Pump, but it waits inside the dispatcher's own loop, so dispatcher timers (the viewer's render
-    /// timer) tick: under AppHarness.Pump's Thread.Sleep they tick only in the first test of a run that starts one,
-    /// and a later test's pages stay unrendered.
-    /// </summary>
-    internal static bool Pump(Func<bool>? done = null, int timeoutMs = 10000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        do
-        {
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (done?.Invoke() == true) return true;
-            using var wait = new CancellationTokenSource(20);
-            Avalonia.Threading.Dispatcher.UIThread.MainLoop(wait.Token);
-        } while (done is not null && DateTime.UtcNow < until);
-        return done is null;
-    }
-
     [AvaloniaFact]
     public void StartupFileIsOpenedAndItsFirstPageRendered()
     {

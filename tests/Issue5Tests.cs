@@ -30,8 +30,6 @@ public class Issue5Tests
         return file;
     }
 
-    private static bool Pump(Func<bool>? done = null, int timeoutMs = 10000) => AppStartTests.Pump(done, timeoutMs);
-
     private static PdfSession? Session(MainView view) => Get<PdfSession?>(view, "_session");
 
     private static void Key(Window window, Key key, PhysicalKey physical, RawInputModifiers mods = RawInputModifiers.None)
