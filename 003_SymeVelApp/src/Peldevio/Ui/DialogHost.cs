@@ -41,6 +41,8 @@ public sealed class DialogHost : Panel
     public DialogHost()
     {
         Instance = this;
+        // Takes the focus back when the element focused before a dialog is gone, so the view's keys keep working.
+        Focusable = true;
         SizeChanged += (_, _) => { foreach (var d in _open) Fit(d); };
     }
 
@@ -232,7 +234,7 @@ public sealed class DialogHost : Panel
     {
         if (!_open.Remove(dialog)) return;
         Children.Remove(dialog.Layer);
-        dialog.FocusBefore?.Focus();
+        if (dialog.FocusBefore?.Focus() != true) Focus();
         dialog.Done.TrySetResult(result);
     }
 
