@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SymeVel.App.Model;
 
 namespace SymeVel.App.Services;
 
