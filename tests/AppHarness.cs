@@ -37,6 +37,14 @@ public static class AppHarness
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
+    /// <summary>Writes <paramref name="bytes"/> as <paramref name="name"/> into a new temporary folder.</summary>
+    public static string TempFile(string name, byte[] bytes)
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel").FullName, name);
+        File.WriteAllBytes(file, bytes);
+        return file;
+    }
+
     /// <summary>Shows a main view in a window, opening <paramref name="file"/> as the program does at start.</summary>
     public static (Window Window, MainView View) Start(string? file = null)
     {

@@ -16,9 +16,7 @@ public class AppStartTests
     [AvaloniaFact]
     public void StartupFileIsOpenedAndItsFirstPageRendered()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel").FullName, "beispiel.pdf");
-        File.WriteAllBytes(file, TestPdf.WithText("Seite eins", "Seite zwei"));
-        var (window, view) = Start(file);
+        var (window, view) = Start(TempFile("beispiel.pdf", TestPdf.WithText("Seite eins", "Seite zwei")));
         var viewer = Get<DocumentView>(view, "Viewer");
         Assert.True(Pump(() => viewer.Session is { } s && viewer.ViewFor(s.Pages[0]) is { } pv
             && Get<object?>(pv, "_baseBitmap") is not null), "Die erste Seite wurde nicht gerendert.");
@@ -39,8 +37,7 @@ public class AppStartTests
     [AvaloniaFact]
     public void StartScreenListsRecentFilesAndOpensOne()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel").FullName, "zuletzt.pdf");
-        File.WriteAllBytes(file, TestPdf.WithText("Zuletzt"));
+        var file = TempFile("zuletzt.pdf", TestPdf.WithText("Zuletzt"));
         SymeVelApp.Settings.AddRecent(new RecentFile { Name = "zuletzt.pdf", Path = file });
         var (window, view) = Start();
         Assert.True(Get<Panel>(view, "_emptyState").IsVisible);

@@ -26,12 +26,7 @@ public class Issue10Tests
     private static void UseSettings(AppSettings settings) =>
         typeof(SymeVelApp).GetProperty(nameof(SymeVelApp.Settings))!.SetValue(null, settings);
 
-    private static string SamplePdf(string name = "beispiel.pdf")
-    {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel-i10").FullName, name);
-        File.WriteAllBytes(file, TestPdf.WithText("Seite eins", "Seite zwei"));
-        return file;
-    }
+    private static string SamplePdf() => TempFile("beispiel.pdf", TestPdf.WithText("Seite eins", "Seite zwei"));
 
     /// <summary>Clicks the button that shows <paramref name="text"/> with the headless mouse, as a user does.</summary>
     private static void Click(Window window, string text, Control? within = null)

@@ -23,13 +23,6 @@ namespace SymeVel.Tests;
 /// <summary>Jobs 2–4 (job 1 in AppStartTests): open and view, search, select text and copy it; as a user reaches them in the main view.</summary>
 public class Issue5Tests
 {
-    private static string Write(string name, byte[] bytes)
-    {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel-i5").FullName, name);
-        File.WriteAllBytes(file, bytes);
-        return file;
-    }
-
     private static PdfSession? Session(MainView view) => Get<PdfSession?>(view, "_session");
 
     private static void Key(Window window, Key key, PhysicalKey physical, RawInputModifiers mods = RawInputModifiers.None)
@@ -44,7 +37,7 @@ public class Issue5Tests
     [AvaloniaFact]
     public void DroppedPdfOpensAndThumbnailsBookmarksZoomAndHandMoveTheView()
     {
-        var file = Write("gezogen.pdf", TestPdf.WithOutline("Eins", "Zwei", "Drei"));
+        var file = TempFile("gezogen.pdf", TestPdf.WithOutline("Eins", "Zwei", "Drei"));
         var (window, view) = Start();
         var storage = Run(() => window.StorageProvider.TryGetFileFromPathAsync(file))!;
         var data = new DataTransfer();
@@ -93,7 +86,7 @@ public class Issue5Tests
     public void PasswordProtectedPdfAsksAgainAfterAWrongPasswordAndOpensWithTheRightOne()
     {
         using var plain = PdfSession.FromBytes(TestPdf.WithText("Geheim"), "g.pdf");
-        var file = Write("geheim.pdf", plain.WriteToBytes(new SaveOptions
+        var file = TempFile("geheim.pdf", plain.WriteToBytes(new SaveOptions
             { Security = new SecurityOptions { UserPassword = "offen", OwnerPassword = "chef" } }));
         var (window, view) = Start();
         var dialogs = Get<Peldevio.Ui.DialogHost>(view, "Dialogs");
@@ -131,7 +124,7 @@ public class Issue5Tests
     [AvaloniaFact]
     public void CtrlFSearchListsHitsStepsAndSaysWhenNothingIsFound()
     {
-        var (window, view) = Start(Write("suche.pdf", TestPdf.WithText("Haus Hausbau", "das haus")));
+        var (window, view) = Start(TempFile("suche.pdf", TestPdf.WithText("Haus Hausbau", "das haus")));
         Pump(() => Session(view) is not null);
         var viewer = Get<DocumentView>(view, "Viewer");
         var count = Get<TextBlock>(view, "SearchCountText");
@@ -169,7 +162,7 @@ public class Issue5Tests
     [AvaloniaFact]
     public void SearchPanelOptionsChangeTheHitsShown()
     {
-        var (window, view) = Start(Write("optionen.pdf", TestPdf.WithText("Haus Hausbau", "das haus")));
+        var (window, view) = Start(TempFile("optionen.pdf", TestPdf.WithText("Haus Hausbau", "das haus")));
         Pump(() => Session(view) is not null);
         var count = Get<TextBlock>(view, "SearchCountText");
         Call(view, "ShowSearch");
@@ -199,7 +192,7 @@ public class Issue5Tests
         using var ms = new MemoryStream();
         doc.Save(ms, false);
 
-        var (window, view) = Start(Write("gliederung.pdf", ms.ToArray()));
+        var (window, view) = Start(TempFile("gliederung.pdf", ms.ToArray()));
         Pump(() => Session(view) is not null);
         var tree = Get<TreeView>(view, "OutlineTree");
         var items = ((IEnumerable<OutlineItem>)tree.ItemsSource!).ToList();
@@ -212,7 +205,7 @@ public class Issue5Tests
         Pump();
         Assert.Equal(2, Get<DocumentView>(view, "Viewer").CurrentPageIndex);
 
-        Run(() => view.OpenLocalPathAsync(Write("ohne.pdf", TestPdf.WithText("A"))));
+        Run(() => view.OpenLocalPathAsync(TempFile("ohne.pdf", TestPdf.WithText("A"))));
         Assert.Empty((IEnumerable<OutlineItem>)tree.ItemsSource!);
         Assert.True(Get<TextBlock>(view, "NoBookmarksText").IsVisible);
         window.Close();
@@ -223,7 +216,7 @@ public class Issue5Tests
     [AvaloniaFact]
     public void TextToolSelectsTextAndCtrlCCopiesIt()
     {
-        var (window, view) = Start(Write("markieren.pdf", TestPdf.WithText("Kopiere mich bitte")));
+        var (window, view) = Start(TempFile("markieren.pdf", TestPdf.WithText("Kopiere mich bitte")));
         var viewer = Get<DocumentView>(view, "Viewer");
         Pump(() => Session(view) is { } s && viewer.ViewFor(s.Pages[0]) is not null);
         var page = Session(view)!.Pages[0];

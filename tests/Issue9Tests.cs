@@ -23,13 +23,6 @@ namespace SymeVel.Tests;
 /// <summary>Jobs 12–15: page tools, new documents, compression, properties and password.</summary>
 public class Issue9Tests
 {
-    private static string TempFile(string name, byte[] bytes)
-    {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("symevel-i9").FullName, name);
-        File.WriteAllBytes(file, bytes);
-        return file;
-    }
-
     /// <summary>Starts the program with <paramref name="file"/> and waits until it is open.</summary>
     private static (Window Window, MainView View) Open(string file)
     {
