@@ -9,8 +9,10 @@ using SymeVel.App.Services;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(SymeVel.Tests.AppHarness))]
-// The app's statics (settings, platform, palette) and the headless session are shared: one test at a time.
+// The app's statics (settings, platform, palette) and the headless session are shared: one test at a time, in one
+// application for the whole run.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace SymeVel.Tests;
 

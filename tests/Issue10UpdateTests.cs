@@ -123,3 +123,34 @@ public class Issue10UpdateTests
         finally { property.SetValue(null, null); }
     }
 }
+
+/// <summary>Job 18's feed in a company build (tests/run.sh builds the tests once more as one, configuration Company).</summary>
+public class CompanyFeedTests
+{
+    [Fact, Trait("Build", "Company")]
+    public async Task NewerPackIsCachedOnlyWhenItsSha256MatchesTheFeed()
+    {
+        var folder = Environment.GetEnvironmentVariable("SYMEVEL_TEST_COMPANY_FOLDER")
+            ?? throw new InvalidOperationException("SYMEVEL_TEST_COMPANY_FOLDER fehlt: tests/run.sh startet den Stand-in für den Firmen-Feed.");
+        Assert.True(CompanyBranding.IsCompanyBuild);
+        // The cache goes to the user's local data folder: a fresh one for this test.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("symevel-data").FullName);
+        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalvoVel", "SymeVel", "theme.zip");
+
+        // Pack version 2 of this build's company, and the feed the company publishes for it.
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "theme", "pack2.zip"), System.IO.Compression.ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("theme.json").Open()))
+            writer.Write($$"""{ "schema": 1, "version": 2, "company": { "id": "{{CompanyBranding.CompanyId}}", "name": "Testfirma" }, "colors": { "Accent": "#00A050" } }""");
+        var pack = File.ReadAllBytes(Path.Combine(folder, "theme", "pack2.zip"));
+        void Publish(string sha) => File.WriteAllText(Path.Combine(folder, "theme", "theme.json"),
+            $$"""{ "version": 2, "pack": "{{CompanyBranding.Feed}}theme/pack2.zip", "sha256": "{{sha}}", "size": {{pack.Length}} }""");
+
+        Publish(Convert.ToHexString(SHA256.HashData([.. pack, 0])));
+        Assert.Null(await CompanyBranding.CheckForUpdateAsync(TestContext.Current.CancellationToken));
+        Assert.False(File.Exists(cache));
+
+        Publish(Convert.ToHexString(SHA256.HashData(pack)));
+        Assert.Equal(2, await CompanyBranding.CheckForUpdateAsync(TestContext.Current.CancellationToken));
+        Assert.Equal(pack, File.ReadAllBytes(cache));
+    }
+}

@@ -3,8 +3,9 @@
 //  - the download server behind UpdateCheck.DefaultUrl / CompanyBranding.UpdateUrl:
 //    download/latest.json, made from the newest file in the given folder (version from the
 //    command line, size and SHA-256 computed from the file), and download/<file> itself;
-//  - the company theme feed (CompanyBranding.Feed): theme/theme.json and the pack, made from the
-//    newest .zip in <folder>/theme (version read from the pack's theme.json);
+//  - the company theme feed (CompanyBranding.Feed): theme/theme.json and the pack; the feed is the
+//    file <folder>/theme/theme.json when one is published there, else made from the newest .zip in
+//    <folder>/theme (version read from the pack's theme.json);
 //  - the licence server (License, SYMEVEL_LICENSE_URL): license/... refuses every activation.
 using System.Globalization;
 using System.IO.Compression;
@@ -74,6 +75,8 @@ app.MapGet("/download/{name}", (string name) => ServeFile(folder, name));
 var themeFolder = Path.Combine(folder, "theme");
 app.MapGet("/theme/theme.json", () =>
 {
+    var published = Path.Combine(themeFolder, "theme.json");
+    if (File.Exists(published)) return Results.File(published, "application/json");
     var pack = Directory.Exists(themeFolder) ? Newest(Directory.EnumerateFiles(themeFolder, "*.zip")) : null;
     if (pack is null) return Results.NotFound();
     using var zip = ZipFile.OpenRead(pack.FullName);
