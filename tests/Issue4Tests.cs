@@ -82,10 +82,12 @@ public class Issue4Tests
         using (var decoded = SKBitmap.Decode(png))
             Assert.Equal(SKColors.Red, decoded.GetPixel(2, 1));
 
-        // JPEG (and PNG) are embedded as they are, not re-encoded.
+        // JPEG and 8-bit PNG are embedded as they are, not re-encoded.
         using var photo = new SKBitmap(5, 7);
         var jpeg = photo.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
         Assert.Same(jpeg, ImageLoader.ToPdfCompatible(jpeg));
+        var flat = photo.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+        Assert.Same(flat, ImageLoader.ToPdfCompatible(flat));
         Assert.Equal((5, 7), ImageLoader.GetPixelSize(jpeg));
 
         Assert.Throws<NotSupportedException>(() => ImageLoader.ToPdfCompatible("kein Bild"u8.ToArray()));

@@ -133,8 +133,8 @@ public class Issue9Tests
         Assert.Equal((595.28, 841.89), (Math.Round(blank.Pages[0].Geometry.Width, 2), Math.Round(blank.Pages[0].Geometry.Height, 2)));
         Assert.True(blank.IsDirty);
 
-        // Pages follow the file names: a.jpg, b.png, c.bmp.
-        var images = new List<(string, byte[])> { ("c.bmp", Bmp(40, 30)), ("a.jpg", Photo(SKEncodedImageFormat.Jpeg)), ("b.png", Photo(SKEncodedImageFormat.Png)) };
+        // Pages follow the file names: a.jpg, b.png (16 bits per channel, which PDFsharp does not read itself), c.bmp.
+        var images = new List<(string, byte[])> { ("c.bmp", Bmp(40, 30)), ("a.jpg", Photo(SKEncodedImageFormat.Jpeg)), ("b.png", Photo(SKEncodedImageFormat.Png, SKColorType.RgbaF16)) };
         var create = (Task)Call(view, "CreateFromImagesAsync", images)!;
         Run(() => create);
         var s = Get<PdfSession>(view, "_session");
@@ -146,14 +146,15 @@ public class Issue9Tests
         window.Close();
     }
 
-    private static byte[] Photo(SKEncodedImageFormat format)
+    private static byte[] Photo(SKEncodedImageFormat format, SKColorType type = SKColorType.Bgra8888)
     {
         using var bmp = new SKBitmap(800, 600);
         var random = new Random(3);
         for (int y = 0; y < bmp.Height; y++)
             for (int x = 0; x < bmp.Width; x++)
                 bmp.SetPixel(x, y, new SKColor((byte)(x / 4 + random.Next(30)), (byte)(y / 3), (byte)random.Next(256)));
-        using var data = bmp.Encode(format, 95);
+        using var copy = bmp.Copy(type);
+        using var data = copy.Encode(format, 95);
         return data.ToArray();
     }
 

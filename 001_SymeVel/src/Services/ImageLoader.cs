@@ -56,8 +56,8 @@ public static class ImageLoader
 #else
     public static byte[] ToPdfCompatible(byte[] bytes)
     {
-        if (IsJpeg(bytes) || IsPng(bytes)) return bytes;
-        // Other formats (BMP, GIF, ...) are decoded by Skia, first frame only, and stored as PNG.
+        if (IsJpeg(bytes) || IsPng(bytes) && PdfSharpReadsPng(bytes)) return bytes;
+        // Other formats (BMP, GIF, PNG with 16 bits per channel, ...) are decoded by Skia, first frame only, and stored as 8-bit PNG.
         using var codec = SKCodec.Create(new MemoryStream(bytes)) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
         using var bitmap = SKBitmap.Decode(codec);
         using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
@@ -70,6 +70,9 @@ public static class ImageLoader
         using var codec = SKCodec.Create(new MemoryStream(bytes)) ?? throw new NotSupportedException("Das Bildformat wird nicht unterstützt.");
         return (codec.Info.Width, codec.Info.Height);
     }
+
+    // PDFsharp's PNG reader takes 8 bits per sample, and palettes of 1 or 4 bits (IHDR: bit depth at 24, colour type at 25).
+    private static bool PdfSharpReadsPng(byte[] b) => b.Length > 25 && (b[24] == 8 || b[25] == 3 && b[24] is 1 or 4);
 #endif
 
     private static bool IsJpeg(byte[] b) => b.Length > 3 && b[0] == 0xFF && b[1] == 0xD8 && b[2] == 0xFF;
