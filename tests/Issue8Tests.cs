@@ -9,6 +9,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
+using Material.Icons;
+using Material.Icons.Avalonia;
 using Peldevio.Ui;
 using SymeVel.App;
 using SymeVel.App.Dialogs;
@@ -255,6 +257,8 @@ public class Issue8Tests
         (window, view) = Open(signedFile);
         list = Get<StackPanel>(view, "SignaturesList");
         Assert.True(Pump(() => list.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Ungültig – Dokument wurde verändert")));
+        // A broken signature gets the red cross; only a file extended after signing keeps the warning.
+        Assert.Equal(MaterialIconKind.CloseCircle, list.GetLogicalDescendants().OfType<MaterialIcon>().Single().Kind);
         window.Close();
     }
 

@@ -52,13 +52,13 @@ public sealed partial class MainView
             var icon = UiKit.Icon(s.Status switch
             {
                 SignatureStatus.Valid => MaterialIconKind.CheckCircle,
-                SignatureStatus.ModifiedAfterSigning => MaterialIconKind.CloseCircle,
+                SignatureStatus.Invalid => MaterialIconKind.CloseCircle,
                 _ => MaterialIconKind.AlertCircle,
             }, 18);
             icon.Bind(Material.Icons.Avalonia.MaterialIcon.ForegroundProperty, icon.GetResourceObservable(s.Status switch
             {
                 SignatureStatus.Valid => "Success",
-                SignatureStatus.ModifiedAfterSigning => "Danger",
+                SignatureStatus.Invalid => "Danger",
                 _ => "Warning",
             }));
             head.Children.Add(icon);
