@@ -76,16 +76,16 @@ public partial class MainWindow : Window
         PdfRect bounds = widget.Bounds;
         var posRow = new StackPanel { Orientation = Orientation.Horizontal };
         // PDF coordinates are in points (72 per inch), so millimetres are converted with v * 72 /
-        // 25.4; 10 mm becomes about 28.35 pt. Each box rebuilds the rectangle from the bounds read
-        // when this panel was built, changing only its own coordinate.
-        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.X), v => widget.Bounds = new PdfRect(v * 72 / 25.4, bounds.Y, bounds.Width, bounds.Height), "0.#", 58));
+        // 25.4; 10 mm becomes about 28.35 pt. Each box rebuilds the rectangle from the widget's
+        // current bounds, changing only its own coordinate.
+        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.X), v => widget.Bounds = new PdfRect(v * 72 / 25.4, widget.Bounds.Y, widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
         posRow.Children.Add(new TextBlock { Text = " / ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.Y), v => widget.Bounds = new PdfRect(bounds.X, v * 72 / 25.4, bounds.Width, bounds.Height), "0.#", 58));
+        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.Y), v => widget.Bounds = new PdfRect(widget.Bounds.X, v * 72 / 25.4, widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
         geom.Children.Add(Row("X / Y (mm)", posRow));
         var sizeRow = new StackPanel { Orientation = Orientation.Horizontal };
-        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Width), v => widget.Bounds = new PdfRect(bounds.X, bounds.Y, v * 72 / 25.4, bounds.Height), "0.#", 58));
+        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Width), v => widget.Bounds = new PdfRect(widget.Bounds.X, widget.Bounds.Y, v * 72 / 25.4, widget.Bounds.Height), "0.#", 58));
         sizeRow.Children.Add(new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Height), v => widget.Bounds = new PdfRect(bounds.X, bounds.Y, bounds.Width, v * 72 / 25.4), "0.#", 58));
+        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Height), v => widget.Bounds = new PdfRect(widget.Bounds.X, widget.Bounds.Y, widget.Bounds.Width, v * 72 / 25.4), "0.#", 58));
         geom.Children.Add(Row("B × H (mm)", sizeRow));
 
         var actions = new WrapPanel();
