@@ -176,6 +176,7 @@ public partial class MainWindow : Window
     /// </summary>
     private int _searchIndex = -1;
     private string _lastQuery = "";
+    private PdfSession? _compressingSession;
     private readonly AppSettings _settings = AppSettings.Load();
 
     /// <param name="startupFile">Optional: Pfad, der sofort geöffnet wird (Explorer-Integration).</param>
@@ -279,8 +280,9 @@ public partial class MainWindow : Window
         Viewer.Session = session;
         Viewer.SetZoomMode(ZoomMode.FitWidth);
         // The old session is disposed only after the viewer has switched to the new one, so the
-        // viewer never holds a disposed session.
-        previous?.Dispose();
+        // viewer never holds a disposed session. A session still being compressed is disposed
+        // when its compression ends.
+        if (previous != _compressingSession) previous?.Dispose();
         ModeFillBtn.IsChecked = true;
         ModeDesignBtn.IsChecked = false;
 
@@ -555,6 +557,8 @@ public partial class MainWindow : Window
         var level = CompressDialog.Show(this, PdfCompressor.HasDigitalSignatures(session));
         if (level is null) return;
         var options = CreateSaveOptions();
+        string displayName = session.DisplayName;
+        _compressingSession = session;
 
         Mouse.OverrideCursor = Cursors.Wait;
         SetStatus("Wird komprimiert …");
@@ -570,7 +574,12 @@ public partial class MainWindow : Window
             ShowError("Komprimieren fehlgeschlagen.\n\n" + ex.Message);
             return;
         }
-        finally { Mouse.OverrideCursor = null; SetStatus(""); }
+        finally
+        {
+            Mouse.OverrideCursor = null; SetStatus("");
+            _compressingSession = null;
+            if (session != _session) session.Dispose();
+        }
 
         // Nothing is written when this level does not shrink the file.
         if (!result.Improved)
@@ -588,7 +597,7 @@ public partial class MainWindow : Window
                 MessageBoxButton.YesNo, DialogIcon.Info) != MessageBoxResult.Yes) return;
 
         string? path = AskSavePath("Komprimierte Kopie speichern",
-            Path.GetFileNameWithoutExtension(session.DisplayName) + "_komprimiert.pdf");
+            Path.GetFileNameWithoutExtension(displayName) + "_komprimiert.pdf");
         if (path is null) return;
         RunWithErrors("Komprimierte Kopie speichern", () =>
         {
