@@ -163,7 +163,7 @@ public partial class MainWindow : Window
     private void ApplyInkColor(uint? c) => ModifyAll(o => { if (o is InkObject i && c is { } v) i.Color = v; }, "Farbe ändern");
     private void ApplyInkWidth(double v) => ModifyAll(o => { if (o is InkObject i) i.StrokeWidth = Math.Clamp(v, 0.2, 40); }, "Strichstärke ändern");
     private void ApplyStrokeColor(uint? c) => ModifyAll(
-        o => { if (o is ShapeObject s) s.StrokeColor = c ?? ((s.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse) ? s.StrokeColor : null); }, "Linienfarbe ändern");
+        o => { if (o is ShapeObject s) s.StrokeColor = c ?? ((s.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse) ? null : s.StrokeColor); }, "Linienfarbe ändern");
     private void ApplyShapeWidth(double v) => ModifyAll(o => { if (o is ShapeObject s) s.StrokeWidth = Math.Clamp(v, 0.2, 40); }, "Strichstärke ändern");
     private void ApplyShapeFill(uint? c) => ModifyAll(o => { if (o is ShapeObject s) s.FillColor = c; }, "Füllung ändern");
     private void ApplyMarkupColor(uint? c) => ModifyAll(o => { if (o is MarkupObject m && c is { } v) m.Color = v; }, "Farbe ändern");
