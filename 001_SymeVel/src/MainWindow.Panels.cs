@@ -302,16 +302,16 @@ public partial class MainWindow
         {
             var b = o.Bounds;
             var xy = new StackPanel { Orientation = Orientation.Horizontal };
-            xy.Children.Add(NumberBox(Wpf.Mm(b.X), v => MoveTo(first, v, null), width: 58));
+            xy.Children.Add(NumberBox(Wpf.Mm(b.X), v => MoveTo(first, Wpf.Pt(v), null), width: 58));
             xy.Children.Add(new TextBlock { Text = " / ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-            xy.Children.Add(NumberBox(Wpf.Mm(b.Y), v => MoveTo(first, null, v), width: 58));
+            xy.Children.Add(NumberBox(Wpf.Mm(b.Y), v => MoveTo(first, null, Wpf.Pt(v)), width: 58));
             geo.Children.Add(Row("X / Y (mm)", xy));
             if (o is not NoteObject)
             {
                 var wh = new StackPanel { Orientation = Orientation.Horizontal };
-                wh.Children.Add(NumberBox(Wpf.Mm(b.Width), v => ResizeTo(first, v, null), width: 58));
+                wh.Children.Add(NumberBox(Wpf.Mm(b.Width), v => ResizeTo(first, Wpf.Pt(v), null), width: 58));
                 wh.Children.Add(new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-                wh.Children.Add(NumberBox(Wpf.Mm(b.Height), v => ResizeTo(first, null, v), width: 58));
+                wh.Children.Add(NumberBox(Wpf.Mm(b.Height), v => ResizeTo(first, null, Wpf.Pt(v)), width: 58));
                 geo.Children.Add(Row("B × H (mm)", wh));
             }
         }
