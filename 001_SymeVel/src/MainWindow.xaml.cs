@@ -152,7 +152,8 @@ public partial class MainWindow : Window
         {
             // Items are ints from the size list. The tolerance compares them with the double
             // default.
-            if (FontSizeBox.SelectedItem is int s && Math.Abs(s - Viewer.Defaults.FontSize) > 0.01)
+            if (FontSizeBox.SelectedItem is int s && (Math.Abs(s - Viewer.Defaults.FontSize) > 0.01 ||
+                Viewer.SelectedObjects.Any(o => o.Object is TextObject t && Math.Abs(t.FontSize - s) > 0.01)))
                 ApplyFontSize(s);
         };
         FontSizeBox.KeyDown += (_, e) =>
