@@ -147,6 +147,8 @@ public sealed class PageView : FrameworkElement
         if (!force && _requestedSize == new Size(deviceWidth, deviceHeight) && _base is not null) return;
         _requestedSize = new Size(deviceWidth, deviceHeight);
         RenderedRotation = Page.Rotation;
+        // Any old detail tile was cut for the previous size or content, so it is dropped.
+        _detail = null;
 
         long pixels = (long)deviceWidth * deviceHeight;
         int baseWidth = deviceWidth, baseHeight = deviceHeight;
@@ -158,11 +160,6 @@ public sealed class PageView : FrameworkElement
             double k = Math.Sqrt((double)BasePixelsWhenTiled / pixels);
             baseWidth = Math.Max(1, (int)(deviceWidth * k));
             baseHeight = Math.Max(1, (int)(deviceHeight * k));
-        }
-        else
-        {
-            // The base is already at full resolution here, so any old detail tile is dropped.
-            _detail = null;
         }
 
         _owner.Queue.Enqueue(new RenderRequest
