@@ -98,7 +98,11 @@ public sealed class DataTableSource
         // The decoder throws on invalid bytes, which is what triggers the fallback. A lenient
         // decoder would silently insert replacement characters.
         try { text = new UTF8Encoding(false, true).GetString(bytes); }
-        catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(bytes); } // unreliable → Windows-1252-style fallback
+        catch (DecoderFallbackException)
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            text = Encoding.GetEncoding(1252).GetString(bytes); // unreliable → Windows-1252 fallback
+        }
         // GetString keeps a leading BOM. Without this trim the first header would start with
         // U+FEFF and never match a field name.
         text = text.TrimStart('\uFEFF');
@@ -112,7 +116,15 @@ public sealed class DataTableSource
         var records = ParseCsv(text, sep).ToList();
         if (records.Count == 0) return source;
 
-        source.Headers.AddRange(records[0].Select((h, i) => h.Trim().Length > 0 ? h.Trim() : $"Spalte {i + 1}"));
+        // Header row → unique column names.
+        for (int i = 0; i < records[0].Count; i++)
+        {
+            string h = records[0][i].Trim().Length > 0 ? records[0][i].Trim() : $"Spalte {i + 1}";
+            string name = h;
+            int n = 2;
+            while (source.Headers.Contains(name)) name = $"{h} ({n++})";
+            source.Headers.Add(name);
+        }
         // Take runs before the blank-record skip, so blank records count toward maxRows here.
         foreach (var rec in records.Skip(1).Take(maxRows))
         {
