@@ -636,7 +636,40 @@ public sealed class PdfiumDocument : IDisposable
     {
         lock (PdfiumLibrary.Sync)
         {
-            return SaveInternal(_doc, removeSecurity);
+            // Widgets hidden only for display get their file flags back while the copy is written.
+            SetHiddenByUs(false);
+            try
+            {
+                return SaveInternal(_doc, removeSecurity);
+            }
+            finally
+            {
+                SetHiddenByUs(true);
+            }
+        }
+    }
+
+    private void SetHiddenByUs(bool hidden)
+    {
+        // Grouped by page so that each page is fetched once per pass.
+        foreach (var group in _hiddenByUs.GroupBy(p => p.Page).ToList())
+        {
+            var page = GetPage(group.Key);
+            foreach (var (_, annotIndex) in group)
+            {
+                var annot = PdfiumNative.FPDFPage_GetAnnot(page, annotIndex);
+                if (annot == IntPtr.Zero) continue;
+                try
+                {
+                    var flags = PdfiumNative.FPDFAnnot_GetFlags(annot);
+                    PdfiumNative.FPDFAnnot_SetFlags(annot,
+                        hidden ? flags | AnnotationFlag.Hidden : flags & ~AnnotationFlag.Hidden);
+                }
+                finally
+                {
+                    PdfiumNative.FPDFPage_CloseAnnot(annot);
+                }
+            }
         }
     }
 
