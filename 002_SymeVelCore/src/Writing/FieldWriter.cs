@@ -337,10 +337,14 @@ internal sealed class FieldWriter
         if (f.Kind is FormFieldKind.ComboBox or FormFieldKind.ListBox)
         {
             var opt = new PdfArray(_doc);
+            PdfArray? oldOpt = PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
             foreach (string o in f.Options)
-                opt.Elements.Add(PdfLowLevel.Str(o));
-            // /Opt is rebuilt as plain strings from the model's options, replacing any
-            // export/label pairs.
+            {
+                string exp = LabelToExport(oldOpt, o);
+                opt.Elements.Add(exp == o ? PdfLowLevel.Str(o) : new PdfArray(_doc, PdfLowLevel.Str(exp), PdfLowLevel.Str(o)));
+            }
+            // /Opt is rebuilt from the model's options, keeping the export string of any
+            // existing export/label pair.
             fieldDict.Elements["/Opt"] = opt;
         }
 
@@ -411,9 +415,9 @@ internal sealed class FieldWriter
                 break;
             case FormFieldKind.ComboBox:
                 {
-                    // ApplyProperties runs before this and rewrites /Opt as plain strings, so
-                    // after a property change LabelToExport finds no export/label pairs and the
-                    // label itself becomes /V.
+                    // ApplyProperties runs before this and rebuilds /Opt keeping existing
+                    // export/label pairs, so LabelToExport still maps the label to its export
+                    // string.
                     PdfArray? optCombo = PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
                     fieldDict.Elements["/V"] = PdfLowLevel.Str(LabelToExport(optCombo, f.Value));
                     // A combo box stores its choice only in /V, so a stale /I index is dropped.
@@ -597,6 +601,8 @@ internal sealed class FieldWriter
             ff |= (1 << 14) | (1 << 15);                   // NoToggleToOff | Radio
         if (f.Kind == FormFieldKind.ComboBox)
             ff |= 1 << 17;                                 // Edit
+        if (f.Kind == FormFieldKind.PushButton)
+            ff |= 1 << 16;                                 // Pushbutton
         fieldDict.Elements["/FT"] = new PdfName(ft);
         // Dots are reserved for the field hierarchy, so a new name has them replaced by
         // underscores.
