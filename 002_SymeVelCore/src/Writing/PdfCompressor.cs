@@ -132,10 +132,11 @@ public static class PdfCompressor
             // the intermediate bytes.
             long original = reference?.Length ?? input.Length;
             byte[] chosen = output;
-            // If the result is not smaller, the untouched source file wins when there is one.
+            // If the result is not smaller, the untouched source file wins when there is one and
+            // no encryption was requested.
             // Otherwise the unencrypted intermediate wins, but only when no encryption was
             // requested; with security set, the encrypted output is kept even if it grew.
-            if (output.Length >= original && reference is not null)
+            if (output.Length >= original && reference is not null && security is null)
                 chosen = reference;
             else if (output.Length >= original && security is null)
                 chosen = input;
