@@ -34,7 +34,7 @@ internal static class FieldAppearance
     private static (double W, double H) LocalSize(FieldLook l)
     {
         // Quarter turns of 90 and 270 degrees swap width and height.
-        bool vertical = (l.Rotation / 90 % 2) == 1;
+        bool vertical = (l.Rotation / 90 % 2) != 0;
         return vertical ? (l.Height, l.Width) : (l.Width, l.Height);
     }
 
