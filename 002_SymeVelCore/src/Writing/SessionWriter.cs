@@ -418,6 +418,9 @@ public static class SessionWriter
         private void AddObjectAnnotation(Placed p, EditObject obj, PdfSharp.Pdf.Advanced.PdfFormXObject form, Matrix2D toUser)
         {
             var (localW, localH) = obj.LocalSize;
+            // Same 0.5 pt minimum as the form in BuildForm, so /Rect matches the appearance BBox.
+            localW = Math.Max(0.5, localW);
+            localH = Math.Max(0.5, localH);
             var rect = PdfLowLevel.TransformBox(toUser, 0, 0, localW, localH);
             // The form's /Matrix is the same transform used for /Rect, so the appearance lands on
             // the annotation box.
