@@ -183,7 +183,8 @@ public sealed partial class MainView
         if (c < sigs.Count)
         {
             var s = sigs[c];
-            PlaceSignatureInField(widget, s.LoadBytes(), s.PixelWidth, s.PixelHeight);
+            RunWithErrors("Unterschrift laden", () =>
+                PlaceSignatureInField(widget, s.LoadBytes(), s.PixelWidth, s.PixelHeight));
         }
         else if (c == sigs.Count)
         {
