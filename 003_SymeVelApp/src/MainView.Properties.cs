@@ -258,7 +258,7 @@ public sealed partial class MainView
         var combo = new ComboBox { ItemsSource = list, Width = width, FontSize = 12.5, SelectedItem = selected };
         combo.SelectionChanged += (_, _) =>
         {
-            if (combo.SelectedItem is string s && s != selected) commit(s);
+            if (combo.SelectedItem is string s && s != selected) { selected = s; commit(s); }
         };
         return combo;
     }
