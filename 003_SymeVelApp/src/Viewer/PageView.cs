@@ -169,6 +169,8 @@ public sealed class PageView : Control
 
         _requestedSize = new PixelSize(w, h);
         RenderedRotation = Page.Rotation;
+        // A crop made for the previous size or content must not stay on top of the new base.
+        _detail = null;
         // Multiply as long so that large sizes cannot overflow int.
         var pixels = (long)w * h;
         var fw = w;
@@ -181,11 +183,6 @@ public sealed class PageView : Control
             var factor = Math.Sqrt(3_500_000d / pixels);
             fw = Math.Max(1, (int)(w * factor));
             fh = Math.Max(1, (int)(h * factor));
-        }
-        else
-        {
-            // The full-size base is sharp enough, so a stale crop must not stay on top of it.
-            _detail = null;
         }
 
         _owner.Queue.Enqueue(new RenderRequest
@@ -259,7 +256,12 @@ public sealed class PageView : Control
                     return;
                 }
                 _detailRect = rectInView;
+                var oldDetail = _detail;
                 _detail = bmp;
+                if (!ReferenceEquals(oldDetail, bmp))
+                {
+                    oldDetail?.Dispose();
+                }
                 InvalidateVisual();
             },
         });
