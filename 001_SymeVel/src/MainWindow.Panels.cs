@@ -190,7 +190,7 @@ public partial class MainWindow
         if (editable) cb.Text = selected; else cb.SelectedItem = selected;
         // The commit only fires when the dropdown closes on a different string. For editable
         // boxes, Enter commits the typed text even when it is unchanged.
-        cb.DropDownClosed += (_, _) => { if (cb.SelectedItem is string s && s != selected) commit(s); };
+        cb.DropDownClosed += (_, _) => { if (cb.SelectedItem is string s && s != selected) { selected = s; commit(s); } };
         if (editable) cb.KeyDown += (_, e) => { if (e.Key == Key.Enter) commit(cb.Text); };
         return cb;
     }
