@@ -577,7 +577,8 @@ public partial class MainWindow
             var item = new System.Windows.Controls.MenuItem { Header = "Unterschrift „" + sig.Name + "“ einsetzen" };
             var captured = sig;
             // The image bytes are loaded only when the entry is clicked.
-            item.Click += (_, _) => PlaceSignatureInField(widget, captured.LoadBytes(), captured.PixelWidth, captured.PixelHeight);
+            item.Click += (_, _) => RunWithErrors("Unterschrift laden", () =>
+                PlaceSignatureInField(widget, captured.LoadBytes(), captured.PixelWidth, captured.PixelHeight));
             menu.Items.Add(item);
         }
         var create = new System.Windows.Controls.MenuItem { Header = "Neue Unterschrift zeichnen …" };
