@@ -106,14 +106,14 @@ public sealed partial class MainView : UserControl
     private void LoadSession(PdfSession? session, DocumentLocation? location)
     {
         // Handlers come off the old session before the swap, and it is disposed only after the
-        // viewer has been given the new session.
+        // viewer has been given the new session, unless a compression still reads it.
         var old = _session;
         if (old != null) { old.DirtyChanged -= OnDirtyChanged; old.History.StateChanged -= OnHistoryChanged; old.PagesChanged -= OnPagesChanged; old.FormChanged -= OnSessionFormChanged; }
         _session = session; _location = location;
         if (session != null) { session.DirtyChanged += OnDirtyChanged; session.History.StateChanged += OnHistoryChanged; session.PagesChanged += OnPagesChanged; session.FormChanged += OnSessionFormChanged; }
         Viewer.DesignMode = false; Viewer.Tool = ToolMode.Select; Viewer.Session = session;
         Viewer.SetZoomMode(ZoomMode.FitWidth);
-        old?.Dispose();
+        if (old != _compressingSession) old?.Dispose();
         UpdateDocumentUi(); RebuildThumbnails(); RebuildOutline(); RefreshFieldsPanel(); RefreshSignaturesPanel(); ClearSearch(); RebuildProperties();
         if (session != null && session.Warnings.Count > 0) { _warningText.Text = string.Join("  ", session.Warnings); _warningBar.IsVisible = true; }
         else _warningBar.IsVisible = false;

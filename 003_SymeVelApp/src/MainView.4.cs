@@ -335,8 +335,11 @@ public sealed partial class MainView : UserControl
         SaveOptions options = CreateSaveOptions();
         SetStatus("Wird komprimiert …");
         CompressionResult result;
+        var name = DocName;
+        _compressingSession = session;
         try { result = await Task.Run(() => PdfCompressor.Compress(session, options, chosen)); }
         catch (Exception ex) { SetStatus(""); await ShowError("Komprimieren fehlgeschlagen.\n\n" + ex.Message); return; }
+        finally { _compressingSession = null; if (session != _session) session.Dispose(); }
         SetStatus("");
         // If the chosen level does not shrink the file, nothing is written.
         if (!result.Improved)
@@ -357,7 +360,7 @@ public sealed partial class MainView : UserControl
         // session is never changed.
         if (await Dialogs.ShowAsync("PDF komprimieren", summary, ["Speichern unter …", "Verwerfen"], 0, 1) != 0) return;
         var file = await PickSaveAsync("Komprimierte Kopie speichern",
-            Path.GetFileNameWithoutExtension(DocName) + "_komprimiert.pdf", PdfType, "pdf");
+            Path.GetFileNameWithoutExtension(name) + "_komprimiert.pdf", PdfType, "pdf");
         if (file == null) return;
         try
         {

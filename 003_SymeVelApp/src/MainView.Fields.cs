@@ -21,6 +21,8 @@ public sealed partial class MainView : UserControl
 
     private PdfSession? _session;
     private DocumentLocation? _location;
+    /// <summary>The session a running compression reads; it is disposed when the compression ends.</summary>
+    private PdfSession? _compressingSession;
     private readonly AppSettings _settings = SymeVelApp.Settings;
     private readonly bool _mobile = Platform.Current.IsMobile;
     /// <summary>Narrow layout: icon-only ribbon, sidebar as drawer, properties as sheet, floating selection bar.</summary>
