@@ -108,9 +108,11 @@ public class Issue7Tests : IDisposable
     }
 
     /// <summary>The raw AcroForm field dictionaries of a PDF, read with PDFsharp (not with the app's reader).</summary>
-    private static Dictionary<string, PdfDictionary> RawFields(byte[] pdf)
+    private static Dictionary<string, PdfDictionary> RawFields(byte[] pdf) =>
+        RawFields(PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import));
+
+    private static Dictionary<string, PdfDictionary> RawFields(PdfDocument doc)
     {
-        var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
         var fields = doc.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements.GetArray("/Fields")!;
         return fields.Elements.Select(e => (PdfDictionary)((PdfReference)e).Value)
             .ToDictionary(d => d.Elements.GetString("/T"));
@@ -393,6 +395,31 @@ public class Issue7Tests : IDisposable
     }
 
     [Fact]
+    public void ComboExportValuesSurviveAPropertyChange()
+    {
+        // A combo whose options are [export label] pairs, as other PDF editors write them.
+        using var blank = AllKinds();
+        var doc = PdfReader.Open(new MemoryStream(blank.WriteToBytes()), PdfDocumentOpenMode.Modify);
+        var opt = new PdfArray(doc);
+        foreach (var (export, label) in new[] { ("r", "Rot"), ("g", "Grün"), ("b", "Blau") })
+            opt.Elements.Add(new PdfArray(doc, new PdfString(export), new PdfString(label)));
+        RawFields(doc)["Farbe"].Elements["/Opt"] = opt;
+        var paired = new MemoryStream();
+        doc.Save(paired);
+
+        using var s = PdfSession.FromBytes(paired.ToArray(), "paare.pdf");
+        var f = Field(s, "Farbe");
+        var before = f.CaptureState();
+        f.Tooltip = "Lieblingsfarbe";
+        f.PropertiesChanged = true;
+        s.CommitFieldChange(f, before, "Feldeigenschaft ändern");
+        s.SetFieldValue(f, "Grün");
+        var raw = RawFields(s.WriteToBytes())["Farbe"];
+        Assert.Equal("g", raw.Elements.GetString("/V"));
+        Assert.Equal("g", raw.Elements.GetArray("/Opt")!.Elements.GetArray(1)!.Elements.GetString(0));
+    }
+
+    [Fact]
     public void ImportedValuesAreCoercedPerKind()
     {
         using var s = AllKinds();
@@ -442,6 +469,12 @@ public class Issue7Tests : IDisposable
         var x = DataTableSource.Load(xlsx, "Fehlt");
         Assert.Equal(["Name", "Name (2)"], x.Headers);
         Assert.Equal("y", x.Rows[0]["Name (2)"]);
+
+        // CSV alike; and Windows-1252, where byte 0x80 is the euro sign.
+        File.WriteAllBytes(csv, System.Text.Encoding.Latin1.GetBytes("Preis;Preis\r\n5 \u0080;6\r\n"));
+        var c = DataTableSource.Load(csv);
+        Assert.Equal(["Preis", "Preis (2)"], c.Headers);
+        Assert.Equal("5 €", c.Rows.Single()["Preis"]);
     }
 
     [Fact]
