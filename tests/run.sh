@@ -12,7 +12,7 @@ stubdir=$(mktemp -d)
 stubpids=()
 stop_stubs() { for pid in "${stubpids[@]}"; do kill "$pid" 2>/dev/null; done; rm -rf "$stubdir"; }
 trap stop_stubs EXIT
-app_version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' 003_SymeVelApp/SymeVel.App.csproj | head -1)
+app_version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' SymeVel.App/SymeVel.App.csproj | head -1)
 for name in newer current company; do
   port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
   version=$([ "$name" = newer ] && echo 99.0.0 || echo "${app_version:-1.0.0}")
