@@ -46,8 +46,7 @@ public sealed class ExcelFormResult
             };
             if (first.Multiline)
             {
-                // PDF field flag bit 13: multiline.
-                field.SetFlag(4096, true);
+                field.SetFlag(FormFlags.Multiline, true);
             }
             if (first.Kind is FormFieldKind.CheckBox or FormFieldKind.RadioButton)
             {

@@ -40,17 +40,13 @@ public sealed class FormField
     /// loaded text counts as unchanged.
     /// </summary>
     public bool ValueChanged => Value != OriginalValue;
-    /// <summary>
-    /// Bits 1 and 2 of /Ff. The HasFlag masks below are 4096 = bit 13, 8192 = bit 14, 262144 = bit
-    /// 19, 2097152 = bit 22 and 16777216 = bit 25.
-    /// </summary>
-    public bool IsReadOnly => (Flags & 1) != 0;
-    public bool IsRequired => (Flags & 2) != 0;
-    public bool IsMultiline => HasFlag(4096);
-    public bool IsComb => HasFlag(16777216);
-    public bool IsPassword => HasFlag(8192);
-    public bool IsEditableCombo => HasFlag(262144);
-    public bool IsMultiSelect => HasFlag(2097152);
+    public bool IsReadOnly => (Flags & FormFlags.ReadOnly) != 0;
+    public bool IsRequired => (Flags & FormFlags.Required) != 0;
+    public bool IsMultiline => HasFlag(FormFlags.Multiline);
+    public bool IsComb => HasFlag(FormFlags.Comb);
+    public bool IsPassword => HasFlag(FormFlags.Password);
+    public bool IsEditableCombo => HasFlag(FormFlags.Edit);
+    public bool IsMultiSelect => HasFlag(FormFlags.MultiSelect);
 
     public bool HasFlag(int flag) => (Flags & flag) != 0;
     /// <summary>

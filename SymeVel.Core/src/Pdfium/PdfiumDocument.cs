@@ -79,8 +79,8 @@ public sealed class PdfiumDocument : IDisposable
                 {
                     2 => new PdfLoadException("Die Datei konnte nicht gelesen werden."),
                     3 => new PdfLoadException("Die Datei ist kein gültiges PDF-Dokument oder beschädigt."),
-                    4 => new PdfPasswordException(),
-                    5 => new PdfLoadException("Das Dokument verwendet eine nicht unterstützte Verschlüsselung."),
+                    PdfiumNative.FPDF_ERR_PASSWORD => new PdfPasswordException(),
+                    PdfiumNative.FPDF_ERR_SECURITY => new PdfLoadException("Das Dokument verwendet eine nicht unterstützte Verschlüsselung."),
                     _ => new PdfLoadException("Das PDF-Dokument konnte nicht geladen werden."),
                 };
             }
@@ -294,7 +294,7 @@ public sealed class PdfiumDocument : IDisposable
             {
                 fixed (byte* ptr = pixels)
                 {
-                    var bitmap = PdfiumNative.FPDFBitmap_CreateEx(w, h, 4, (IntPtr)ptr, stride);
+                    var bitmap = PdfiumNative.FPDFBitmap_CreateEx(w, h, PdfiumNative.FPDFBitmap_BGRA, (IntPtr)ptr, stride);
                     if (bitmap == IntPtr.Zero)
                     {
                         throw new OutOfMemoryException("Seitenbild konnte nicht erzeugt werden.");
@@ -694,9 +694,8 @@ public sealed class PdfiumDocument : IDisposable
             WriteBlock = Marshal.GetFunctionPointerForDelegate(write),
         };
 
-        // 2 writes a non-incremental copy; 3 additionally drops the encryption.
         var ok = PdfiumNative.FPDF_SaveAsCopy(doc, ref fileWrite,
-            (uint)(removeSecurity ? 3 : 2)) != 0;
+            removeSecurity ? PdfiumNative.FPDF_REMOVE_SECURITY : PdfiumNative.FPDF_NO_INCREMENTAL) != 0;
         // Keeps the write delegate reachable until FPDF_SaveAsCopy has returned. PDFium only holds
         // a raw function pointer to it, which does not keep the delegate alive, so without this
         // the delegate could be collected during the save.

@@ -300,7 +300,7 @@ public sealed class PdfSession : IDisposable
                     ExportValue = info.Kind is FormFieldKind.CheckBox or FormFieldKind.RadioButton
                         ? (string.IsNullOrEmpty(info.ExportValue) ? "Yes" : info.ExportValue) : "",
                     Rotation = entry.Geometry.BaseRotation,
-                    IsHidden = (info.AnnotFlags & 34) != 0,
+                    IsHidden = (info.AnnotFlags & (AnnotationFlag.Hidden | PdfiumNative.FPDF_ANNOT_FLAG_NOVIEW)) != 0,
                 };
                 field.Widgets.Add(widget);
                 // Only the first checked widget sets the value, because later ones find it

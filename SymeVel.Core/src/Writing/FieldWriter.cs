@@ -598,11 +598,11 @@ internal sealed class FieldWriter
         };
         int ff = f.Flags;
         if (f.Kind == FormFieldKind.RadioButton)
-            ff |= (1 << 14) | (1 << 15);                   // NoToggleToOff | Radio
+            ff |= FormFlags.NoToggleToOff | FormFlags.Radio;
         if (f.Kind == FormFieldKind.ComboBox)
-            ff |= 1 << 17;                                 // Edit
+            ff |= FormFlags.Combo;
         if (f.Kind == FormFieldKind.PushButton)
-            ff |= 1 << 16;                                 // Pushbutton
+            ff |= FormFlags.PushButton;
         fieldDict.Elements["/FT"] = new PdfName(ft);
         // Dots are reserved for the field hierarchy, so a new name has them replaced by
         // underscores.
