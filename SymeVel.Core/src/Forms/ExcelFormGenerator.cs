@@ -53,8 +53,7 @@ public static class ExcelFormGenerator
             : null;
         ws ??= wb.Worksheets.FirstOrDefault(w => w.Visibility == XLWorksheetVisibility.Visible)
                ?? throw new InvalidDataException("Die Arbeitsmappe enthält kein Tabellenblatt.");
-        var builder = new Builder(wb, ws, options);
-        return builder.Build();
+        return new Builder(wb, ws, options).Build();
     }
 
     /// <summary>

@@ -692,8 +692,7 @@ public sealed class PdfSession : IDisposable
     public PageEntry InsertImagePage(byte[] imageBytes, string name, int index)
     {
         var pdf = ImagePdf.Create(new[] { imageBytes }, 18);
-        var entry = InsertDocument(pdf, null, name, index)[0];
-        return entry;
+        return InsertDocument(pdf, null, name, index)[0];
     }
 
     #endregion

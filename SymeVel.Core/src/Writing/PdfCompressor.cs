@@ -257,11 +257,10 @@ public static class PdfCompressor
             // Removed from every page and from the catalog.
             foreach (var page in Pages())
             {
-                var pd = (PdfDictionary)page;
-                pd.Elements.Remove("/Thumb");
-                pd.Elements.Remove("/PieceInfo");
+                page.Elements.Remove("/Thumb");
+                page.Elements.Remove("/PieceInfo");
             }
-            ((PdfDictionary)_doc.Internals.Catalog).Elements.Remove("/PieceInfo");
+            _doc.Internals.Catalog.Elements.Remove("/PieceInfo");
         }
 
         /// <summary>
@@ -279,7 +278,7 @@ public static class PdfCompressor
                 {
                     // UserUnit enlarges the default unit, so the starting matrix scales placements
                     // back into plain 1/72-inch points.
-                    double userUnit = PdfLowLevel.GetNumber(((PdfDictionary)page).Elements["/UserUnit"]) ?? 1;
+                    double userUnit = PdfLowLevel.GetNumber(page.Elements["/UserUnit"]) ?? 1;
                     var resources = PdfLowLevel.GetDict(page, "/Resources");
                     Walk(ContentReader.ReadContent(page), resources, new Matrix(userUnit, 0, 0, userUnit, 0, 0), 0);
                 }

@@ -493,9 +493,9 @@ public static class SessionWriter
                     a.Elements["/C"] = PdfLowLevel.ColorArray(_doc, note.Color);
                     a.Elements["/Open"] = new PdfSharp.Pdf.PdfBoolean(false);
                     break;
-                case ImageObject:
-                    a.Elements["/Name"] = new PdfSharp.Pdf.PdfName(((ImageObject)obj).IsSignature ? "/SignHere" : "/Draft");
-                    a.Elements["/Contents"] = PdfLowLevel.Str(((ImageObject)obj).IsSignature ? "Unterschrift" : "Bild");
+                case ImageObject image:
+                    a.Elements["/Name"] = new PdfSharp.Pdf.PdfName(image.IsSignature ? "/SignHere" : "/Draft");
+                    a.Elements["/Contents"] = PdfLowLevel.Str(image.IsSignature ? "Unterschrift" : "Bild");
                     break;
             }
         }
