@@ -182,13 +182,13 @@ public static class ExcelFormGenerator
             for (int i = 0; i < nRows; i++)
             {
                 double h = _rowH[i] * _scale;
-                bool propagated = i > 0 && rowBreaks.Contains(_r1 + i - 1);
+                bool manualBreak = i > 0 && rowBreaks.Contains(_r1 + i - 1);
                 // A page breaks when the next row would overflow the usable height, or when the
                 // sheet has a manual break after the previous row. The i > breaks[^1] test keeps
                 // at least one row on every page, so a row taller than the page gets its own page
                 // instead of empty pages. Example: rows of 15 pt on a 720 pt usable height give 48
                 // rows per page.
-                if ((i > breaks[^1] && acc + h > usableH) || propagated)
+                if ((i > breaks[^1] && acc + h > usableH) || manualBreak)
                 {
                     breaks.Add(i);
                     acc = 0;
@@ -443,8 +443,8 @@ public static class ExcelFormGenerator
                 {
                     // Shifts the checkbox label right by the box size plus 3 pt, so it clears the
                     // checkbox drawn at X + 2.
-                    double box13 = Math.Min(rect.Height, 12) + 3;
-                    textRect = new RectD(rect.X + box13, rect.Y, Math.Max(1, rect.Width - box13), rect.Height);
+                    double shift = Math.Min(rect.Height, 12) + 3;
+                    textRect = new RectD(rect.X + shift, rect.Y, Math.Max(1, rect.Width - shift), rect.Height);
                 }
                 DrawCellText(g, box, textRect, text, boxes);
             }
@@ -508,7 +508,7 @@ public static class ExcelFormGenerator
             double size = Math.Max(1, font.FontSize * _scale);
             var pdfFont = PdfFonts.Create(font.FontName, size, font.Bold, font.Italic,
                 underline: font.Underline != XLFontUnderlineValues.None);
-            var color = new XSolidBrush(XColor.FromArgb((int)(ExcelColor.ToArgb(font.FontColor, _theme) ?? 0xFF000000) | unchecked((int)0xFF000000)));
+            var brush = new XSolidBrush(XColor.FromArgb((int)(ExcelColor.ToArgb(font.FontColor, _theme) ?? 0xFF000000) | unchecked((int)0xFF000000)));
 
             var align = style.Alignment;
             var hAlign = align.Horizontal switch
@@ -580,7 +580,7 @@ public static class ExcelFormGenerator
                     TextAlign.Right => textRect.Right - size0.Width,
                     _ => textRect.X,
                 };
-                g.DrawString(line, pdfFont, color,
+                g.DrawString(line, pdfFont, brush,
                     new XRect(x, y, Math.Max(1, size0.Width), lineH), XStringFormats.CenterLeft);
                 y += lineH;
             }
@@ -605,14 +605,14 @@ public static class ExcelFormGenerator
                     var off = pic.GetOffset(XLMarkerPosition.TopLeft);
                     double x = offsetX + (_colX[c] + off.X * 0.75) * _scale;
                     double y = rowY[r - start] + off.Y * 0.75 * _scale;
-                    double wPx = pic.Width * 0.75 * _scale, hPx = pic.Height * 0.75 * _scale;
+                    double width = pic.Width * 0.75 * _scale, height = pic.Height * 0.75 * _scale;
                     // Rewound so every copy starts at the beginning of the image data.
                     pic.ImageStream.Position = 0;
                     var ms = new MemoryStream();
                     pic.ImageStream.CopyTo(ms);
                     ms.Position = 0;
                     using var img = XImage.FromStream(ms);
-                    g.DrawImage(img, x, y, wPx, hPx);
+                    g.DrawImage(img, x, y, width, height);
                 }
                 catch (Exception ex) { _warnings.Add($"Bild „{pic.Name}\u201c konnte nicht übernommen werden ({ex.Message})."); }
             }
@@ -662,13 +662,13 @@ public static class ExcelFormGenerator
                 string label = text[1..].Trim();
                 // Example: a 15 pt row at scale 1 gives a 12 pt box. The box is never larger than
                 // the row height minus 2 pt.
-                double box13 = Math.Min(rect.Height - 2, 12 * Math.Max(0.7, _scale));
+                double boxSize = Math.Min(rect.Height - 2, 12 * Math.Max(0.7, _scale));
                 var def = new FieldDefinition
                 {
                     Name = label.Length > 0 ? Clean(label) : LabelFor(box, boxes) ?? "Kontrollkästchen",
                     Kind = FormFieldKind.CheckBox,
                     PageIndex = pageIndex,
-                    Bounds = new RectD(rect.X + 2, rect.Y + (rect.Height - box13) / 2, box13, box13),
+                    Bounds = new RectD(rect.X + 2, rect.Y + (rect.Height - boxSize) / 2, boxSize, boxSize),
                     SourceCell = source,
                     DefaultValue = text[0] is '☑' or '☒' ? "Ja" : "",
                     ExportValue = "Ja",
@@ -740,8 +740,8 @@ public static class ExcelFormGenerator
                     break;
                 case "kontrollkästchen" or "kontrollkaestchen" or "checkbox" or "check" or "haken" or "ja/nein" or "janein":
                     def.Kind = FormFieldKind.CheckBox;
-                    double box13 = Math.Min(rect.Height - 2, 12 * Math.Max(0.7, _scale));
-                    def.Bounds = new RectD(rect.X + (rect.Width - box13) / 2, rect.Y + (rect.Height - box13) / 2, box13, box13);
+                    double boxSize = Math.Min(rect.Height - 2, 12 * Math.Max(0.7, _scale));
+                    def.Bounds = new RectD(rect.X + (rect.Width - boxSize) / 2, rect.Y + (rect.Height - boxSize) / 2, boxSize, boxSize);
                     // The first option, if any, becomes the value written when the box is checked.
                     def.ExportValue = options.FirstOrDefault() ?? "Ja";
                     break;

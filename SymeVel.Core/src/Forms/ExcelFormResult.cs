@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SymeVel.Core.Model;
-using PsPage = SymeVel.Core.Model.PageEntry;
 
 namespace SymeVel.Core.Forms;
 
@@ -21,7 +20,7 @@ public sealed class ExcelFormResult
     /// One form field per field name. Every included definition that shares a name becomes
     /// a widget of that field, on its own page and with its own bounds.
     /// </summary>
-    public List<SymeVel.Core.Model.FormField> CreateFields(IReadOnlyList<PsPage> pages)
+    public List<SymeVel.Core.Model.FormField> CreateFields(IReadOnlyList<PageEntry> pages)
     {
         var fields = new List<SymeVel.Core.Model.FormField>();
         // Excluded definitions and those whose page index is past the last page are dropped.

@@ -392,10 +392,10 @@ internal sealed class FieldWriter
             return;
         // Double quotes are removed because the format is embedded inside a quoted JavaScript
         // string argument.
-        string accentStripped = PdfSession.NetToAcrobatDate(netFormat).Replace("\"", "");
+        string acrobatFormat = PdfSession.NetToAcrobatDate(netFormat).Replace("\"", "");
         var aa = PdfLowLevel.GetDict(fieldDict, "/AA") ?? new PdfDictionary(_doc);
-        aa.Elements["/F"] = JsAction($"AFDate_FormatEx(\"{accentStripped}\");");
-        aa.Elements["/K"] = JsAction($"AFDate_KeystrokeEx(\"{accentStripped}\");");
+        aa.Elements["/F"] = JsAction($"AFDate_FormatEx(\"{acrobatFormat}\");");
+        aa.Elements["/K"] = JsAction($"AFDate_KeystrokeEx(\"{acrobatFormat}\");");
         fieldDict.Elements["/AA"] = aa;
     }
 
@@ -586,7 +586,7 @@ internal sealed class FieldWriter
         bool radio = f.Kind == FormFieldKind.RadioButton;
         // A single non-radio widget shares one dictionary with its field; otherwise widgets become
         // /Kids pointing back through /Parent.
-        bool merged = widgets.Count > 1 || radio;          // radios always ship as parent + kids
+        bool hasKids = widgets.Count > 1 || radio;          // radios always ship as parent + kids
 
         var fieldDict = PdfLowLevel.NewDict(_doc, indirect: true);
         string ft = f.Kind switch
@@ -652,7 +652,7 @@ internal sealed class FieldWriter
         foreach (FormWidget w in widgets)
         {
             PdfPage page = _pageOf(w.Page)!;
-            var dict = merged ? PdfLowLevel.NewDict(_doc, indirect: true) : fieldDict;
+            var dict = hasKids ? PdfLowLevel.NewDict(_doc, indirect: true) : fieldDict;
             dict.Elements["/Type"] = new PdfName("/Annot");
             dict.Elements["/Subtype"] = new PdfName("/Widget");
             dict.Elements["/Rect"] = PdfLowLevel.RectArray(_doc, w.Page.Geometry.ToUserSpace(w.Bounds));
@@ -676,7 +676,7 @@ internal sealed class FieldWriter
                 dict.Elements["/BS"] = bs;
             }
 
-            if (merged)
+            if (hasKids)
             {
                 dict.Elements["/Parent"] = fieldDict.Reference;
                 kids.Elements.Add(dict.Reference);
@@ -742,7 +742,7 @@ internal sealed class FieldWriter
             page.Elements["/Annots"] = list;
         }
 
-        if (merged)
+        if (hasKids)
             fieldDict.Elements["/Kids"] = kids;
         if (f.Kind is FormFieldKind.CheckBox or FormFieldKind.RadioButton)
             fieldDict.Elements["/V"] = new PdfName(onState ?? "/Off");

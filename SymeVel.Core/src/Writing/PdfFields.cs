@@ -67,9 +67,9 @@ internal static class FieldAppearance
             // The stroke is centred on a rectangle inset by half its width, so the full line width
             // stays inside the box. For example, width 2 gives an outline from 1 to w-1, painting
             // 0 to w.
-            double half = l.BorderWidth;
-            g.DrawRectangle(new XPen(PdfLowLevel.ToXColor(bc), half), half / 2, half / 2,
-                Math.Max(0.1, w - half), Math.Max(0.1, h - half));
+            double width = l.BorderWidth;
+            g.DrawRectangle(new XPen(PdfLowLevel.ToXColor(bc), width), width / 2, width / 2,
+                Math.Max(0.1, w - width), Math.Max(0.1, h - width));
         }
     }
 

@@ -21,13 +21,13 @@ public static class SessionWriter
             result = new Writer(session, options).Run();
             // The signature covers every byte, so after a flatten the signature is the last thing.
             if (options.Flatten) result = PdfiumDocument.Flatten(result);
-            if (options.Signature is { } cert)
+            if (options.Signature is { } signature)
             {
                 var pageOf = options.Pages ?? session.Pages;
                 // The index is taken from the same list PlacePages used, so it matches the saved
                 // page order. It is -1 when no page is set or the page is not in that list.
                 var pageIndex = options.Signature.Page is null ? -1 : pageOf.ToList().IndexOf(options.Signature.Page);
-                result = DigitalSigner.Sign(result, cert, pageIndex, options.Signature.Page?.Geometry);
+                result = DigitalSigner.Sign(result, signature, pageIndex, options.Signature.Page?.Geometry);
             }
         }
         return result;
@@ -451,8 +451,8 @@ public static class SessionWriter
                 case InkObject ink:
                     a.Elements["/C"] = PdfLowLevel.ColorArray(_doc, ink.Color);
                     var inkPaths = new PdfSharp.Pdf.PdfArray(_doc);
-                    var pagePlace = p.Entry.Geometry;
-                    var toPage = obj.LocalToPage.Then(pagePlace.PageToUser);
+                    var geometry = p.Entry.Geometry;
+                    var toPage = obj.LocalToPage.Then(geometry.PageToUser);
                     foreach (var stroke in ink.Strokes)
                     {
                         var points = new PdfSharp.Pdf.PdfArray(_doc);
