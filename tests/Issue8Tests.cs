@@ -150,7 +150,7 @@ public class Issue8Tests
         var (window, view) = Open(file);
         var settings = Get<AppSettings>(view, "_settings");
         settings.AuthorName = "anna maria schulz";
-        var panel = new SignaturePanel(settings, () => Task.FromResult<SignaturePanel.IStorageFileData?>(null));
+        var panel = new SignaturePanel(settings, () => Task.FromResult<SignaturePanel.PickedImage?>(null));
         Get<TabControl>(panel, "_tabs").SelectedIndex = 1;
 
         Get<RadioButton>(panel, "_kindInit").IsChecked = true;

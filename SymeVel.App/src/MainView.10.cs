@@ -133,7 +133,7 @@ public sealed partial class MainView
         var panel = new SignaturePanel(_settings, async () =>
         {
             var f = await PickFileAsync("Bild der Unterschrift", ImageType);
-            return f is null ? null : new SignaturePanel.IStorageFileData(f.Name, await ReadAllAsync(f));
+            return f is null ? null : new SignaturePanel.PickedImage(f.Name, await ReadAllAsync(f));
         }, false);
         SignatureResult? result = null;
         var choice = await Dialogs.ShowAsync("Unterschrift erstellen", panel,

@@ -103,7 +103,7 @@ public sealed partial class MainView : UserControl
         return menu;
     }
 
-    private async Task GipSaveSelectionAsync(ImageObject image)
+    private async Task SaveImageAsSignatureAsync(ImageObject image)
     {
         var name = await Dialogs.InputAsync("Unterschrift speichern", "Name der Unterschrift:", "Unterschrift");
         // Null means the dialog was cancelled, and nothing is saved.

@@ -67,7 +67,7 @@ public sealed partial class MainView : UserControl
     box.Children.Add(locationBox);
 
     box.Children.Add(DimLabel("Darstellung"));
-    var corners = new List<(string Label, string Key, FormWidget? Target)>
+    var placements = new List<(string Label, string Key, FormWidget? Target)>
     {
       ("Sichtbar unten rechts (aktuelle Seite)", "br", null),
       ("Sichtbar unten links (aktuelle Seite)", "bl", null),
@@ -75,8 +75,8 @@ public sealed partial class MainView : UserControl
       ("Unsichtbar (nur in der Signaturliste)", "none", null)
     };
     foreach (var w in targetFields)
-      corners.Insert(0, ($"Im Signaturfeld „{w.Field.Name}“", "field", w));
-    ComboBox appearance = new() { ItemsSource = corners.Select(p => p.Label).ToList(), HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = field != null ? corners.FindIndex(p => ReferenceEquals(p.Target, field)) is var i && i >= 0 ? i : 0 : 0 };
+      placements.Insert(0, ($"Im Signaturfeld „{w.Field.Name}“", "field", w));
+    ComboBox appearance = new() { ItemsSource = placements.Select(p => p.Label).ToList(), HorizontalAlignment = HorizontalAlignment.Stretch, SelectedIndex = field != null ? placements.FindIndex(p => ReferenceEquals(p.Target, field)) is var i && i >= 0 ? i : 0 : 0 };
     box.Children.Add(appearance);
 
     // Saved signature images, for a handwritten picture next to the name.
@@ -102,7 +102,7 @@ public sealed partial class MainView : UserControl
     if (result != 0 || cert == null) return;
     if (cert.NotAfter < DateTime.Now && !await Confirm("Abgelaufene ID", "Die digitale ID ist abgelaufen. Trotzdem signieren?")) return;
 
-    (string Label, string Key, FormWidget? Target) chosen = corners[Math.Max(0, appearance.SelectedIndex)];
+    (string Label, string Key, FormWidget? Target) chosen = placements[Math.Max(0, appearance.SelectedIndex)];
     FormWidget? target = chosen.Key == "field" ? chosen.Target : null;
     PageEntry? sigPage = target?.Page ?? (chosen.Key == "none" ? null : page);
     RectD? bounds = target?.Bounds;

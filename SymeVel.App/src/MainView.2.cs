@@ -198,16 +198,16 @@ public sealed partial class MainView : UserControl
     {
         var n = _session?.Pages.Count ?? 0;
         // A negative current index is shown as page 1.
-        var one = Math.Max(0, Viewer.CurrentPageIndex) + 1;
+        var pageNumber = Math.Max(0, Viewer.CurrentPageIndex) + 1;
         // The box is left alone while it has focus, so typing is not overwritten.
-        if (!PageBox.IsKeyboardFocusWithin) PageBox.Text = n > 0 ? one.ToString() : "";
+        if (!PageBox.IsKeyboardFocusWithin) PageBox.Text = n > 0 ? pageNumber.ToString() : "";
         PageCountText.Text = n > 0 ? $"/ {n}" : "";
         if (_compact && n > 1)
         {
-            _pageBadge.Text = $"{one} / {n}";
+            _pageBadge.Text = $"{pageNumber} / {n}";
             _pageBadgeHost.IsVisible = true;
-            // There is one timer, created on first use. Stop then Start restarts the 1.4 s
-            // countdown on every page change, and -= before += keeps exactly one Tick handler
+            // There is pageNumber timer, created on first use. Stop then Start restarts the 1.4 s
+            // countdown on every page change, and -= before += keeps exactly pageNumber Tick handler
             // attached.
             _badgeTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.4) };
             _badgeTimer.Stop();
@@ -273,7 +273,7 @@ public sealed partial class MainView : UserControl
         Viewer.EndTextEdit(true);
         var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Visual;
         // Focus moves back to the viewer only if it was already inside it.
-        if (focused != null && VisualHelpers.FindAncestorOfTypeSafe(focused, Viewer))
+        if (focused != null && VisualHelpers.IsSelfOrDescendantOf(focused, Viewer))
             Viewer.Focus();
     }
 

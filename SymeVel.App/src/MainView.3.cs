@@ -218,7 +218,7 @@ public sealed partial class MainView : UserControl
         RebuildProperties(); UpdateSelectionBar();
     }
 
-    private void OnPageContextMenu(PageView view, Point p, Point viewPoint)
+    private void OnPageContextMenu(PageView view, Point p, Point docPoint)
     {
         var session = _session;
         if (session is null) return;

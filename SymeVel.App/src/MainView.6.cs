@@ -154,10 +154,10 @@ public sealed partial class MainView : UserControl
             var loc = new StorageLocation(file);
             // The exporters write to a filesystem path. When the chosen target has none, the file
             // is written to a working copy and then handed to CommitAsync.
-            string src = loc.LocalPath ?? WorkingCopyPath(file.Name);
-            if (csv) FormDataExchange.ExportCsv(_session, src);
-            else FormDataExchange.ExportExcel(_session, src);
-            await loc.CommitAsync(src);
+            string targetPath = loc.LocalPath ?? WorkingCopyPath(file.Name);
+            if (csv) FormDataExchange.ExportCsv(_session, targetPath);
+            else FormDataExchange.ExportExcel(_session, targetPath);
+            await loc.CommitAsync(targetPath);
             SetStatus("Formulardaten exportiert: " + file.Name);
         }
         catch (Exception ex)

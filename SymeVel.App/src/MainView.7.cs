@@ -56,7 +56,7 @@ namespace SymeVel.App
                 case ImageObject im:
                     card.Children.Add(FormRow("Pixel", new TextBlock { Text = $"{im.PixelWidth} × {im.PixelHeight}" }));
                     card.Children.Add(Switch("Seitenverhältnis sperren", im.KeepAspectRatio, v => SetKeepAspect(session, items, v)));
-                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Signature, "Als Unterschrift speichern", () => _ = GipSaveSelectionAsync(im)));
+                    if (sel.Count == 1) card.Children.Add(ActionButton(MaterialIconKind.Signature, "Als Unterschrift speichern", () => _ = SaveImageAsSignatureAsync(im)));
                     break;
                 case InkObject k:
                     card.Children.Add(FormRow("Farbe", ColorSwatch(k.Color, null, v => SetInkColor(session, items, v!.Value))));

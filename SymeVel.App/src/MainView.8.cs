@@ -183,13 +183,12 @@ public sealed partial class MainView : UserControl
         // No card appears when there are no editable fields, which also avoids a progress bar with
         // a maximum of 0.
         if (fields.Count == 0) return;
-        // Despite its name, this counts fields that are not empty, i.e. filled ones; it drives
-        // both the "n / total" text and the progress bar value.
-        int unsetCount = fields.Count(f => !f.IsEmpty);
+        // The filled fields drive both the "n / total" text and the progress bar value.
+        int filledCount = fields.Count(f => !f.IsEmpty);
         var unfilledRequired = fields.Where(f => f.IsRequired && f.IsEmpty).ToList();
         AddTitle("FORMULAR");
-        var card = AddCard(FormRow("Ausgefüllt", new TextBlock { Text = $"{unsetCount} / {fields.Count} Felder" }),
-            new ProgressBar { Maximum = fields.Count, Value = unsetCount, Margin = new Thickness(0, 4, 0, 6), Height = 5 });
+        var card = AddCard(FormRow("Ausgefüllt", new TextBlock { Text = $"{filledCount} / {fields.Count} Felder" }),
+            new ProgressBar { Maximum = fields.Count, Value = filledCount, Margin = new Thickness(0, 4, 0, 6), Height = 5 });
         if (unfilledRequired.Count > 0)
         {
             var hint = Para($"● {unfilledRequired.Count} Pflichtfeld(er) offen: "
@@ -206,7 +205,7 @@ public sealed partial class MainView : UserControl
     {
         var savedItems = SignatureLibrary.Load();
         AddTitle("GESPEICHERTE UNTERSCHRIFTEN");
-        var shared = AddCard();
+        var libraryCard = AddCard();
         // Only the first four saved signatures are shown.
         foreach (var savedSignature in savedItems.Take(4))
         {
@@ -215,10 +214,10 @@ public sealed partial class MainView : UserControl
                 Background = Brushes.Transparent, BorderThickness = new Thickness(0), Margin = new Thickness(0, 3) };
             ToolTip.SetTip(tile, savedSignature.Name + " – antippen zum Platzieren");
             tile.Click += (_, _) => PlaceSavedSignature(captured);
-            shared.Children.Add(tile);
+            libraryCard.Children.Add(tile);
         }
-        if (savedItems.Count == 0) shared.Children.Add(Para("Noch keine Unterschrift gespeichert.", "dim"));
-        shared.Children.Add(ActionButton(MaterialIconKind.Draw, "Neue Unterschrift", () => _ = CreateSignatureAsync(null)));
+        if (savedItems.Count == 0) libraryCard.Children.Add(Para("Noch keine Unterschrift gespeichert.", "dim"));
+        libraryCard.Children.Add(ActionButton(MaterialIconKind.Draw, "Neue Unterschrift", () => _ = CreateSignatureAsync(null)));
     }
 
     private void AddDocumentCard()

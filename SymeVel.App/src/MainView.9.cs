@@ -217,7 +217,7 @@ public sealed partial class MainView : UserControl
             UiKit.Tool(MaterialIconKind.RotateLeftVariant, "Nach links drehen", () => RotateTargets(-90), L("Links")),
             UiKit.Tool(MaterialIconKind.RotateRightVariant, "Nach rechts drehen", () => RotateTargets(90), L("Rechts")));
 
-        var struct1 = Strip(
+        var insertPages = Strip(
             UiKit.Tool(MaterialIconKind.FilePlusOutline, "Leere Seite danach einfügen", InsertBlankPage, L("Leere Seite")),
             UiKit.Tool(MaterialIconKind.FilePdfBox, "PDF einfügen", () => InsertPdfAsync(), L("PDF einfügen")),
             UiKit.Tool(MaterialIconKind.ImagePlusOutline, "Bild als Seite einfügen", () => InsertImagePageAsync(), L("Bild")));
@@ -234,7 +234,7 @@ public sealed partial class MainView : UserControl
             extract.Children.Add(UiKit.Tool(MaterialIconKind.FileMultipleOutline, "Jede Seite einzeln speichern", () => SplitPagesAsync(), L("Einzeln")));
         var save = Strip(UiKit.Tool(MaterialIconKind.ArrowCollapse, "PDF komprimieren (Datei verkleinern)", () => CompressAsync(), L("Komprimieren")));
 
-        return Ribbon(rotate, struct1, edit, extract, save);
+        return Ribbon(rotate, insertPages, edit, extract, save);
     }
 
     // ======================================================================

@@ -6,7 +6,7 @@ namespace SymeVel.App;
 /// <summary>Visual-tree ancestry that stays within abstract Visual/StyledElement types (no TemplateResult vs Control).</summary>
 internal static class VisualHelpers
 {
-    public static bool FindAncestorOfTypeSafe(this Visual v, Visual ancestor)
+    public static bool IsSelfOrDescendantOf(this Visual v, Visual ancestor)
     {
         for (Visual? current = v; current != null; current = current.GetVisualParent())
         {

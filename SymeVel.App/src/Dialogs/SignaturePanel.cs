@@ -41,14 +41,14 @@ public sealed class SignaturePanel : UserControl
     readonly CheckBox _save;
     readonly RadioButton _kindSig;
     readonly RadioButton _kindInit;
-    readonly Func<Task<IStorageFileData?>> _pickImage;
+    readonly Func<Task<PickedImage?>> _pickImage;
 
     string _font = ScriptFonts[0];
     uint _color;
     byte[]? _imageBytes;
     readonly List<Border> _swatches = new();
 
-    public SignaturePanel(AppSettings settings, Func<Task<IStorageFileData?>> pickImage, bool initials = false)
+    public SignaturePanel(AppSettings settings, Func<Task<PickedImage?>> pickImage, bool initials = false)
     {
         _settings = settings;
         _pickImage = pickImage;
@@ -340,5 +340,5 @@ public sealed class SignaturePanel : UserControl
         return (result, null);
     }
 
-    public sealed record IStorageFileData(string Name, byte[] Bytes);
+    public sealed record PickedImage(string Name, byte[] Bytes);
 }

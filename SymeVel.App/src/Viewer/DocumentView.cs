@@ -1790,13 +1790,13 @@ public sealed class DocumentView : Panel
                     // Locked objects and objects on other pages stay put, although they keep their
                     // snapshot.
                     if (selected.Object.Locked || !ReferenceEquals(selected.Page, view.Page)) continue;
-                    var before = selected.Object.Bounds.Offset(delta.X, delta.Y);
+                    var moved = selected.Object.Bounds.Offset(delta.X, delta.Y);
                     // The object's centre is clamped into the page. An object may hang over the
                     // edge but cannot be dragged off it.
-                    double cx = Math.Clamp(before.CenterX, 0, geom.Width), cy = Math.Clamp(before.CenterY, 0, geom.Height);
-                    before = before.Offset(cx - before.CenterX, cy - before.CenterY);
-                    if (selected.Object is MarkupObject m) m.MoveTo(before);
-                    else selected.Object.Bounds = before;
+                    double cx = Math.Clamp(moved.CenterX, 0, geom.Width), cy = Math.Clamp(moved.CenterY, 0, geom.Height);
+                    moved = moved.Offset(cx - moved.CenterX, cy - moved.CenterY);
+                    if (selected.Object is MarkupObject m) m.MoveTo(moved);
+                    else selected.Object.Bounds = moved;
                 }
                 view.RebuildObjects();
                 break;

@@ -405,8 +405,8 @@ public static class FieldDesignDrawing
         var lh = ft.Height + 2 * px;
         // The badge sits inside the top-left corner when the widget is larger than it, otherwise
         // just above the widget.
-        var label_Rect = h > lh + 2 * px && w > lw ? new Rect(r.X + 1.5 * px, r.Y + 1.5 * px, lw, lh) : new Rect(r.X, r.Y - lh - 1 * px, lw, lh);
-        dc.DrawRectangle(new ImmutableSolidColorBrush(Color.FromArgb(230, color.R, color.G, color.B)), null, label_Rect, 2 * px, 2 * px);
-        dc.DrawText(ft, new Point(label_Rect.X + 3 * px, label_Rect.Y + 1 * px));
+        var labelRect = h > lh + 2 * px && w > lw ? new Rect(r.X + 1.5 * px, r.Y + 1.5 * px, lw, lh) : new Rect(r.X, r.Y - lh - 1 * px, lw, lh);
+        dc.DrawRectangle(new ImmutableSolidColorBrush(Color.FromArgb(230, color.R, color.G, color.B)), null, labelRect, 2 * px, 2 * px);
+        dc.DrawText(ft, new Point(labelRect.X + 3 * px, labelRect.Y + 1 * px));
     }
 }
