@@ -345,7 +345,7 @@ public sealed partial class MainView : UserControl
     private void FormComb(PdfSession session, FormField f, bool v) =>
         FormProperty(session, f, () =>
         {
-            f.SetFlag(16777216, v);
+            f.SetFlag(FormFlags.Comb, v);
             // An existing positive length is kept. Switching comb off leaves MaxLength as it is.
             if (v && f.MaxLength <= 0) f.MaxLength = 10;
         });

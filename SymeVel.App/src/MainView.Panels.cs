@@ -88,7 +88,7 @@ public sealed partial class MainView
         ThumbList.ContextFlyout = BuildThumbMenu();
         var thumbTools = new WrapPanel { Margin = new Thickness(4, 0) };
         thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.RotateLeft, "Nach links drehen", () => RotateTargets(-90)));
-        thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.RotateRight, "Nach rechts drehen", () => RotateTargets(0 + 90)));
+        thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.RotateRight, "Nach rechts drehen", () => RotateTargets(90)));
         thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.ArrowUpBold, "Nach oben", () => MoveTargets(-1)));
         thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.ArrowDownBold, "Nach unten", () => MoveTargets(+1)));
         thumbTools.Children.Add(UiKit.Tool(MaterialIconKind.TrashCanOutline, "Löschen", () => _ = DeletePagesAsync()));

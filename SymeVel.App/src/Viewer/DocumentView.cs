@@ -2361,7 +2361,6 @@ public sealed class DocumentView : Panel
     private void CreateField(PageView view, RectD rect, bool click, Point a)
     {
         if (_session == null) return;
-        const int MultilineFlag = 1 << 12;
         var page = view.Page;
         var (kind, baseName, cw, ch) = _tool switch
         {
@@ -2401,7 +2400,7 @@ public sealed class DocumentView : Panel
         }
         var field = new FormField { Name = _session.Form.UniqueName(baseName), Kind = kind,
             BorderColor = kind == FormFieldKind.Signature ? 0xC0C6D0u : 0x8A94A6u };
-        if (_tool == ToolMode.FieldMultiline) field.SetFlag(MultilineFlag, true);
+        if (_tool == ToolMode.FieldMultiline) field.SetFlag(FormFlags.Multiline, true);
         if (_tool == ToolMode.FieldDate) field.DateFormat = "dd.MM.yyyy";
         if (kind is FormFieldKind.ComboBox or FormFieldKind.ListBox) field.Options = new() { "Option 1", "Option 2", "Option 3" };
         var widget = new FormWidget(field, page) { Bounds = bounds, Rotation = page.Rotation, ExportValue = kind == FormFieldKind.RadioButton ? "Option 1" : kind == FormFieldKind.CheckBox ? "Ja" : "" };

@@ -314,7 +314,7 @@ internal sealed class DateFieldEditor : Panel, IFieldEditor
     /// </summary>
     private static bool TryParse(string s, out DateTime d) =>
         DateTime.TryParse(s, System.Globalization.CultureInfo.CurrentCulture,
-            System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.None, out d) ||
+            System.Globalization.DateTimeStyles.AllowWhiteSpaces, out d) ||
         DateTime.TryParseExact(s.Trim(), new[] { "ddMMyyyy", "ddMMyy", "d.M.yy", "d.M.yyyy", "yyyy-MM-dd" },
             System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out d);
 
@@ -419,8 +419,8 @@ internal sealed class CheckFieldEditor : Control, IFieldEditor
         string value;
         if (_radio)
         {
-            // Without the NoToggleToOff flag (16384), clicking the selected radio clears it.
-            value = IsOn && !f.HasFlag(16384) ? "" : Widget.ExportValue;
+            // Without the NoToggleToOff flag, clicking the selected radio clears it.
+            value = IsOn && !f.HasFlag(FormFlags.NoToggleToOff) ? "" : Widget.ExportValue;
         }
         else
         {

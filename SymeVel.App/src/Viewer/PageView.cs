@@ -180,7 +180,7 @@ public sealed class PageView : Control
         {
             // Scales the base to about 3.5 million pixels, e.g. 5000×4000 (20M) gives a factor of
             // 0.418 and 2091×1673.
-            var factor = Math.Sqrt(3_500_000d / pixels);
+            var factor = Math.Sqrt(BasePixelsWhenTiled / (double)pixels);
             fw = Math.Max(1, (int)(w * factor));
             fh = Math.Max(1, (int)(h * factor));
         }
