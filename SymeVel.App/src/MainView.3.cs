@@ -123,12 +123,11 @@ public sealed partial class MainView : UserControl
         var l = new List<(string, Action?)>();
         foreach (var (text, color) in Stamps)
         {
-            var t = text; var c = color;
-            l.Add((t.ToUpperInvariant(), () =>
+            l.Add((text.ToUpperInvariant(), () =>
             {
                 // The date is taken when the item is clicked, not when the menu is built.
-                var content = t == "Eingegangen" ? $"{t} {DateTime.Today:dd.MM.yyyy}" : t;
-                BeginStamp(content, c);
+                var content = text == "Eingegangen" ? $"{text} {DateTime.Today:dd.MM.yyyy}" : text;
+                BeginStamp(content, color);
             }));
         }
         l.Add(("-", null));

@@ -445,8 +445,7 @@ public sealed partial class MainView : UserControl
         _emptyRecent.Children.Add(new TextBlock { Text = "ZULETZT VERWENDET", Classes = { "label" }, Margin = new(12, 4, 0, 6) });
         foreach (var recent in files)
         {
-            var rf = recent;
-            _emptyRecent.Children.Add(UiKit.Row(MaterialIconKind.FilePdfBox, rf.Name, rf.Path ?? rf.Location, () => _ = OpenRecentAsync(rf)));
+            _emptyRecent.Children.Add(UiKit.Row(MaterialIconKind.FilePdfBox, recent.Name, recent.Path ?? recent.Location, () => _ = OpenRecentAsync(recent)));
         }
     }
 

@@ -83,11 +83,11 @@ public sealed partial class MainView : UserControl
             look.Children.Add(FormRow("Ausrichtung", AlignButtons(f.Align, v => FormProperty(session, f, () => f.Align = v))));
         }
 
-        var appearance = (Panel)AddCard();
+        var appearance = AddCard();
         appearance.Children.Add(FormRow("Rahmen", ColorSwatch(f.BorderColor, "Kein Rahmen", v => FormProperty(session, f, () => f.BorderColor = v))));
         appearance.Children.Add(FormRow("Hintergrund", ColorSwatch(f.BackgroundColor, "Kein Hintergrund", v => FormProperty(session, f, () => f.BackgroundColor = v))));
 
-        var geometry = (Panel)AddCard();
+        var geometry = AddCard();
         // This snapshot only seeds the displayed values.
         var bounds = widget.Bounds;
         var x = new StackPanel { Orientation = Orientation.Horizontal };
@@ -209,11 +209,10 @@ public sealed partial class MainView : UserControl
         // Only the first four saved signatures are shown.
         foreach (var savedSignature in savedItems.Take(4))
         {
-            var captured = savedSignature;
             var tile = new Button { Content = SignatureTile(savedSignature, 44), Padding = new Thickness(0),
                 Background = Brushes.Transparent, BorderThickness = new Thickness(0), Margin = new Thickness(0, 3) };
             ToolTip.SetTip(tile, savedSignature.Name + " – antippen zum Platzieren");
-            tile.Click += (_, _) => PlaceSavedSignature(captured);
+            tile.Click += (_, _) => PlaceSavedSignature(savedSignature);
             libraryCard.Children.Add(tile);
         }
         if (savedItems.Count == 0) libraryCard.Children.Add(Para("Noch keine Unterschrift gespeichert.", "dim"));

@@ -38,8 +38,7 @@ public sealed partial class MainView
             ("Signaturen", MaterialIconKind.CertificateOutline, "Signaturen")
         })
         {
-            var k = key;
-            var btn = UiKit.Toggle(kind, tip, () => ShowSidePanel(k));
+            var btn = UiKit.Toggle(kind, tip, () => ShowSidePanel(key));
             _railButtons[key] = btn;
             rail.Children.Add(btn);
         }

@@ -242,9 +242,8 @@ public sealed partial class MainView
             (TextAlign.Right, MaterialIconKind.FormatAlignRight, "Rechts"),
         })
         {
-            var align = a;
-            var b = UiKit.Toggle(icon, tip, () => commit(align));
-            b.IsChecked = current == align;
+            var b = UiKit.Toggle(icon, tip, () => commit(a));
+            b.IsChecked = current == a;
             row.Children.Add(b);
         }
         return row;

@@ -113,12 +113,11 @@ public sealed class SignaturePanel : UserControl
                 Tag = c,
             };
             ToolTip.SetTip(swatch, name);
-            uint color = c;
             swatch.PointerReleased += (_, _) =>
             {
-                _color = color;
+                _color = c;
                 UpdateSwatches();
-                _pad.InkColor = Av.ToColor(color);
+                _pad.InkColor = Av.ToColor(c);
                 _pad.InvalidateVisual();
                 RefreshFontList();
             };

@@ -57,7 +57,6 @@ internal sealed class ChoiceFieldEditor : Control, IFieldEditor
         var menu = new MenuFlyout { Placement = PlacementMode.Bottom };
         foreach (var opt in f.Options)
         {
-            var v = opt;
             // The current value is shown in semibold with a check icon, so the user can see the
             // active option.
             var item = new MenuItem { Header = opt, FontWeight = opt == f.Value ? FontWeight.SemiBold : FontWeight.Normal };
@@ -65,7 +64,7 @@ internal sealed class ChoiceFieldEditor : Control, IFieldEditor
             {
                 item.Icon = new MaterialIcon { Kind = MaterialIconKind.Check, Width = 16, Height = 16 };
             }
-            item.Click += (_, _) => Commit(v);
+            item.Click += (_, _) => Commit(opt);
             menu.Items.Add(item);
         }
         if (f.IsEditableCombo)
