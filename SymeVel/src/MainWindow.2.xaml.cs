@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     {
         FormField f = widget.Field;
         AddTitle("FELD-EIGENSCHAFTEN · " + f.KindLabel.ToUpperInvariant());
-        var card = (Panel)AddCard();
+        var card = AddCard();
         card.Children.Add(Row("Name", Box(f.Name, v => f.Name = v, 150, true)));
         card.Children.Add(Row("QuickInfo", Box(f.Tooltip, v => f.Tooltip = v, 150)));
         card.Children.Add(Toggle("Pflichtfeld", f.IsRequired, v => f.IsRequired = v));
@@ -68,24 +68,24 @@ public partial class MainWindow : Window
             look.Children.Add(Row("Ausrichtung", AlignButtons(f.Align, a => f.Align = a)));
         }
 
-        var colors = (Panel)AddCard();
+        var colors = AddCard();
         colors.Children.Add(Row("Rahmen", ColorSwatch(f.BorderColor, "Kein Rahmen", c => f.BorderColor = c)));
         colors.Children.Add(Row("Hintergrund", ColorSwatch(f.BackgroundColor, "Kein Hintergrund", c => f.BackgroundColor = c)));
 
-        var geom = (Panel)AddCard();
-        PdfRect bounds = widget.Bounds;
+        var geom = AddCard();
+        RectD bounds = widget.Bounds;
         var posRow = new StackPanel { Orientation = Orientation.Horizontal };
         // PDF coordinates are in points (72 per inch), so millimetres are converted with v * 72 /
         // 25.4; 10 mm becomes about 28.35 pt. Each box rebuilds the rectangle from the widget's
         // current bounds, changing only its own coordinate.
-        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.X), v => widget.Bounds = new PdfRect(v * 72 / 25.4, widget.Bounds.Y, widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
+        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.X), v => widget.Bounds = new RectD(Wpf.Pt(v), widget.Bounds.Y, widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
         posRow.Children.Add(new TextBlock { Text = " / ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.Y), v => widget.Bounds = new PdfRect(widget.Bounds.X, v * 72 / 25.4, widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
+        posRow.Children.Add(NumberBox(Wpf.Mm(bounds.Y), v => widget.Bounds = new RectD(widget.Bounds.X, Wpf.Pt(v), widget.Bounds.Width, widget.Bounds.Height), "0.#", 58));
         geom.Children.Add(Row("X / Y (mm)", posRow));
         var sizeRow = new StackPanel { Orientation = Orientation.Horizontal };
-        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Width), v => widget.Bounds = new PdfRect(widget.Bounds.X, widget.Bounds.Y, v * 72 / 25.4, widget.Bounds.Height), "0.#", 58));
+        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Width), v => widget.Bounds = new RectD(widget.Bounds.X, widget.Bounds.Y, Wpf.Pt(v), widget.Bounds.Height), "0.#", 58));
         sizeRow.Children.Add(new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("TextMute") });
-        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Height), v => widget.Bounds = new PdfRect(widget.Bounds.X, widget.Bounds.Y, widget.Bounds.Width, v * 72 / 25.4), "0.#", 58));
+        sizeRow.Children.Add(NumberBox(Wpf.Mm(bounds.Height), v => widget.Bounds = new RectD(widget.Bounds.X, widget.Bounds.Y, widget.Bounds.Width, Wpf.Pt(v)), "0.#", 58));
         geom.Children.Add(Row("B × H (mm)", sizeRow));
 
         var actions = new WrapPanel();
@@ -192,8 +192,7 @@ public partial class MainWindow : Window
             };
             tile.MouseEnter += (_, _) => tile.BorderBrush = (Brush)FindResource("Accent");
             tile.MouseLeave += (_, _) => tile.BorderBrush = (Brush)FindResource("Line");
-            SavedSignature sig = s;
-            tile.MouseLeftButtonUp += (_, _) => PlaceSavedSignature(sig);
+            tile.MouseLeftButtonUp += (_, _) => PlaceSavedSignature(s);
             card.Children.Add(tile);
         }
         // The empty hint goes after the loop so the create button still follows it.

@@ -33,9 +33,8 @@ public partial class MainWindow
         foreach (var (text, color) in Stamps)
         {
             var item = new System.Windows.Controls.MenuItem { Header = text.ToUpperInvariant(), Foreground = Wpf.Brush(Lighten(color), 255) };
-            string t = text; uint c = color;
             // The date is taken at click time, so a menu built earlier still stamps today's date.
-            item.Click += (_, _) => BeginStamp(t == "Eingegangen" ? $"{t} {DateTime.Today:dd.MM.yyyy}" : t, c);
+            item.Click += (_, _) => BeginStamp(text == "Eingegangen" ? $"{text} {DateTime.Today:dd.MM.yyyy}" : text, color);
             StampMenu.Items.Add(item);
         }
         StampMenu.Items.Add(new System.Windows.Controls.Separator());

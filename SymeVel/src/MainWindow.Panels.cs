@@ -174,8 +174,7 @@ public partial class MainWindow
                    (TextAlign.Center, "\uE8E3", "Zentriert"), (TextAlign.Right, "\uE8E2", "Rechts") })
         {
             var b = new IconToggleButton { Glyph = g, IsChecked = current == a, ToolTip = tip };
-            var align = a;
-            b.Click += (_, _) => commit(align);
+            b.Click += (_, _) => commit(a);
             p.Children.Add(b);
         }
         return p;

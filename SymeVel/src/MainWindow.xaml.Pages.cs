@@ -485,8 +485,7 @@ public partial class MainWindow
             });
 
             var item = new System.Windows.Controls.MenuItem { Header = headerPanel };
-            var captured = sig;
-            item.Click += (_, _) => PlaceSavedSignature(captured);
+            item.Click += (_, _) => PlaceSavedSignature(sig);
             SignatureMenu.Items.Add(item);
         }
 
@@ -503,11 +502,10 @@ public partial class MainWindow
             {
                 var del = new System.Windows.Controls.MenuItem
                     { Header = sig.Name + "  ·  " + sig.Created.ToString("dd.MM.yyyy") };
-                var captured = sig;
                 del.Click += (_, _) =>
                 {
-                    if (!Confirm("Unterschrift löschen", "Gespeicherte Unterschrift „" + captured.Name + "“ löschen?")) return;
-                    SymeVel.Services.SignatureLibrary.Remove(captured);
+                    if (!Confirm("Unterschrift löschen", "Gespeicherte Unterschrift „" + sig.Name + "“ löschen?")) return;
+                    SymeVel.Services.SignatureLibrary.Remove(sig);
                     // The menu is rebuilt so the deleted entry disappears from both the placement
                     // list and the delete submenu.
                     RebuildSignatureMenu();
@@ -575,10 +573,9 @@ public partial class MainWindow
         foreach (var sig in saved.Take(5))
         {
             var item = new System.Windows.Controls.MenuItem { Header = "Unterschrift „" + sig.Name + "“ einsetzen" };
-            var captured = sig;
             // The image bytes are loaded only when the entry is clicked.
             item.Click += (_, _) => RunWithErrors("Unterschrift laden", () =>
-                PlaceSignatureInField(widget, captured.LoadBytes(), captured.PixelWidth, captured.PixelHeight));
+                PlaceSignatureInField(widget, sig.LoadBytes(), sig.PixelWidth, sig.PixelHeight));
             menu.Items.Add(item);
         }
         var create = new System.Windows.Controls.MenuItem { Header = "Neue Unterschrift zeichnen …" };

@@ -12,7 +12,7 @@ internal static class Program
     public static int Main(string[] args)
     {
         // File managers may pass the opened file as a URI
-        // (file:///home/user/book.sdl). Convert it into a normal local path
+        // (file:///home/user/book.pdf). Convert it into a normal local path
         // before passing it to the shared App startup logic.
         var startup = args.FirstOrDefault(a => !a.StartsWith('-'));
         if (startup is not null && startup.StartsWith("file://", StringComparison.OrdinalIgnoreCase))

@@ -252,7 +252,7 @@ public static class CompanyBranding
     {
         // Packs over 40 MiB are rejected before unzipping, and theme.json over 1 MiB (uncompressed
         // length from the archive) before reading.
-        if (data.Length > 40 * 1024 * 1024) return null;
+        if (data.Length > CompanyTheme.MaxPackSize) return null;
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
@@ -306,8 +306,8 @@ public static class CompanyBranding
                 foreach (var stop in g.GradientStops) stop.Color = Map(stop.Color, map);
                 g.Freeze();
                 return g;
-            case System.Windows.Media.DrawingBrush images:
-                var img = images.Clone();
+            case System.Windows.Media.DrawingBrush drawingBrush:
+                var img = drawingBrush.Clone();
                 MapDrawing(img.Drawing, map);
                 img.Freeze();
                 return img;

@@ -5,7 +5,6 @@ using SymeVel.Core.Model;
 using SymeVel.Core.Pdfium;
 using SymeVel.Core.Session;
 using SymeVel.Core.Writing;
-using WpfPrint = System.Windows.Controls.PrintDialog;
 
 namespace SymeVel.Services;
 
@@ -16,7 +15,7 @@ public static class PrintService
 {
     public static void Print(Window owner, PdfSession session, SaveOptions baseOptions, int currentPage)
     {
-        WpfPrint dlg = new()
+        System.Windows.Controls.PrintDialog dlg = new()
         {
             UserPageRangeEnabled = true,
             CurrentPageEnabled = true,
@@ -90,15 +89,15 @@ public static class PrintService
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())
             {
-                // z and hh are the unrotated page width and height on paper.
-                double z = w / 72 * 96 * scale, hh = h / 72 * 96 * scale;
+                // The unrotated page width and height on paper.
+                double drawnWidth = w / 72 * 96 * scale, drawnHeight = h / 72 * 96 * scale;
                 // Centres the page, using the swapped extents when it is rotated.
-                double left = (size.Width - (rotate ? hh : z)) / 2, top = (size.Height - (rotate ? z : hh)) / 2;
+                double left = (size.Width - (rotate ? drawnHeight : drawnWidth)) / 2, top = (size.Height - (rotate ? drawnWidth : drawnHeight)) / 2;
                 dc.PushTransform(new TranslateTransform(left, top));
-                // Rotation is 90° about the origin after shifting right by hh, so the image covers
-                // x 0..hh and y 0..z.
-                if (rotate) { dc.PushTransform(new TranslateTransform(hh, 0)); dc.PushTransform(new RotateTransform(90)); }
-                dc.DrawImage(bmp, new Rect(0, 0, z, hh));
+                // Rotation is 90° about the origin after shifting right by drawnHeight, so the image covers
+                // x 0..drawnHeight and y 0..drawnWidth.
+                if (rotate) { dc.PushTransform(new TranslateTransform(drawnHeight, 0)); dc.PushTransform(new RotateTransform(90)); }
+                dc.DrawImage(bmp, new Rect(0, 0, drawnWidth, drawnHeight));
             }
             return new DocumentPage(dv, size, new Rect(size), new Rect(size));
         }

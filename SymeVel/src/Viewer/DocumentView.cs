@@ -1588,10 +1588,10 @@ public sealed class DocumentView : Panel, IScrollInfo
         {
             case ToolMode.AddText:
                 // About one line of text plus padding. Example: font size 12 gives 19.8 pt.
-                double foh = Defaults.FontSize * 1.15 + 4 + 2;
+                double oneLineHeight = Defaults.FontSize * 1.15 + 4 + 2;
                 // The new text object is not added to the session here. It is added only when
                 // EndTextEdit commits non-blank text.
-                var t = new TextObject { FontFamily = Defaults.FontFamily, FontSize = Defaults.FontSize, Bold = Defaults.Bold, Italic = Defaults.Italic, Color = Defaults.TextColor, Rotation = rot, Bounds = click ? AtClick(200, foh) : rect };
+                var t = new TextObject { FontFamily = Defaults.FontFamily, FontSize = Defaults.FontSize, Bold = Defaults.Bold, Italic = Defaults.Italic, Color = Defaults.TextColor, Rotation = rot, Bounds = click ? AtClick(200, oneLineHeight) : rect };
                 // The tool is reset before the editor opens. The Tool setter calls
                 // EndTextEdit(commit: true), which would otherwise commit or drop the text box
                 // just created.
@@ -1749,7 +1749,7 @@ public sealed class DocumentView : Panel, IScrollInfo
         }
 
         var field = new FormField { Name = _session.Form.UniqueName(baseName), Kind = kind, BorderColor = kind == FormFieldKind.Signature ? 0xC0C6D0 : 0x8A94A6, FontSize = kind is FormFieldKind.ComboBox or FormFieldKind.TextBox ? 0 : 0 };
-        if (_tool == ToolMode.FieldMultiline) field.SetFlag(4096, true);
+        if (_tool == ToolMode.FieldMultiline) field.SetFlag(FormFlags.Multiline, true);
         if (_tool == ToolMode.FieldDate) field.DateFormat = "dd.MM.yyyy";
         if (kind is FormFieldKind.ComboBox or FormFieldKind.ListBox) field.Options = new List<string> { "Option 1", "Option 2", "Option 3" };
         var widget = new FormWidget(field, page) { Bounds = wr, Rotation = page.Rotation, ExportValue = kind == FormFieldKind.RadioButton ? "Option 1" : kind == FormFieldKind.CheckBox ? "Ja" : "" };
@@ -1833,8 +1833,6 @@ public sealed class DocumentView : Panel, IScrollInfo
         Canvas.SetLeft(tb, obj.Bounds.CenterX - w / 2);
         Canvas.SetTop(tb, obj.Bounds.CenterY - h / 2);
         if (obj.Rotation != 0) tb.RenderTransform = new RotateTransform(obj.Rotation, w / 2, h / 2);
-        var border1 = new Border { BorderBrush = (Brush)Application.Current.FindResource("Accent"), BorderThickness = new Thickness(1 / Math.Max(0.05, view.Scale)) };
-        border1.IsHitTestVisible = false;
         _editor = tb;
         _editingView = view;
         _editingObj = obj;
@@ -2243,7 +2241,7 @@ public sealed class DocumentView : Panel, IScrollInfo
                 if (bmp is not null) dc.DrawImage(bmp, new Rect(0, 0, fw, fh));
                 // Pops both the transform and the opacity pushed above.
                 dc.Pop(); dc.Pop();
-                dc.DrawRectangle(null, dash2(px, accent), Wpf.ToRect(gb));
+                dc.DrawRectangle(null, DashedPen(px, accent), Wpf.ToRect(gb));
             }
             else if (_tool == ToolMode.Stamp && Defaults.PendingStamp is { } stamp)
             {
@@ -2260,5 +2258,5 @@ public sealed class DocumentView : Panel, IScrollInfo
         }
     }
 
-    static Pen dash2(double px, Color c) => new(new SolidColorBrush(c), px) { DashStyle = new DashStyle(new[] { 4.0, 3.0 }, 0) };
+    static Pen DashedPen(double px, Color c) => new(new SolidColorBrush(c), px) { DashStyle = new DashStyle(new[] { 4.0, 3.0 }, 0) };
 }

@@ -344,7 +344,7 @@ internal sealed class CheckFieldEditor : FrameworkElement, IFieldEditor
         if (_radio)
         {
             // Optionsfeld wählt seinen Export-Wert; erneuter Klick ist beim gefesselten Set nicht zurücknehmbar.
-            newValue = IsOn && !f.HasFlag(16384) ? "" : Widget.ExportValue;
+            newValue = IsOn && !f.HasFlag(FormFlags.NoToggleToOff) ? "" : Widget.ExportValue;
         }
         else
         {
