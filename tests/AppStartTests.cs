@@ -32,7 +32,7 @@ public class AppStartTests
         window.Close();
     }
 
-    // ---- Job 1: start without a file shows the start screen with the recent files; a recent entry opens.
+    // ---- Start without a file shows the start screen with the recent files; a recent entry opens.
 
     [AvaloniaFact]
     public void StartScreenListsRecentFilesAndOpensOne()

@@ -14,10 +14,10 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Issue 6: objects on pages with the editing tools, undo/redo, save with and without embedding.</summary>
-public class Issue6Tests : IDisposable
+/// <summary>Objects on pages with the editing tools, undo/redo, save with and without embedding.</summary>
+public class ObjectEditingTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-i6").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-editing").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -112,9 +112,9 @@ public class Issue6Tests : IDisposable
         Key(window, PhysicalKey.Z, RawInputModifiers.Control);
         Key(window, PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Equal(2, objects.Count);
-        Assert.Equal(250, ((ShapeObject)objects[1]).Bounds.Y, 0.5);
+        Assert.Equal(250, objects[1].Bounds.Y, 0.5);
         Key(window, PhysicalKey.Y, RawInputModifiers.Control);
-        Assert.Equal(350, ((ShapeObject)objects[1]).Bounds.Y, 0.5);
+        Assert.Equal(350, objects[1].Bounds.Y, 0.5);
         window.Close();
     }
 

@@ -13,8 +13,8 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Issue 10, jobs 17 (updates) and 18 (company branding).</summary>
-public class Issue10UpdateTests
+/// <summary>Updates and company branding.</summary>
+public class UpdateAndBrandingTests
 {
     private static DialogHost DialogsOf(MainView view) => Get<DialogHost>(view, "Dialogs");
 
@@ -28,7 +28,7 @@ public class Issue10UpdateTests
     [AvaloniaFact]
     public void UpdateAtStartSkipManualCheckDownloadAndInstall()
     {
-        string newer = Issue4Tests.StandIn("SYMEVEL_TEST_NEWER_URL"), current = Issue4Tests.StandIn("SYMEVEL_TEST_CURRENT_URL");
+        string newer = ServiceTests.StandIn("SYMEVEL_TEST_NEWER_URL"), current = ServiceTests.StandIn("SYMEVEL_TEST_CURRENT_URL");
         var settings = SymeVelApp.Settings;
         settings.CheckUpdatesOnStartup = true;
         settings.SkippedUpdate = null;
@@ -37,7 +37,7 @@ public class Issue10UpdateTests
         Environment.SetEnvironmentVariable("HOME", tempHome);
         try
         {
-            Issue4Tests.WithUpdateUrl(newer, () =>
+            ServiceTests.WithUpdateUrl(newer, () =>
             {
                 // At start the newer version is offered, with "Überspringen"; skipping it is kept.
                 var (window, view) = Start();
@@ -68,7 +68,7 @@ public class Issue10UpdateTests
                 window.Close();
             });
 
-            Issue4Tests.WithUpdateUrl(current, () =>
+            ServiceTests.WithUpdateUrl(current, () =>
             {
                 var (window, view) = Start();
                 Assert.True(Pump(() => !Get<bool>(view, "_updateRunning")));
@@ -124,7 +124,7 @@ public class Issue10UpdateTests
     }
 }
 
-/// <summary>Job 18's feed in a company build (tests/run.sh builds the tests once more as one, configuration Company).</summary>
+/// <summary>The company theme feed in a company build (tests/run.sh builds the tests once more as one, configuration Company).</summary>
 public class CompanyFeedTests
 {
     [Fact, Trait("Build", "Company")]

@@ -20,8 +20,8 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Jobs 2–4 (job 1 in AppStartTests): open and view, search, select text and copy it; as a user reaches them in the main view.</summary>
-public class Issue5Tests
+/// <summary>Open and view, search, select text and copy it; as a user reaches them in the main view.</summary>
+public class ViewAndSearchTests
 {
     private static PdfSession? Session(MainView view) => Get<PdfSession?>(view, "_session");
 
@@ -32,7 +32,7 @@ public class Issue5Tests
         Pump();
     }
 
-    // ---- Job 2: open by drag and drop, then view: zoom, thumbnails, bookmarks, hand tool.
+    // ---- Open by drag and drop, then view: zoom, thumbnails, bookmarks, hand tool.
 
     [AvaloniaFact]
     public void DroppedPdfOpensAndThumbnailsBookmarksZoomAndHandMoveTheView()
@@ -80,7 +80,7 @@ public class Issue5Tests
         window.Close();
     }
 
-    // ---- Job 2, its rule: a password-protected PDF asks, says so on a wrong password, opens with the right one.
+    // ---- Open, its rule: a password-protected PDF asks, says so on a wrong password, opens with the right one.
 
     [AvaloniaFact]
     public void PasswordProtectedPdfAsksAgainAfterAWrongPasswordAndOpensWithTheRightOne()
@@ -119,7 +119,7 @@ public class Issue5Tests
         window.Close();
     }
 
-    // ---- Job 3: Ctrl+F, Enter lists and highlights the hits; F3 / Shift+F3 step; a missing word says so.
+    // ---- Search: Ctrl+F, Enter lists and highlights the hits; F3 / Shift+F3 step; a missing word says so.
 
     [AvaloniaFact]
     public void CtrlFSearchListsHitsStepsAndSaysWhenNothingIsFound()
@@ -157,7 +157,7 @@ public class Issue5Tests
         window.Close();
     }
 
-    // ---- Job 3, its rule: the match-case and whole-word boxes of the search panel change the hits shown.
+    // ---- Search, its rule: the match-case and whole-word boxes of the search panel change the hits shown.
 
     [AvaloniaFact]
     public void SearchPanelOptionsChangeTheHitsShown()
@@ -179,7 +179,7 @@ public class Issue5Tests
         window.Close();
     }
 
-    // ---- Job 2, its rule: the outline is read into the sidebar with its nesting; a file without one says so.
+    // ---- View, its rule: the outline is read into the sidebar with its nesting; a file without one says so.
 
     [AvaloniaFact]
     public void OutlineWithChildrenFillsTheSidebarAndAFileWithoutOneSaysSo()
@@ -211,7 +211,7 @@ public class Issue5Tests
         window.Close();
     }
 
-    // ---- Job 4: the text tool marks text by dragging over it; Ctrl+C puts it on the clipboard.
+    // ---- Select and copy: the text tool marks text by dragging over it; Ctrl+C puts it on the clipboard.
 
     [AvaloniaFact]
     public void TextToolSelectsTextAndCtrlCCopiesIt()

@@ -20,10 +20,10 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Issue 7: fill forms, design forms, form from Excel, data import/export, mail merge.</summary>
-public class Issue7Tests : IDisposable
+/// <summary>Fill forms, design forms, form from Excel, data import/export, mail merge.</summary>
+public class FormWorkflowTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-i7").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-forms").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -130,7 +130,7 @@ public class Issue7Tests : IDisposable
         return path;
     }
 
-    // ---------------------------------------------------------------- job 7: fill
+    // ---------------------------------------------------------------- fill
 
     [AvaloniaFact]
     public void FillEveryKindHighlightSaveReopenAndReset()
@@ -198,7 +198,7 @@ public class Issue7Tests : IDisposable
         window.Close();
     }
 
-    // ---------------------------------------------------------------- job 8: design
+    // ---------------------------------------------------------------- design
 
     [AvaloniaFact]
     public void DesignEachKindEditMoveResizeDeleteAndSave()
@@ -263,7 +263,7 @@ public class Issue7Tests : IDisposable
         Assert.Equal(list.Y + 10, S("Liste").Widgets[0].Bounds.Y, 0.5);
         Assert.Equal(228, S("Unterschrift").Widgets[0].Bounds.Width, 0.5);
 
-        // The designed fields fill as in job 7.
+        // The designed fields fill as a loaded form does.
         saved.SetFieldValue(S("Farbe"), "Blau");
         saved.SetFieldValue(S("Optionsgruppe"), S("Optionsgruppe").Widgets[1].ExportValue);
         using var filled = PdfSession.FromBytes(saved.WriteToBytes(), "gefuellt.pdf");
@@ -271,7 +271,7 @@ public class Issue7Tests : IDisposable
         Assert.Equal(Field(filled, "Optionsgruppe").Widgets[1].ExportValue, Field(filled, "Optionsgruppe").Value);
     }
 
-    // ---------------------------------------------------------------- job 9: from Excel, data, mail merge
+    // ---------------------------------------------------------------- from Excel, data, mail merge
 
     /// <summary>The file the picker would hand over (no portal here): Avalonia's own file item for a local path.</summary>
     private static IStorageFile PickedFile(string path) => (IStorageFile)Activator.CreateInstance(
@@ -366,7 +366,7 @@ public class Issue7Tests : IDisposable
     [Fact]
     public void EachKindsValueIsWrittenIntoTheAcroForm()
     {
-        // Filled after a save, as a form is filled in job 7.
+        // Filled after a save, as a user fills a form.
         using var blank = AllKinds();
         using var s = PdfSession.FromBytes(blank.WriteToBytes(), "formular.pdf");
         s.SetFieldValue(Field(s, "Name"), "Anna");
@@ -379,7 +379,7 @@ public class Issue7Tests : IDisposable
         var raw = RawFields(s.WriteToBytes());
 
         Assert.Equal("Anna", raw["Name"].Elements.GetString("/V"));
-        Assert.Equal(2, raw["Name"].Elements.GetInteger("/Ff") & 2);
+        Assert.Equal(FormFlags.Required, raw["Name"].Elements.GetInteger("/Ff") & FormFlags.Required);
         Assert.Contains("b", raw["Bemerkung"].Elements.GetString("/V"));
         Assert.Equal("/Ja", raw["Ok"].Elements.GetName("/V"));
         Assert.Equal("/Ja", Kids(raw["Ok"]).Single().Elements.GetName("/AS"));

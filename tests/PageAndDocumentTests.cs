@@ -20,8 +20,8 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Jobs 12–15: page tools, new documents, compression, properties and password.</summary>
-public class Issue9Tests
+/// <summary>Page tools, new documents, compression, properties and password.</summary>
+public class PageAndDocumentTests
 {
     /// <summary>Starts the program with <paramref name="file"/> and waits until it is open.</summary>
     private static (Window Window, MainView View) Open(string file)
@@ -196,7 +196,7 @@ public class Issue9Tests
         window.Close();
 
         // A signed file: the level dialog carries the warning.
-        var dir = Directory.CreateTempSubdirectory("symevel-i9").FullName;
+        var dir = Directory.CreateTempSubdirectory("symevel-pages").FullName;
         CertificateService.CreateSelfSigned("Erika Muster", "erika@example.org", "Muster GmbH", 1, "pw", Path.Combine(dir, "id.pfx"));
         using var cert = CertificateService.LoadPfx(Path.Combine(dir, "id.pfx"), "pw");
         using var plain = PdfSession.FromBytes(pdf, "fotos.pdf");

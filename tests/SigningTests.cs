@@ -26,10 +26,10 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Jobs 10 and 11: handwritten signatures with date, name and check mark; digital IDs, signing and checking.</summary>
-public class Issue8Tests
+/// <summary>Handwritten signatures with date, name and check mark; digital IDs, signing and checking.</summary>
+public class SigningTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-i8").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("symevel-signing").FullName;
 
     [AvaloniaFact]
     public void TypedSignatureDateNameAndCheckMarkAreSavedIntoThePdf()

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace SymeVel.Tests;
 
-/// <summary>Issue 4: the services the app calls (signature library, images, updates against the stand-in).</summary>
-public class Issue4Tests
+/// <summary>The services the app calls (signature library, images, updates against the stand-in).</summary>
+public class ServiceTests
 {
     /// <summary>The manifest address of a running update stand-in, as .ci/run exports it.</summary>
     internal static string StandIn(string variable) =>

@@ -18,8 +18,8 @@ using static SymeVel.Tests.AppHarness;
 
 namespace SymeVel.Tests;
 
-/// <summary>Issue 10, jobs 16 (view settings kept across restarts) and 19 (About, shortcuts, quit).</summary>
-public class Issue10Tests
+/// <summary>View settings kept across restarts; About, shortcuts and quit.</summary>
+public class SettingsShortcutsAndQuitTests
 {
     private static string SettingsFile => Path.Combine(Platform.Current.DataDirectory, "einstellungen.json");
 
