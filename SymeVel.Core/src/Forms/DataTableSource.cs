@@ -67,10 +67,7 @@ public sealed class DataTableSource
             string h = ws.Cell(firstRow, c).GetFormattedString().Trim();
             // A blank header is named after its column letter, e.g. column C becomes "Spalte C".
             if (h.Length == 0) h = "Spalte " + XLHelper.GetColumnLetterFromNumber(c);
-            string name = h;
-            int n = 2;
-            while (cols.Any(x => x.name == name)) name = $"{h} ({n++})";
-            cols.Add((c, name));
+            cols.Add((c, UniqueHeader(h, cols.Select(x => x.name))));
         }
         source.Headers.AddRange(cols.Select(c => c.name));
 
@@ -119,11 +116,8 @@ public sealed class DataTableSource
         // Header row → unique column names.
         for (int i = 0; i < records[0].Count; i++)
         {
-            string h = records[0][i].Trim().Length > 0 ? records[0][i].Trim() : $"Spalte {i + 1}";
-            string name = h;
-            int n = 2;
-            while (source.Headers.Contains(name)) name = $"{h} ({n++})";
-            source.Headers.Add(name);
+            string h = records[0][i].Trim();
+            source.Headers.Add(UniqueHeader(h.Length > 0 ? h : $"Spalte {i + 1}", source.Headers));
         }
         // Take runs before the blank-record skip, so blank records count toward maxRows here.
         foreach (var rec in records.Skip(1).Take(maxRows))
@@ -137,6 +131,15 @@ public sealed class DataTableSource
         return source;
 
         static string FirstLine(string s) => s.Split('\n')[0];
+    }
+
+    /// <summary>A header already taken gets " (2)", " (3)" … appended, so every column keeps its data.</summary>
+    private static string UniqueHeader(string header, IEnumerable<string> taken)
+    {
+        string name = header;
+        int n = 2;
+        while (taken.Contains(name)) name = $"{header} ({n++})";
+        return name;
     }
 
     /// <summary>RFC-4180-ish parser: quoted fields, doubled quotes escape, separator + newline splitting.</summary>
