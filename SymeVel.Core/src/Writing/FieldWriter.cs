@@ -337,7 +337,7 @@ internal sealed class FieldWriter
         if (f.Kind is FormFieldKind.ComboBox or FormFieldKind.ListBox)
         {
             var opt = new PdfArray(_doc);
-            PdfArray? oldOpt = PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
+            PdfArray? oldOpt = OptionsOf(fieldDict);
             foreach (string o in f.Options)
             {
                 string exp = LabelToExport(oldOpt, o);
@@ -418,7 +418,7 @@ internal sealed class FieldWriter
                     // ApplyProperties runs before this and rebuilds /Opt keeping existing
                     // export/label pairs, so LabelToExport still maps the label to its export
                     // string.
-                    PdfArray? optCombo = PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
+                    PdfArray? optCombo = OptionsOf(fieldDict);
                     fieldDict.Elements["/V"] = PdfLowLevel.Str(LabelToExport(optCombo, f.Value));
                     // A combo box stores its choice only in /V, so a stale /I index is dropped.
                     fieldDict.Elements.Remove("/I");
@@ -428,7 +428,7 @@ internal sealed class FieldWriter
                 }
             case FormFieldKind.ListBox:
                 {
-                    PdfArray? opt = PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
+                    PdfArray? opt = OptionsOf(fieldDict);
                     IReadOnlyList<string> vals = f.SelectedValues;
                     // /I holds ascending indices into the field's option list; selected values not
                     // found there still go into /V but get no index.
@@ -481,6 +481,10 @@ internal sealed class FieldWriter
                 }
         }
     }
+
+    /// <summary>The field's own /Opt, or the one it inherits.</summary>
+    private static PdfArray? OptionsOf(PdfDictionary fieldDict) =>
+        PdfLowLevel.GetArray(fieldDict, "/Opt") ?? PdfLowLevel.Array(PdfLowLevel.Inherited(fieldDict, "/Opt"));
 
     /// <summary>Combo/list box values are stored as their *export* string, which
     /// usually equals the displayed label but not always.</summary>
