@@ -256,12 +256,10 @@ public sealed class PageView : Control
                     return;
                 }
                 _detailRect = rectInView;
+                // Region renders are never cached, so the replaced crop belongs to this view alone.
                 var oldDetail = _detail;
                 _detail = bmp;
-                if (!ReferenceEquals(oldDetail, bmp))
-                {
-                    oldDetail?.Dispose();
-                }
+                oldDetail?.Dispose();
                 InvalidateVisual();
             },
         });
