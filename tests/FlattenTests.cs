@@ -24,5 +24,12 @@ public class FlattenTests
         Assert.Equal(0, AnnotationCount(flat));
         using var flatSession = PdfSession.FromBytes(flat, "t.pdf");
         Assert.Contains("GEPRUEFT", flatSession.GetPageText(flatSession.Pages[0]).Text);
+
+        // A protected document: the flattened copy is written and keeps its password.
+        s.Security = new SecurityOptions { UserPassword = "offen" };
+        var locked = s.WriteToBytes(new SaveOptions { EmbedObjects = false, Flatten = true });
+        Assert.Throws<SymeVel.Core.Pdfium.PdfPasswordException>(() => PdfSession.FromBytes(locked, "t.pdf"));
+        using var unlocked = PdfSession.FromBytes(locked, "t.pdf", "offen");
+        Assert.Contains("GEPRUEFT", unlocked.GetPageText(unlocked.Pages[0]).Text);
     }
 }

@@ -492,5 +492,11 @@ public class FormWorkflowTests : IDisposable
         using var flat = PdfSession.Open(r.Files[0]);
         Assert.Empty(flat.Form.Fields);
         Assert.Contains("A:B*C", flat.GetPageText(flat.Pages[0]).Text);
+
+        // A password-protected template (opened with its password) merges as well.
+        s.Security = new SecurityOptions { UserPassword = "offen" };
+        var locked = MailMerge.Run(s, data, MailMerge.AutoMap(s.Form.Fields.Select(f => f.Name), data.Headers),
+            new MailMergeOptions { OutputFolder = _dir, FileNamePattern = "geschuetzt", Flatten = true });
+        Assert.Equal(1, locked.Count);
     }
 }

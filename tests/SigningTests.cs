@@ -284,6 +284,13 @@ public class SigningTests
         Assert.Equal(SignatureStatus.Invalid, SignatureVerifier.Verify(cut, [raw]).Single().Status);
         var empty = new RawSignature { ByteRange = raw.ByteRange };
         Assert.Equal(SignatureStatus.Unknown, SignatureVerifier.Verify(signed, [empty]).Single().Status);
+
+        // A protected document is signed and stays protected; the signature covers the encrypted bytes.
+        s.Security = new SecurityOptions { UserPassword = "offen" };
+        var locked = s.WriteToBytes(new SaveOptions { Signature = new SignatureRequest { Certificate = cert } });
+        Assert.Throws<PdfPasswordException>(() => PdfSession.FromBytes(locked, "s.pdf"));
+        using (var d = PdfSession.FromBytes(locked, "s.pdf", "offen")) raw = d.Primary.Renderer.GetSignatures().Single();
+        Assert.Equal(SignatureStatus.ValidUntrusted, SignatureVerifier.Verify(locked, [raw]).Single().Status);
     }
 
     // ---------- helpers ----------

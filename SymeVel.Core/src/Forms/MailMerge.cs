@@ -124,7 +124,8 @@ public static class MailMerge
                 if (row.TryGetValue(header, out string? value))
                     values[field] = value;
 
-            var doc = PdfSession.FromBytes(templateBytes, "merge.pdf");
+            // A protected template is written encrypted, so its copy opens with the template's password.
+            var doc = PdfSession.FromBytes(templateBytes, "merge.pdf", template.Security?.UserPassword);
             try
             {
                 doc.SetFieldValues(values, "Formulardaten übernehmen");

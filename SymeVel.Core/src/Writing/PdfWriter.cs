@@ -77,7 +77,7 @@ public static class ImagePdf
 
 public static class DigitalSigner
 {
-    public static byte[] Sign(byte[] pdf, SignatureRequest req, int pageIndex, PageGeometry? geometry)
+    public static byte[] Sign(byte[] pdf, SignatureRequest req, int pageIndex, PageGeometry? geometry, SecurityOptions? security = null)
     {
         SystemFontResolver.Install();   // Signaturfeld-Darstellung rendert Text → Font-Resolver nötig
         // Checked before the document is opened, so a certificate without a private key fails
@@ -112,6 +112,8 @@ public static class DigitalSigner
         var signer = new PdfSharpDefaultSigner(req.Certificate,
             PdfMessageDigestType.SHA256, req.TimestampServer);
         DigitalSignatureHandler.ForDocument(doc, signer, options);
+        // The security is applied in the signing save, so the signed bytes are the encrypted ones.
+        SessionWriter.ApplySecurity(doc, security);
 
         using var ms = new MemoryStream();
         doc.Save(ms, false);

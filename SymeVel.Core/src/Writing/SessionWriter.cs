@@ -21,13 +21,24 @@ public static class SessionWriter
             result = new Writer(session, options).Run();
             // The signature covers every byte, so after a flatten the signature is the last thing.
             if (options.Flatten) result = PdfiumDocument.Flatten(result);
+            // Flatten and signing reopen the written bytes, so the Writer left them unencrypted and
+            // the last step applies the security.
+            var security = options.Security ?? session.Security;
             if (options.Signature is { } signature)
             {
                 var pageOf = options.Pages ?? session.Pages;
                 // The index is taken from the same list PlacePages used, so it matches the saved
                 // page order. It is -1 when no page is set or the page is not in that list.
                 var pageIndex = options.Signature.Page is null ? -1 : pageOf.ToList().IndexOf(options.Signature.Page);
-                result = DigitalSigner.Sign(result, signature, pageIndex, options.Signature.Page?.Geometry);
+                result = DigitalSigner.Sign(result, signature, pageIndex, options.Signature.Page?.Geometry, security);
+            }
+            else if (options.Flatten && security is not null)
+            {
+                using var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(result), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+                ApplySecurity(doc, security);
+                using var ms = new MemoryStream();
+                doc.Save(ms, false);
+                result = ms.ToArray();
             }
         }
         return result;
@@ -606,7 +617,8 @@ public static class SessionWriter
         private void ApplySecurity()
         {
             // Save options override the session's security, and null from both leaves security as
-            // opened.
+            // opened. A flatten or signature reopens the output, so Write applies it after those.
+            if (o.Flatten || o.Signature is not null) return;
             var sec = o.Security ?? s.Security;
             SessionWriter.ApplySecurity(_doc, sec);
         }
